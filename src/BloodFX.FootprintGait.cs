@@ -80,6 +80,9 @@ namespace TelviVia.Experience.BloodFX
         /// </summary>
         Printed,
 
+        /// <summary>The name E_Footprints tests a print by: the same value as Printed.</summary>
+        Stamped = Printed,
+
         /// <summary>Nothing printed: the boot is clean and inside no wet pool.</summary>
         Clean,
 

@@ -65,33 +65,6 @@ internal enum BloodFXFoot : byte
 }
 
 /// <summary>
-/// Result of one footprint opportunity.
-/// </summary>
-internal enum BloodFXStepResult
-{
-    /// <summary>
-    /// Printed is 0, so a zero-initialised result reads as Printed.
-    /// </summary>
-    Printed,
-    Clean,
-    NotPlaying,
-    Ladder,
-    SpecialAnimation,
-    Underwater,
-    Airborne,
-
-    /// <summary>
-    /// The foot has printed too recently.
-    /// </summary>
-    TooSoon,
-    Miss,
-    Steep,
-
-    /// <summary>The collider hit belongs to another player</summary>
-    Actor,
-}
-
-/// <summary>
 /// Why a gib kind was or was not resolved for a victim.
 /// </summary>
 internal enum BloodFXGibResolveReason
@@ -213,20 +186,6 @@ internal enum BloodFXOptionalCategories
     SfxGibBurst = 1 << 3,
     SfxGibLand = 1 << 4,
     Plume = 1 << 5
-}
-
-/// <summary>
-/// Which way a message travels.
-/// </summary>
-[System.Flags]
-internal enum BloodFXWireDirection : byte
-{
-    /// <summary>
-    /// No zero member, so default(BloodFXWireDirection) is not a named value. Both is 3.
-    /// </summary>
-    ToServer = 1 << 0,
-    ToClients = 1 << 1,
-    Both = ToServer | ToClients
 }
 
 /// <summary>

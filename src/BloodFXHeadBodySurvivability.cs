@@ -6,67 +6,6 @@ namespace TelviVia.Experience.BloodFX
     // Picks the item whose held pose a head borrows and the sounds it plays. Unity-free: the Unity side comes
     // in through the delegates.
 
-    // How the helpers read an item and its clips.
-    internal sealed class BloodFXHeadBodyItemAccess<TItem, TClip> where TItem : class where TClip : class
-    {
-        // objectName and itemName are the two names an item is matched by.
-        internal BloodFXHeadBodyItemAccess(
-            Func<TItem, bool> isItemAlive,
-            Func<TItem, string> objectName,
-            Func<TItem, string> itemName,
-            Func<TItem, TClip> dropSfx,
-            Func<TItem, TClip> grabSfx,
-            Func<TItem, TClip> pocketSfx,
-            Func<TItem, bool> isScrap,
-            Func<TItem, bool> isTwoHanded,
-            Func<TItem, bool> hasIcon,
-            Func<TClip, bool> isClipAlive)
-        {
-            // Every delegate is required, and a null one throws here. This lets the helpers below
-            // call them without null checks.
-            IsItemAlive = isItemAlive ?? throw new ArgumentNullException(nameof(isItemAlive));
-            ObjectName = objectName ?? throw new ArgumentNullException(nameof(objectName));
-            ItemName = itemName ?? throw new ArgumentNullException(nameof(itemName));
-            DropSfx = dropSfx ?? throw new ArgumentNullException(nameof(dropSfx));
-            GrabSfx = grabSfx ?? throw new ArgumentNullException(nameof(grabSfx));
-            PocketSfx = pocketSfx ?? throw new ArgumentNullException(nameof(pocketSfx));
-            IsScrap = isScrap ?? throw new ArgumentNullException(nameof(isScrap));
-            IsTwoHanded = isTwoHanded ?? throw new ArgumentNullException(nameof(isTwoHanded));
-            HasIcon = hasIcon ?? throw new ArgumentNullException(nameof(hasIcon));
-            IsClipAlive = isClipAlive ?? throw new ArgumentNullException(nameof(isClipAlive));
-        }
-
-        internal readonly Func<TItem, bool> IsItemAlive;
-        internal readonly Func<TItem, string> ObjectName;
-        internal readonly Func<TItem, string> ItemName;
-        internal readonly Func<TItem, TClip> DropSfx;
-        internal readonly Func<TItem, TClip> GrabSfx;
-        internal readonly Func<TItem, TClip> PocketSfx;
-        internal readonly Func<TItem, bool> IsScrap;
-        internal readonly Func<TItem, bool> IsTwoHanded;
-        internal readonly Func<TItem, bool> HasIcon;
-        internal readonly Func<TClip, bool> IsClipAlive;
-    }
-
-    // The sounds a head plays when dropped, grabbed and pocketed.
-    internal readonly struct BloodFXHeadBodyFoley<TClip> where TClip : class
-    {
-        /// <summary>
-        /// Any clip may be null when no source had a live one. When access is null, ResolveFoley
-        /// returns default, with all three null.
-        /// </summary>
-        internal BloodFXHeadBodyFoley(TClip drop, TClip grab, TClip pocket)
-        {
-            Drop = drop;
-            Grab = grab;
-            Pocket = pocket;
-        }
-
-        internal readonly TClip Drop;
-        internal readonly TClip Grab;
-        internal readonly TClip Pocket;
-    }
-
     internal static class BloodFXHeadBodyAudio
     {
         // Preferred pose donors, in order.

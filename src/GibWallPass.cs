@@ -4,27 +4,6 @@ using System.Security;
 namespace TelviVia.Experience.BloodFX;
 
 /// <summary>
-/// One wall ray: where it starts, where it points, its height above the feet, its azimuth and its pitch.
-/// </summary>
-internal readonly struct BloodFXGibWallRay
-{
-    public readonly BloodFXGibVec3 Origin;
-    public readonly BloodFXGibVec3 Direction;
-    public readonly float HeightMetres;
-    public readonly float AzimuthDegrees;
-    public readonly float PitchDegrees;
-
-    public BloodFXGibWallRay(in BloodFXGibVec3 origin, in BloodFXGibVec3 direction, float heightMetres, float azimuthDegrees, float pitchDegrees)
-    {
-        Origin = origin;
-        Direction = direction;
-        HeightMetres = heightMetres;
-        AzimuthDegrees = azimuthDegrees;
-        PitchDegrees = pitchDegrees;
-    }
-}
-
-/// <summary>
 /// The wall detector's scan pattern: two heights, eight azimuths, sixteen rays — a pure function of the
 /// seed, so every side that runs it gets the same scan. With a usable blast heading the azimuths follow a
 /// fixed outward pattern around it; otherwise they form a uniform ring of 45° steps.
