@@ -173,7 +173,13 @@ internal enum BloodFXCapabilities : byte
 internal enum BloodFXFeatures : byte
 {
     None = 0,
-    GibImpactTear = 1 << 0
+    GibImpactTear = 1 << 0,
+    GibSourceAllowances = 1 << 1,
+    GibHeadCrush = 1 << 2,
+    GibEarthLeviathan = 1 << 3,
+    GibThrowImpact = 1 << 4,
+    GibCorpseDetonate = 1 << 5,
+    HeadBodyNoPickup = 1 << 6
 }
 
 [System.Flags]
@@ -185,7 +191,11 @@ internal enum BloodFXOptionalCategories
     Mist = 1 << 2,
     SfxGibBurst = 1 << 3,
     SfxGibLand = 1 << 4,
-    Plume = 1 << 5
+    Plume = 1 << 5,
+    Gush = 1 << 6,
+    GushSlash = 1 << 7,
+    GushDrip = 1 << 8,
+    GushSplash = 1 << 9
 }
 
 /// <summary>

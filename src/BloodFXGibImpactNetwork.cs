@@ -276,11 +276,11 @@ namespace TelviVia.Experience.BloodFX
                 BloodFXGibClaim.QuantizeVelocity(ToGib(sentinel.Part.velocity)),
                 player != null ? player.currentSuitID : 0,
                 policy.GibPieceLifetimeSeconds);
-            // Clients need both the Blood capability and the GibImpactTear feature. When nothing
+            // Clients need both the Gib capability and the GibImpactTear feature. When nothing
             // is sent, the tear is still shown here.
             tear.Write(Writer);
             bool sent = BloodFXNet.SendToClients(
-                GibTearTag, Writer, BloodFXCapabilities.Blood, BloodFXFeatures.GibImpactTear);
+                GibTearTag, Writer, BloodFXCapabilities.Gib, BloodFXFeatures.GibImpactTear);
             BloodFXBootstrap.Trace(TracePrefix
                 + string.Format("Slot {0}'s {1} tore on impact ", corpse.Slot, tear.Limb)
                 + string.Format("({0:0.#} m/s along the hit, ", BloodFXGibImpactDecision.NormalSpeed(in contact.RelativeVelocity, in contact.Normal))
@@ -423,7 +423,7 @@ namespace TelviVia.Experience.BloodFX
                 suitId, lifetimeSeconds);
             tear.Write(Writer);
             bool sent = BloodFXNet.SendToClients(
-                GibTearTag, Writer, BloodFXCapabilities.Blood,
+                GibTearTag, Writer, BloodFXCapabilities.Gib,
                 BloodFXFeatures.GibImpactTear);
             BloodFXBootstrap.Trace(TracePrefix
                 + string.Format("Slot {0}'s {1} tore on throw impact: death #{2}, tear {3}, ",

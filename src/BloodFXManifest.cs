@@ -44,6 +44,10 @@ namespace TelviVia.Experience.BloodFX
         public string[] sfx_gib_land = new string[0];
 
         public string[] plume = new string[0];
+        public string[] gush = new string[0];
+        public string[] gush_slash = new string[0];
+        public string[] gush_drip = new string[0];
+        public string[] gush_splash = new string[0];
     }
 
     /// <summary>
@@ -66,7 +70,15 @@ namespace TelviVia.Experience.BloodFX
             new OptionalCategory(BloodFXOptionalCategories.SfxGibLand, "sfx_gib_land",
                 "gib pieces land silently"),
             new OptionalCategory(BloodFXOptionalCategories.Plume, "plume",
-                "gib bursts play without the blood plume")
+                "gib bursts play without the blood plume"),
+            new OptionalCategory(BloodFXOptionalCategories.Gush, "gush",
+                "creature wounds do not gush"),
+            new OptionalCategory(BloodFXOptionalCategories.GushSlash, "gush_slash",
+                "creature wounds open without a slash spurt"),
+            new OptionalCategory(BloodFXOptionalCategories.GushDrip, "gush_drip",
+                "creature wounds do not drip"),
+            new OptionalCategory(BloodFXOptionalCategories.GushSplash, "gush_splash",
+                "creature wound blood lands without a splash")
         };
 
         /// <summary>
@@ -139,6 +151,10 @@ namespace TelviVia.Experience.BloodFX
                 case BloodFXOptionalCategories.SfxGibBurst: return categories.sfx_gib_burst;
                 case BloodFXOptionalCategories.SfxGibLand: return categories.sfx_gib_land;
                 case BloodFXOptionalCategories.Plume: return categories.plume;
+                case BloodFXOptionalCategories.Gush: return categories.gush;
+                case BloodFXOptionalCategories.GushSlash: return categories.gush_slash;
+                case BloodFXOptionalCategories.GushDrip: return categories.gush_drip;
+                case BloodFXOptionalCategories.GushSplash: return categories.gush_splash;
                 // Null falls through to CountOf, which treats it as an absent category.
                 default: return null; // unreachable: categories come from the private Optional array
             }

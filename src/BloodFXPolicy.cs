@@ -68,6 +68,17 @@ internal readonly partial struct BloodFXPolicy
         HasThrowImpact = hasThrowImpact;
     }
 
+    // The short forms the v1..v3 readers and the decision call: the parts they leave out are absent.
+    private BloodFXPolicy(uint epoch, bool gibAllowed, bool hostRelaysFootprints, uint causeMask, float gibPieceLifetimeSeconds)
+        : this(epoch, gibAllowed, hostRelaysFootprints, causeMask, gibPieceLifetimeSeconds, false, default, false, default, false, default, false, false)
+    {
+    }
+
+    internal BloodFXPolicy(uint epoch, bool gibAllowed, bool hostRelaysFootprints, uint causeMask, float gibPieceLifetimeSeconds, in BloodFXGibRules rules)
+        : this(epoch, gibAllowed, hostRelaysFootprints, causeMask, gibPieceLifetimeSeconds, true, rules, false, default, false, default, false, false)
+    {
+    }
+
     /// <summary>
     /// Epoch 0, no flags, an empty cause mask and no optional parts, so Version reports 1.
     /// </summary>

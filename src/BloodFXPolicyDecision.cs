@@ -41,8 +41,8 @@ internal static class BloodFXPolicyDecision
             return BloodFXGibImpactRules.Off;
         }
 
-        // Any peer lacking the BloodMaterial feature turns impact tears off for everyone.
-        if (peers.FindFeatureGap(BloodFXFeatures.BloodMaterial, out _))
+        // Any peer lacking the GibImpactTear feature turns impact tears off for everyone.
+        if (peers.FindFeatureGap(BloodFXFeatures.GibImpactTear, out _))
         {
             return BloodFXGibImpactRules.Off;
         }

@@ -92,6 +92,12 @@ internal static class BloodFXWire
     internal const string GibTearName = "ZENRIRIX.BloodFX.GibTear.v1";
     internal const string PolicyV4Name = "ZENRIRIX.BloodFX.Policy.v4";
     internal const string HelloFeaturesName = "ZENRIRIX.BloodFX.HelloFeatures.v1";
+    internal const string PolicyV5Name = "ZENRIRIX.BloodFX.Policy.v5";
+    internal const string PolicyV6Name = "ZENRIRIX.BloodFX.Policy.v6";
+    internal const string PolicyV7Name = "ZENRIRIX.BloodFX.Policy.v7";
+    internal const string PolicyV8Name = "ZENRIRIX.BloodFX.Policy.v8";
+    internal const string GibPartialV2Name = "ZENRIRIX.BloodFX.GibPartial.v2";
+    internal const string GibCorpseName = "ZENRIRIX.BloodFX.GibCorpse.v1";
 
     internal static readonly BloodFXWireKind Hello = new BloodFXWireKind(
         0, HelloName, SchemaV1, 64, false, BloodFXWireDirection.ToServer);
@@ -132,6 +138,19 @@ internal static class BloodFXWire
     internal static readonly BloodFXWireKind HelloFeatures = new BloodFXWireKind(
         14, HelloFeaturesName, SchemaV1, 16, false, BloodFXWireDirection.ToServer);
 
+    internal static readonly BloodFXWireKind PolicyV5 = new BloodFXWireKind(
+        15, PolicyV5Name, SchemaV1, BloodFXPolicy.MaxPayloadBytesV5, false, BloodFXWireDirection.ToClients);
+    internal static readonly BloodFXWireKind PolicyV6 = new BloodFXWireKind(
+        16, PolicyV6Name, SchemaV1, BloodFXPolicy.MaxPayloadBytesV5, false, BloodFXWireDirection.ToClients);
+    internal static readonly BloodFXWireKind GibPartialV2 = new BloodFXWireKind(
+        17, GibPartialV2Name, SchemaV1, 64, false, BloodFXWireDirection.ToClients);
+    internal static readonly BloodFXWireKind PolicyV7 = new BloodFXWireKind(
+        18, PolicyV7Name, SchemaV1, BloodFXPolicy.MaxPayloadBytesV7, false, BloodFXWireDirection.ToClients);
+    internal static readonly BloodFXWireKind PolicyV8 = new BloodFXWireKind(
+        19, PolicyV8Name, SchemaV1, BloodFXPolicy.MaxPayloadBytesV7, false, BloodFXWireDirection.ToClients);
+    internal static readonly BloodFXWireKind GibCorpse = new BloodFXWireKind(
+        20, GibCorpseName, SchemaV1, 64, false, BloodFXWireDirection.ToClients);
+
     /// <summary>The largest payload bound any manifest kind declares.</summary>
     internal static int LargestMaxPayloadBytes
     {
@@ -157,6 +176,7 @@ internal static class BloodFXWire
         PolicyV3, GibClaimV3, GibTear,
         PolicyV4,
         HelloFeatures,
+        PolicyV5, PolicyV6, GibPartialV2, PolicyV7, PolicyV8, GibCorpse,
     };
 
     internal static bool TryGetKind(string name, out BloodFXWireKind kind)
@@ -182,7 +202,9 @@ internal static class BloodFXWire
     internal static bool IsControl(in BloodFXWireKind kind) =>
         kind.Index == Hello.Index || kind.Index == HelloFeatures.Index
         || kind.Index == Policy.Index || kind.Index == PolicyV2.Index
-        || kind.Index == PolicyV3.Index || kind.Index == PolicyV4.Index;
+        || kind.Index == PolicyV3.Index || kind.Index == PolicyV4.Index
+        || kind.Index == PolicyV5.Index || kind.Index == PolicyV6.Index
+        || kind.Index == PolicyV7.Index || kind.Index == PolicyV8.Index;
 
     /// <summary>
     /// True when every manifest invariant for the kind holds for the full send:
