@@ -479,7 +479,7 @@ namespace TelviVia.Experience.BloodFX
         {
             // With no pieces selected, the geometry pass leaves into untouched.
             int count = BloodFXGibLayout.Select(seed, variantCounts, survivorMax, chunkMax,
-                into, confined: true);
+                into, blast: true);
             if (count <= 0)
             {
                 return 0;
@@ -632,10 +632,10 @@ namespace TelviVia.Experience.BloodFX
         {
             switch (category)
             {
-                case BloodFXGibCategory.Survivor:
-                case BloodFXGibCategory.Arm:
-                case BloodFXGibCategory.Leg:
-                case BloodFXGibCategory.Limb:
+                case BloodFXGibCategory.ArmLeft:
+                case BloodFXGibCategory.ArmRight:
+                case BloodFXGibCategory.LegLeft:
+                case BloodFXGibCategory.LegRight:
                     planeMin = LimbPlaneMin; planeMax = LimbPlaneMax;
                     normalMin = LimbNormalMin; normalMax = LimbNormalMax; return;
                 case BloodFXGibCategory.Chunk:

@@ -17,4 +17,6 @@ internal struct BloodFXGibKillArgs
     public uint RollSeed;
     public BloodFXGibLimbs PartialLimbs;
     public BloodFXGibVec3 LimbAim;
+    /// <summary>A head crush: the partial handler swaps in the crush death animation.</summary>
+    public bool Crush;
 }

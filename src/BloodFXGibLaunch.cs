@@ -206,8 +206,10 @@ namespace TelviVia.Experience.BloodFX
             switch (category)
             {
                 case BloodFXGibCategory.Head:
-                case BloodFXGibCategory.Arm:
-                case BloodFXGibCategory.Leg:
+                case BloodFXGibCategory.ArmLeft:
+                case BloodFXGibCategory.ArmRight:
+                case BloodFXGibCategory.LegLeft:
+                case BloodFXGibCategory.LegRight:
                     outwardMin = LimbOutwardMin;
                     outwardMax = LimbOutwardMax;
                     upMin = LimbUpMin;

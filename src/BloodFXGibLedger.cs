@@ -343,6 +343,32 @@ namespace TelviVia.Experience.BloodFX
             }
         }
 
+        /// <summary>
+        /// A hit on a corpse gibs it after the death: the slot is marked claimed, so neither a late
+        /// claim nor a second hit gibs it again, and a fresh death id is issued and kept live.
+        /// </summary>
+        internal bool TryCertifyPostDeath(int slot, BloodFXGibKind kind, ulong ownerClientId, int suitId, double now,
+            float lifetime, out uint deathId)
+        {
+            deathId = 0;
+            if (!EnsureSlot(slot) || _slots[slot].State == RecordState.Claimed)
+            {
+                return false;
+            }
+
+            _slots[slot].State = RecordState.Claimed;
+            _slots[slot].Owner = ownerClientId;
+            deathId = NextDeathId();
+            AddActive(deathId, suitId, now, lifetime, kind);
+            return true;
+        }
+
+        /// <summary>True once the slot's death has been gibbed, at the death or after it.</summary>
+        internal bool IsBodyGibbed(int slot)
+        {
+            return slot >= 0 && slot < _slots.Length && _slots[slot].State == RecordState.Claimed;
+        }
+
         internal bool HasRecord(int slot)
         {
             return slot >= 0 && slot < _slots.Length && _slots[slot].State != RecordState.None;

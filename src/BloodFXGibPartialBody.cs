@@ -298,7 +298,7 @@ namespace TelviVia.Experience.BloodFX
                         torn.Bones, limb, pinBodyPart, attachedBodyPart, ChainBones, ChainBodyParts,
                         out int coverageChainIndex, out int chainBodyPartIndex);
 
-                    if (plan != BloodFXGibTearPlanResult.Ready)
+                    if (plan != BloodFXGibTearPlanResult.Planned)
                     {
                         BloodFXBootstrap.Trace(
                             $"GibPartial: death #{message.DeathId} keeps its {limb} on ragdoll '{body.gameObject.name}' ({plan}).");
@@ -411,7 +411,7 @@ namespace TelviVia.Experience.BloodFX
                     Vector3 rollAngles = SeededVector(pieceSeed ^ 0x5A5Au, ChunkSpin);
 
                     if (BloodFXGibPieces.SpawnLoose(
-                            BloodFXGibCategory.SplitChunk, message.DeathId, pieceSeed,
+                            BloodFXGibCategory.Chunk, message.DeathId, pieceSeed,
                             position + offset, Quaternion.Euler(SeededVector(pieceSeed ^ 0xF0F0u, 180f)),
                             velocity + SeededVector(pieceSeed, ChunkSpread), rollAngles,
                             message.LifetimeSeconds, message.SuitId, message.Slot))
@@ -468,7 +468,7 @@ namespace TelviVia.Experience.BloodFX
             OpenShare(message.DeathId, ref shareOpen);
             uint pelvisSeed = BloodFXGibRoll.Mix(message.Seed ^ PelvisSalt);
             if (BloodFXGibPieces.SpawnLoose(
-                    BloodFXGibCategory.SplitPelvis, message.DeathId, pelvisSeed,
+                    BloodFXGibCategory.Pelvis, message.DeathId, pelvisSeed,
                     waistPosition, waistRotation,
                     sharedVelocity + SeededVector(pelvisSeed, SplitPelvisSpread),
                     SeededVector(pelvisSeed ^ 0x5A5Au, LimbSpin),

@@ -218,7 +218,7 @@ namespace TelviVia.Experience.BloodFX
         private static void ClaimDyingBurst(PlayerControllerB player, Vector3 bodyVelocity, CauseOfDeath cause, CadaverBloomAI bloom)
         {
             var source = new BloodFXGibPendingSource(
-                BloodFXGibSourceTable.Key(BloodFXGibMode.Infection), Time.frameCount, bloom, 0);
+                BloodFXGibSourceTable.Key(BloodFXGibSourceTable.CadaverBloomIndex), BloodFXGibKind.None, Time.frameCount, bloom, 0);
             BloodFXGibClaim claim;
             IBloodFXGibKindHandler handler;
             uint seed;
@@ -226,7 +226,7 @@ namespace TelviVia.Experience.BloodFX
             BloodFXGibVec3 place;
             if (!BloodFXGibNetwork.TryBeginOwnerGib(
                     player, bodyVelocity, cause, false, -1, source,
-                    out claim, out handler, out seed, out limbs, out place))
+                    out claim, out handler, out seed, out limbs, out place, out _))
             {
                 return;
             }

@@ -7,7 +7,8 @@ internal enum BloodFXHeadBodyEvent
 {
     RoundCleared,
     AllRevived,
-    RoundEnded
+    RoundEnded,
+    SessionEnded
 }
 
 /// <summary>

@@ -143,7 +143,7 @@ internal readonly partial struct BloodFXPolicy
     {
         // Fixed-limb keys always return true. Without a head-crush decision or a matching row, the
         // result is a zero-mask row keyed "Creature.HeadCrush", whatever key was asked for.
-        if (BloodFXGibSourceAllowances.FixedLimb(sourceKey) != BloodFXGibLimb.None)
+        if (BloodFXGibSourceAllowances.FixedLimb(sourceKey) != BloodFXGibLimbs.None)
         {
             if (!HasHeadCrush || !Allowances.TryFind(sourceKey, out allowance))
             {

@@ -198,7 +198,7 @@ namespace TelviVia.Experience.BloodFX
                 // mask, so a zero means either side lacks a handler for it.
                 if ((policy.Rules.HostKindMask & BloodFXGibKindRegistry.RegisteredMask
                         & BloodFXGibKinds.Bit((BloodFXGibKind)kind)) == 0
-                    || (!headGoneReady && BloodFXGibSourceAllowances.FixedLimb(sourceKey) != BloodFXFixedLimb.None))
+                    || (!headGoneReady && BloodFXGibSourceAllowances.FixedLimb(sourceKey) != BloodFXGibLimbs.None))
                     return BloodFXGibApiVerdict.NoHandler;
                 canonicalKey = allowance.SourceKey;
                 return BloodFXGibApiVerdict.Accepted;
