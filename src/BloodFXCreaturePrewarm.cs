@@ -675,6 +675,15 @@ namespace TelviVia.Experience.BloodFX
         }
     }
 
+    /// <summary>What a warm-up step warms, in the order Build plans them.</summary>
+    internal enum BloodFXCreaturePrewarmItem
+    {
+        WoundGush,
+        WoundSplash,
+        Slash,
+        BodyMark
+    }
+
     /// <summary>One planned warm-up step: what to warm, and the fixed-budget frame it is shown on.</summary>
     internal readonly struct BloodFXCreaturePrewarmStep
     {

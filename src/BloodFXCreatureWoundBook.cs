@@ -3,6 +3,25 @@ using System.Collections.Generic;
 
 namespace TelviVia.Experience.BloodFX
 {
+    // The engine side of a wound book: makes, poses, plays, parks and destroys one rig instance.
+    internal interface IBloodFXWoundRig<TAnchor, TInstance, TTint>
+        where TAnchor : class
+        where TInstance : class
+        where TTint : struct
+    {
+        TInstance Create();
+        bool IsUsable(TInstance instance);
+        void Attach(TInstance instance, TAnchor anchor, in BloodFXCreatureWoundPose pose, float scale,
+            BloodFXRendererTintStep tintStep, in TTint tint);
+        void Replay(TInstance instance);
+        void Sustain(TInstance instance);
+        // Returns the seconds the released rig still needs to drain.
+        float Release(TInstance instance);
+        void SetPlayRate(TInstance instance, float playRate);
+        void Park(TInstance instance, bool clearBlock);
+        void Destroy(TInstance instance);
+    }
+
     // Pairs the stream ledger's open events with pooled rigs: an open list
     // that is sustained every frame, a fading list that settles after an end,
     // and an idle pool of parked rigs waiting for later events.

@@ -7,6 +7,26 @@ namespace TelviVia.Experience.BloodFX
     // capability, tearable limbs, yaw, seed) and this class never touches an
     // engine object.
 
+    // Why a post-death hit did or did not gib the corpse, in the order the plan checks; Explain
+    // words each for the host's log.
+    internal enum BloodFXGibCorpseVerdict
+    {
+        Accepted,
+        NotHost,
+        Unavailable,
+        NoPolicy,
+        BadSlot,
+        BadSourceKey,
+        BadGeometry,
+        NoCorpse,
+        CorpseHeld,
+        AlreadyGibbed,
+        SourceOff,
+        KindNotAllowed,
+        NoCapablePeers,
+        ChanceMissed
+    }
+
     // What the host decided when a post-death hit detonates the corpse. An
     // accepted decision carries the kind, the canonical source key and the
     // tear limb.

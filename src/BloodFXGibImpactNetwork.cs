@@ -243,7 +243,7 @@ namespace TelviVia.Experience.BloodFX
                 ToGib(collision.relativeVelocity),
                 normal);
 
-            if (BloodFXGibImpactDecision.Decide(in rules, in contactCase) != BloodFXGibImpactDecision.Outcome.Tear)
+            if (BloodFXGibImpactDecision.Decide(in rules, in contactCase) != BloodFXGibImpactVerdict.Tear)
                 return;
 
             Tear(corpse, sentinel, in rules, in policy, in contactCase, point);

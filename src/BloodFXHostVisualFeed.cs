@@ -29,7 +29,9 @@ public enum BodyChannel
 {
     Hits,
     Finisher,
-    Creature
+    Creature,
+    /// <summary>Channel 0, keyed by the owner alone: the hits channel.</summary>
+    Default = Hits
 }
 
 /// <summary>

@@ -3,6 +3,14 @@ using UnityEngine;
 
 namespace TelviVia.Experience.BloodFX
 {
+    /// <summary>What a renderer's tint needs next: nothing, the tint's property block, or clearing it.</summary>
+    internal enum BloodFXRendererTintStep
+    {
+        Leave,
+        Apply,
+        Clear
+    }
+
     /// <summary>
     /// Pure colour rules for the tint pipeline, separated from the Unity wrapper so they can be checked
     /// without a Color or a renderer.
