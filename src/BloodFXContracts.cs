@@ -65,33 +65,6 @@ internal enum BloodFXFoot : byte
 }
 
 /// <summary>
-/// Result of one footprint opportunity.
-/// </summary>
-internal enum BloodFXStepResult
-{
-    /// <summary>
-    /// Printed is 0, so a zero-initialised result reads as Printed.
-    /// </summary>
-    Printed,
-    Clean,
-    NotPlaying,
-    Ladder,
-    SpecialAnimation,
-    Underwater,
-    Airborne,
-
-    /// <summary>
-    /// The foot has printed too recently.
-    /// </summary>
-    TooSoon,
-    Miss,
-    Steep,
-
-    /// <summary>The collider hit belongs to another player</summary>
-    Actor,
-}
-
-/// <summary>
 /// Why a gib kind was or was not resolved for a victim.
 /// </summary>
 internal enum BloodFXGibResolveReason
@@ -200,7 +173,13 @@ internal enum BloodFXCapabilities : byte
 internal enum BloodFXFeatures : byte
 {
     None = 0,
-    GibImpactTear = 1 << 0
+    GibImpactTear = 1 << 0,
+    GibSourceAllowances = 1 << 1,
+    GibHeadCrush = 1 << 2,
+    GibEarthLeviathan = 1 << 3,
+    GibThrowImpact = 1 << 4,
+    GibCorpseDetonate = 1 << 5,
+    HeadBodyNoPickup = 1 << 6
 }
 
 [System.Flags]
@@ -212,21 +191,11 @@ internal enum BloodFXOptionalCategories
     Mist = 1 << 2,
     SfxGibBurst = 1 << 3,
     SfxGibLand = 1 << 4,
-    Plume = 1 << 5
-}
-
-/// <summary>
-/// Which way a message travels.
-/// </summary>
-[System.Flags]
-internal enum BloodFXWireDirection : byte
-{
-    /// <summary>
-    /// No zero member, so default(BloodFXWireDirection) is not a named value. Both is 3.
-    /// </summary>
-    ToServer = 1 << 0,
-    ToClients = 1 << 1,
-    Both = ToServer | ToClients
+    Plume = 1 << 5,
+    Gush = 1 << 6,
+    GushSlash = 1 << 7,
+    GushDrip = 1 << 8,
+    GushSplash = 1 << 9
 }
 
 /// <summary>
