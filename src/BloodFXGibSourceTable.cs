@@ -2,10 +2,10 @@ using System;
 
 namespace TelviVia.Experience.BloodFX;
 
-// Index order is fixed; the six source slots also have a separate eight-slot v2 mapping.
+// Index order is fixed; the seven source slots also have a separate eight-slot v2 mapping.
 internal static class BloodFXGibSourceTable
 {
-    internal const int Count = 6;
+    internal const int Count = 7;
 
     internal const int JesterIndex = 0;
     internal const int GhostGirlIndex = 1;
@@ -13,6 +13,7 @@ internal static class BloodFXGibSourceTable
     internal const int ForestGiantIndex = 3;
     internal const int CadaverBloomIndex = 4;
     internal const int CreatureModIndex = 5;
+    internal const int EarthLeviathanIndex = 6;
 
     // Source keys, matched case-insensitively by TryFind.
     private static readonly string[] Keys = new[]
@@ -23,6 +24,7 @@ internal static class BloodFXGibSourceTable
         "ForestGiant",
         "CadaverBloom",
         "CreatureMod",
+        "EarthLeviathan",
     };
 
     // Readable source names, as used in the patch warnings.
@@ -34,6 +36,7 @@ internal static class BloodFXGibSourceTable
         "Forest Giant",
         "Cadaver Bloom",
         "Creature Mod",
+        "Earth Leviathan",
     };
 
     // Default gib kind per source.
@@ -45,6 +48,7 @@ internal static class BloodFXGibSourceTable
         BloodFXGibKind.Spill,
         BloodFXGibKind.Spill,
         BloodFXGibKind.Full,
+        BloodFXGibKind.Spill,
     };
 
     /// <summary>
@@ -58,6 +62,7 @@ internal static class BloodFXGibSourceTable
         new[] { BloodFXGibKind.Spill },
         new[] { BloodFXGibKind.Spill },
         new[] { BloodFXGibKind.Full },
+        new[] { BloodFXGibKind.Spill },
     };
 
     // The eight-slot v2 mapping; -1 marks the two slots that have no v1 source.
@@ -102,7 +107,7 @@ internal static class BloodFXGibSourceTable
     internal const int V2SlotCount = 8;
 
     /// <summary>
-    /// Throws IndexOutOfRangeException for an index outside 0..5, as do the other table getters.
+    /// Throws IndexOutOfRangeException for an index outside 0..6, as do the other table getters.
     /// </summary>
     internal static string Key(int index)
     {
