@@ -39,6 +39,11 @@ namespace UnityEngine
 
         public float contactOffset { get; set; } = 0.01f;
 
+        // Per-collider additions to and removals from the layer collision matrix for contacts.
+        public LayerMask includeLayers { get; set; }
+        public LayerMask excludeLayers { get; set; }
+        public int layerOverridePriority { get; set; }
+
         public bool providesContacts { get; set; }
 
         public PhysicMaterial sharedMaterial { get; set; }

@@ -776,12 +776,35 @@ namespace UnityEngine
             }
             foreach (Collider c in own)
             {
-                if (GetIgnoreLayerCollision(c.gameObject.layer, other.gameObject.layer) || s_IgnoredPairs.Contains(PairKey(c, other)))
+                if (!LayersCollide(c, other) || s_IgnoredPairs.Contains(PairKey(c, other)))
                 {
                     return true;
                 }
             }
             return false;
+        }
+
+        // The layer matrix, then the colliders' include/exclude overrides (the higher priority wins a conflict).
+        private static bool LayersCollide(Collider a, Collider b)
+        {
+            int la = a.gameObject.layer;
+            int lb = b.gameObject.layer;
+            bool collide = !GetIgnoreLayerCollision(la, lb);
+            bool aInclude = (a.includeLayers & (1 << lb)) != 0;
+            bool bInclude = (b.includeLayers & (1 << la)) != 0;
+            bool aExclude = (a.excludeLayers & (1 << lb)) != 0;
+            bool bExclude = (b.excludeLayers & (1 << la)) != 0;
+            if (aInclude || bInclude)
+            {
+                collide = true;
+            }
+            if (aExclude || bExclude)
+            {
+                bool includeWins = (aInclude && a.layerOverridePriority > b.layerOverridePriority && !aExclude)
+                    || (bInclude && b.layerOverridePriority > a.layerOverridePriority && !bExclude);
+                collide = includeWins;
+            }
+            return collide;
         }
 
         private static bool Sweep(Rigidbody rb, List<Collider> own, Vector3 center, Vector3 dir, float radius, float maxDist, out Collider hitCollider, out float hitDist, out Vector3 hitNormal)
