@@ -25,6 +25,12 @@ namespace UnityEngine
 
         internal static MethodInfo FindMessage(Type type, string message)
         {
+            return FindMessage(type, message, typeof(MonoBehaviour));
+        }
+
+        // Finds a Unity message method declared between `type` and `stopAt` (exclusive), private ones too.
+        internal static MethodInfo FindMessage(Type type, string message, Type stopAt)
+        {
             Dictionary<string, MethodInfo> map;
             lock (s_Messages)
             {
@@ -38,7 +44,7 @@ namespace UnityEngine
                     return cached;
                 }
                 MethodInfo found = null;
-                for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                for (Type t = type; t != null && t != stopAt; t = t.BaseType)
                 {
                     foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
