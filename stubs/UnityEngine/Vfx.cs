@@ -1,0 +1,187 @@
+// Stand-in for UnityEngine.VFX (engine stand-in): VisualEffectAsset lists the properties a graph
+// exposes (with their types and default values) and how fast it spawns; VisualEffect keeps the
+// per-instance overrides, play state and play rate, and counts the particles its graph would have
+// alive, stepped by the frame loop.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.VFX
+{
+    public struct VFXExposedProperty
+    {
+        public string name;
+        public Type type;
+    }
+
+    public partial class VisualEffectAsset : Object
+    {
+        internal readonly List<VFXExposedProperty> Exposed = new List<VFXExposedProperty>();
+        internal readonly Dictionary<int, object> Defaults = new Dictionary<int, object>();
+
+        // The graph's spawn: particles per second while playing, each living this many seconds.
+        internal float SpawnRate;
+        internal float Lifetime = 1f;
+        internal int Capacity = 1000;
+
+        public void GetExposedProperties(List<VFXExposedProperty> exposedProperties)
+        {
+            exposedProperties.Clear();
+            exposedProperties.AddRange(Exposed);
+        }
+
+        internal void Expose(string propertyName, Type type, object defaultValue)
+        {
+            Exposed.Add(new VFXExposedProperty { name = propertyName, type = type });
+            Defaults[Shader.PropertyToID(propertyName)] = defaultValue;
+        }
+
+        internal Type TypeOf(int nameID)
+        {
+            string propertyName = Shader.NameOf(nameID);
+            foreach (VFXExposedProperty property in Exposed)
+            {
+                if (property.name == propertyName) return property.type;
+            }
+            return null;
+        }
+    }
+
+    public partial class VisualEffect : Behaviour
+    {
+        private static readonly List<VisualEffect> Live = new List<VisualEffect>();
+
+        private Dictionary<int, object> _overrides = new Dictionary<int, object>();
+        private List<float> _lives = new List<float>();
+        private bool _spawning = true;
+        private float _spawnCarry;
+        private bool _started;
+
+        public VisualEffect()
+        {
+            Live.Add(this);
+        }
+
+        protected internal override void OnStandInCloned(Object source)
+        {
+            base.OnStandInCloned(source);
+            _overrides = new Dictionary<int, object>(_overrides);
+            _lives = new List<float>(_lives);
+            Live.Add(this);
+        }
+
+        // A graph starts playing when its object becomes active, as Unity's initial event does.
+        protected internal override void OnStandInEnable()
+        {
+            base.OnStandInEnable();
+            if (!_started)
+            {
+                _started = true;
+                Reinit();
+            }
+            EffectDriver.Ensure();
+        }
+
+        public VisualEffectAsset visualEffectAsset { get; set; }
+        public bool pause { get; set; }
+        public float playRate { get; set; } = 1f;
+
+        // Stand-in only: how many times Play() was called.
+        public int playCount { get; private set; }
+
+        public int aliveParticleCount => _lives.Count;
+        public bool culled => !isActiveAndEnabled;
+
+        public void Play()
+        {
+            playCount++;
+            _spawning = true;
+            EffectDriver.Ensure();
+        }
+
+        public void Stop()
+        {
+            _spawning = false;
+        }
+
+        public void Reinit()
+        {
+            _lives.Clear();
+            _spawnCarry = 0f;
+            _spawning = true;
+        }
+
+        public void Simulate(float stepDeltaTime, uint stepCount = 1)
+        {
+            for (uint i = 0; i < stepCount; i++) Step(stepDeltaTime);
+        }
+
+        public bool HasFloat(int nameID) => Exposes(nameID, typeof(float));
+        public bool HasInt(int nameID) => Exposes(nameID, typeof(int));
+        public bool HasBool(int nameID) => Exposes(nameID, typeof(bool));
+        public bool HasVector3(int nameID) => Exposes(nameID, typeof(Vector3));
+        public bool HasVector4(int nameID) => Exposes(nameID, typeof(Vector4));
+        public bool HasFloat(string name) => HasFloat(Shader.PropertyToID(name));
+        public bool HasVector4(string name) => HasVector4(Shader.PropertyToID(name));
+
+        public float GetFloat(int nameID) => Read<float>(nameID);
+        public int GetInt(int nameID) => Read<int>(nameID);
+        public bool GetBool(int nameID) => Read<bool>(nameID);
+        public Vector3 GetVector3(int nameID) => Read<Vector3>(nameID);
+        public Vector4 GetVector4(int nameID) => Read<Vector4>(nameID);
+        public Vector4 GetVector4(string name) => GetVector4(Shader.PropertyToID(name));
+
+        public void SetFloat(int nameID, float f) => Write(nameID, f);
+        public void SetInt(int nameID, int i) => Write(nameID, i);
+        public void SetBool(int nameID, bool b) => Write(nameID, b);
+        public void SetVector3(int nameID, Vector3 v) => Write(nameID, v);
+        public void SetVector4(int nameID, Vector4 v) => Write(nameID, v);
+        public void SetVector4(string name, Vector4 v) => SetVector4(Shader.PropertyToID(name), v);
+
+        // Drops the instance's value so the asset's own applies again.
+        public void ResetOverride(int nameID) => _overrides.Remove(nameID);
+        public void ResetOverride(string name) => ResetOverride(Shader.PropertyToID(name));
+
+        private bool Exposes(int nameID, Type type) => visualEffectAsset != null && visualEffectAsset.TypeOf(nameID) == type;
+
+        private T Read<T>(int nameID)
+        {
+            if (_overrides.TryGetValue(nameID, out object value) && value is T own) return own;
+            if (visualEffectAsset != null && visualEffectAsset.Defaults.TryGetValue(nameID, out object authored) && authored is T asset) return asset;
+            return default(T);
+        }
+
+        // Like Unity, a value for a property the graph does not expose is dropped.
+        private void Write<T>(int nameID, T value)
+        {
+            if (Exposes(nameID, typeof(T))) _overrides[nameID] = value;
+        }
+
+        internal static void StepAll(float deltaTime)
+        {
+            for (int i = Live.Count - 1; i >= 0; i--)
+            {
+                if (Live[i] == null) Live.RemoveAt(i);
+            }
+            foreach (VisualEffect effect in Live.ToArray())
+            {
+                if (effect != null && effect.isActiveAndEnabled && !effect.pause) effect.Step(deltaTime);
+            }
+        }
+
+        private void Step(float deltaTime)
+        {
+            float dt = deltaTime * playRate;
+            if (dt <= 0f || visualEffectAsset == null) return;
+            for (int i = _lives.Count - 1; i >= 0; i--)
+            {
+                _lives[i] -= dt;
+                if (_lives[i] <= 0f) _lives.RemoveAt(i);
+            }
+            if (!_spawning) return;
+            _spawnCarry += visualEffectAsset.SpawnRate * dt;
+            int whole = (int)_spawnCarry;
+            _spawnCarry -= whole;
+            for (int i = 0; i < whole && _lives.Count < visualEffectAsset.Capacity; i++) _lives.Add(visualEffectAsset.Lifetime);
+        }
+    }
+}
