@@ -94,16 +94,6 @@ namespace UnityEngine
             Live.Add(this);
         }
 
-        protected internal override void OnStandInCloned(Object source)
-        {
-            base.OnStandInCloned(source);
-            _bursts = (Burst[])_bursts.Clone();
-            _burstCycles = (int[])_burstCycles.Clone();
-            _subEmitterSystems = (ParticleSystem[])_subEmitterSystems.Clone();
-            _lives = new List<float>(_lives);
-            Live.Add(this);
-        }
-
         // Activation plays a system set to play on awake, as Unity does.
         protected internal override void OnStandInEnable()
         {

@@ -325,20 +325,6 @@ namespace UnityEngine
         private MaterialPropertyBlock _block;
         private bool _enabled = true;
 
-        // A copy made by Instantiate shares its source's materials but owns its arrays.
-        protected internal override void OnStandInCloned(Object source)
-        {
-            base.OnStandInCloned(source);
-            _materials = (Material[])_materials.Clone();
-            _instanced = false;
-            if (_block != null)
-            {
-                MaterialPropertyBlock copy = new MaterialPropertyBlock();
-                _block.CopyTo(copy);
-                _block = copy;
-            }
-        }
-
         internal override bool StandInEnabled => _enabled;
 
         public bool enabled
@@ -442,7 +428,8 @@ namespace UnityEngine
                 _block = null;
                 return;
             }
-            if (_block == null) _block = new MaterialPropertyBlock();
+            // A fresh block each time: a copy made by Instantiate may share the old one.
+            _block = new MaterialPropertyBlock();
             properties.CopyTo(_block);
         }
 
@@ -573,12 +560,6 @@ namespace UnityEngine
             All.Add(this);
         }
 
-        protected internal override void OnStandInCloned(Object source)
-        {
-            base.OnStandInCloned(source);
-            renderCount = 0;
-            All.Add(this);
-        }
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;

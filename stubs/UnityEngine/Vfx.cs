@@ -61,14 +61,6 @@ namespace UnityEngine.VFX
             Live.Add(this);
         }
 
-        protected internal override void OnStandInCloned(Object source)
-        {
-            base.OnStandInCloned(source);
-            _overrides = new Dictionary<int, object>(_overrides);
-            _lives = new List<float>(_lives);
-            Live.Add(this);
-        }
-
         // A graph starts playing when its object becomes active, as Unity's initial event does.
         protected internal override void OnStandInEnable()
         {
