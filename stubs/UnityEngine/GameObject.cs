@@ -131,7 +131,7 @@ namespace UnityEngine
         // Runs Awake (first time) and OnEnable for every component of this now-active object and its active children.
         internal void ActivateHierarchy()
         {
-            if (m_Destroyed || !m_ActiveSelf)
+            if (m_Destroyed || !activeInHierarchy)
             {
                 return;
             }
@@ -151,10 +151,10 @@ namespace UnityEngine
             }
         }
 
-        // Runs OnDisable for every enabled component of this now-inactive object and its children.
+        // Runs OnDisable for every enabled component of this now-inactive object and of its children that were active.
         internal void DeactivateHierarchy()
         {
-            if (m_Destroyed || !m_ActiveSelf)
+            if (m_Destroyed)
             {
                 return;
             }
@@ -167,7 +167,10 @@ namespace UnityEngine
             }
             foreach (Transform child in m_Transform.m_Children.ToArray())
             {
-                child.gameObject.DeactivateHierarchy();
+                if (child.gameObject.m_ActiveSelf)
+                {
+                    child.gameObject.DeactivateHierarchy();
+                }
             }
         }
 

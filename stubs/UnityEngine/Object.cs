@@ -39,9 +39,10 @@ namespace UnityEngine
 
         public override bool Equals(object other)
         {
+            // Two live references compare by identity; a destroyed object also equals null, as in Unity.
             if (other is Object o)
             {
-                return CompareBaseObjects(this, o);
+                return ReferenceEquals(this, o);
             }
             return other == null && m_Destroyed;
         }
