@@ -136,6 +136,11 @@ namespace UnityEngine
             Physics.WakeTouching(this);
             base.StandInDestroy();
         }
+
+        protected internal override void OnStandInDisable()
+        {
+            Physics.WakeTouching(this);
+        }
     }
 
     public partial class BoxCollider : Collider

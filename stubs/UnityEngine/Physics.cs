@@ -205,13 +205,19 @@ namespace UnityEngine
         {
         }
 
+        // A collider left the simulation: bodies resting on it wake, and its own body loses its contacts.
         internal static void WakeTouching(Collider c)
         {
+            Rigidbody owner = c.m_GameObject is null ? null : c.attachedRigidbody;
             foreach (Rigidbody rb in s_Bodies)
             {
                 if (rb.m_Touching.Remove(c))
                 {
                     rb.WakeUp();
+                }
+                if (ReferenceEquals(rb, owner))
+                {
+                    rb.m_Touching.Clear();
                 }
             }
         }

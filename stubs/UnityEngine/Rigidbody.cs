@@ -61,7 +61,20 @@ namespace UnityEngine
         public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
         public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
+        private bool m_DetectCollisions = true;
+
+        public bool detectCollisions
+        {
+            get { return m_DetectCollisions; }
+            set
+            {
+                m_DetectCollisions = value;
+                if (!value)
+                {
+                    m_Touching.Clear();
+                }
+            }
+        }
         public bool freezeRotation
         {
             get { return (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; }
@@ -106,6 +119,7 @@ namespace UnityEngine
                 {
                     m_Velocity = Vector3.zero;
                     m_AngularVelocity = Vector3.zero;
+                    m_Touching.Clear();
                 }
                 else
                 {
@@ -317,6 +331,12 @@ namespace UnityEngine
         public Vector3 GetRelativePointVelocity(Vector3 relativePoint)
         {
             return GetPointVelocity(transform.TransformPoint(relativePoint));
+        }
+
+        // Contacts end when the body leaves the simulation (its GameObject going inactive).
+        protected internal override void OnStandInDisable()
+        {
+            m_Touching.Clear();
         }
 
         public void ResetCenterOfMass()
