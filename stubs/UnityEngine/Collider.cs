@@ -120,6 +120,13 @@ namespace UnityEngine
             return transform.position;
         }
 
+        // Radius of the sphere that stands for this shape when its body is swept (rotation-independent).
+        internal virtual float StandInInnerRadius()
+        {
+            Vector3 e = StandInBounds().extents;
+            return Math.Min(e.x, Math.Min(e.y, e.z));
+        }
+
         // Ray (unit dir) against the shape grown by `inflate` (a sphere sweep when inflate > 0).
         internal virtual bool StandInCast(Vector3 origin, Vector3 dir, float inflate, out float t, out Vector3 normal)
         {
@@ -168,6 +175,12 @@ namespace UnityEngine
                 Math.Abs(ax.y) + Math.Abs(ay.y) + Math.Abs(az.y),
                 Math.Abs(ax.z) + Math.Abs(ay.z) + Math.Abs(az.z));
             return new Bounds(c, ext * 2f);
+        }
+
+        internal override float StandInInnerRadius()
+        {
+            Obb(out Vector3 c, out Quaternion rot, out Vector3 half);
+            return Math.Min(half.x, Math.Min(half.y, half.z));
         }
 
         internal override Vector3 StandInClosest(Vector3 p)
@@ -244,6 +257,12 @@ namespace UnityEngine
             return new Bounds(c, new Vector3(r, r, r) * 2f);
         }
 
+        internal override float StandInInnerRadius()
+        {
+            World(out Vector3 c, out float r);
+            return r;
+        }
+
         internal override Vector3 StandInClosest(Vector3 p)
         {
             World(out Vector3 c, out float r);
@@ -299,6 +318,12 @@ namespace UnityEngine
             Bounds bounds = new Bounds(a, new Vector3(r, r, r) * 2f);
             bounds.Encapsulate(new Bounds(b, new Vector3(r, r, r) * 2f));
             return bounds;
+        }
+
+        internal override float StandInInnerRadius()
+        {
+            World(out Vector3 a, out Vector3 b, out float r);
+            return r;
         }
 
         internal override Vector3 StandInClosest(Vector3 p)

@@ -146,6 +146,7 @@ namespace UnityEngine
 
         private const float SleepTime = 0.3f;
         private const float Skin = 0.001f;
+        private const float ContactSlop = 0.02f;
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
@@ -199,10 +200,6 @@ namespace UnityEngine
             {
                 s_Joints.Remove(j);
             }
-        }
-
-        internal static void StandInTransformMoved(Transform t)
-        {
         }
 
         // A collider left the simulation: bodies resting on it wake, and its own body loses its contacts.
@@ -673,14 +670,21 @@ namespace UnityEngine
             }
             else
             {
+                // The body is swept as one sphere: its collider's inner sphere, or the inner sphere of
+                // the bounds of several colliders.
                 Bounds b = own[0].bounds;
-                for (int i = 1; i < own.Count; i++)
+                float radius = own[0].StandInInnerRadius();
+                if (own.Count > 1)
                 {
-                    b.Encapsulate(own[i].bounds);
+                    for (int i = 1; i < own.Count; i++)
+                    {
+                        b.Encapsulate(own[i].bounds);
+                    }
+                    Vector3 ext = b.extents;
+                    radius = Math.Min(ext.x, Math.Min(ext.y, ext.z));
                 }
+                radius = Math.Max(0.005f, radius);
                 Vector3 center = b.center;
-                Vector3 ext = b.extents;
-                float radius = Math.Max(0.005f, Math.Min(ext.x, Math.Min(ext.y, ext.z)));
                 Vector3 offset = center - t.position;
 
                 center = Depenetrate(rb, own, center, radius, touching);
@@ -735,6 +739,15 @@ namespace UnityEngine
                     }
                 }
                 t.position = center - offset;
+
+                // Contacts within the contact distance persist (a body resting or sliding on them).
+                foreach (Collider c in rb.m_Touching)
+                {
+                    if (!touching.Contains(c) && !Ignored(rb, own, c) && (c.StandInClosest(center) - center).magnitude <= radius + ContactSlop)
+                    {
+                        touching.Add(c);
+                    }
+                }
             }
 
             if (w.sqrMagnitude > 1E-12f)
@@ -744,11 +757,7 @@ namespace UnityEngine
             rb.m_Velocity = v;
             rb.m_AngularVelocity = w;
 
-            // Contacts persist while the body rests on them; a body that left them loses them.
-            if (touching.Count > 0 || v.sqrMagnitude > 1E-6f)
-            {
-                rb.m_Touching = touching;
-            }
+            rb.m_Touching = touching;
 
             float energy = 0.5f * (v.sqrMagnitude + w.sqrMagnitude);
             if (energy < rb.sleepThreshold)

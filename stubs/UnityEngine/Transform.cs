@@ -23,7 +23,6 @@ namespace UnityEngine
         private void Changed()
         {
             hasChanged = true;
-            Physics.StandInTransformMoved(this);
         }
 
         // ---- Local space ----
