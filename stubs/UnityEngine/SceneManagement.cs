@@ -240,7 +240,7 @@ namespace UnityEngine.SceneManagement
         }
 
         // Stand-in: loads at once. Single mode destroys the loaded scenes' objects (OnDisable/OnDestroy run),
-        // except those in DontDestroyOnLoad, then fires sceneLoaded.
+        // except those in DontDestroyOnLoad or flagged DontSave, then fires sceneLoaded.
         public static void LoadScene(string sceneName, LoadSceneMode mode)
         {
             int buildIndex = s_BuildScenes.IndexOf(sceneName);
@@ -264,7 +264,11 @@ namespace UnityEngine.SceneManagement
                     Scene s = new Scene(handle);
                     foreach (GameObject root in s.GetRootGameObjects())
                     {
-                        Object.DestroyImmediate(root);
+                        // HideFlags.DontSave objects outlive a scene load, as DontDestroyOnLoad ones do.
+                        if ((root.hideFlags & HideFlags.DontSave) != HideFlags.DontSave)
+                        {
+                            Object.DestroyImmediate(root);
+                        }
                     }
                     s_Scenes[handle].loaded = false;
                     sceneUnloaded?.Invoke(s);
