@@ -23,7 +23,7 @@ namespace UnityEngine
         private static readonly Dictionary<Type, int> s_Order = new Dictionary<Type, int>();
         private static double s_FixedAccumulator;
 
-        public const float DefaultFrameTime = 1f / 60f;
+        private const float DefaultFrameTime = 1f / 60f;
 
         public static void Frame()
         {
