@@ -14,6 +14,14 @@ namespace UnityEngine
         Custom = 2
     }
 
+    public enum AudioDataLoadState
+    {
+        Unloaded = 0,
+        Loading = 1,
+        Loaded = 2,
+        Failed = 3
+    }
+
     public sealed partial class AudioClip : Object
     {
         private int _samples;
@@ -24,6 +32,9 @@ namespace UnityEngine
         public int samples => _samples;
         public int frequency => _frequency;
         public int channels => _channels;
+
+        // The silent data of a stand-in clip is there from creation.
+        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -46,6 +57,7 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public float spatialBlend { get; set; }
+        public bool spatialize { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;

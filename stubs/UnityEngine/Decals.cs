@@ -42,6 +42,9 @@ namespace UnityEngine.Rendering.HighDefinition
 
         private float _fadeFactor = 1f;
 
+        // A projector can draw when it has a material and a box with volume.
+        public bool IsValid() => material != null && size.x > 0f && size.y > 0f && size.z > 0f;
+
         public float fadeFactor
         {
             get { return _fadeFactor; }

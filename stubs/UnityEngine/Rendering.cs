@@ -264,6 +264,10 @@ namespace UnityEngine
         }
     }
 
+    public partial class Sprite : Object
+    {
+    }
+
     public partial class Texture : Object
     {
         public virtual int width { get; set; }
