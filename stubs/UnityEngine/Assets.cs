@@ -4,12 +4,12 @@
 //   { "assets": [ { "path": "assets/bloodfx/decals/wall_a.prefab", "type": "GameObject", ... }, ... ] }
 //
 // Asset types and their keys:
-//   Material          "shader" (name), "renderQueue", "floats"/"colors"/"vectors" (property -> value;
+//   Material          "shader" (name), "renderQueue", "floats"/"colors" (property -> value;
 //                     every property listed is one the shader declares), "keywords" [names]
 //   AudioClip         "length" (seconds), "frequency", "channels" (a silent clip)
 //   Texture2D         "width", "height"
 //   Mesh              "shape": "cube" (unit cube) or "empty"
-//   VisualEffectAsset "exposed": [ { "name", "type" (float|int|bool|Vector3|Vector4), "value" } ],
+//   VisualEffectAsset "exposed": [ { "name", "type" (float|Vector4), "value" } ],
 //                     "spawnRate" (particles/s), "lifetime" (s), "capacity"
 //   GameObject        "root": a node { "name", "active", "layer", "tag", "position", "rotation" (Euler
 //                     degrees), "scale", "components": [ { "type": TypeName, member: value, ... } ],
@@ -122,30 +122,11 @@ namespace UnityEngine
 
         public bool Contains(string name) => Find(name, typeof(Object)) != null;
 
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
-
-        public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
-
-        public Object LoadAsset(string name, Type type)
+        public T LoadAsset<T>(string name) where T : Object
         {
             if (name == null) throw new NullReferenceException("The input asset name cannot be null.");
-            if (type == null) throw new NullReferenceException("The input type cannot be null.");
-            Entry entry = Find(name, type);
-            return entry != null ? Build(entry) : null;
-        }
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            Loaded.Remove(this);
-            if (unloadAllLoadedObjects)
-            {
-                foreach (Entry entry in _entries)
-                {
-                    if (entry.Asset != null && !(entry.Asset is GameObject)) DestroyImmediate(entry.Asset);
-                }
-                if (_holder != null) DestroyImmediate(_holder);
-            }
-            DestroyImmediate(this);
+            Entry entry = Find(name, typeof(T));
+            return entry != null ? (T)Build(entry) : null;
         }
 
         // A full path or the bare file name, either case; the asset's type must fit.
@@ -218,32 +199,31 @@ namespace UnityEngine
             return _holder.transform;
         }
 
+        // Every property a material lists is one its shader declares; the first value seen for it
+        // becomes the shader's default.
         private static Material BuildMaterial(string assetName, JsonElement data)
         {
-            Material material = new Material(Shader.Named(Text(data, "shader") ?? "Standard")) { name = assetName };
+            Shader shader = Shader.Find(Text(data, "shader") ?? "Standard");
+            Material material = new Material(shader) { name = assetName };
             if (data.TryGetProperty("renderQueue", out JsonElement queue)) material.renderQueue = queue.GetInt32();
             if (data.TryGetProperty("floats", out JsonElement floats))
             {
                 foreach (JsonProperty p in floats.EnumerateObject())
                 {
-                    material.Declare(Shader.PropertyToID(p.Name));
-                    material.SetFloat(p.Name, p.Value.GetSingle());
+                    int id = Shader.PropertyToID(p.Name);
+                    float value = p.Value.GetSingle();
+                    shader.Declared.TryAdd(id, value);
+                    material.SetFloat(id, value);
                 }
             }
             if (data.TryGetProperty("colors", out JsonElement colors))
             {
                 foreach (JsonProperty p in colors.EnumerateObject())
                 {
-                    material.Declare(Shader.PropertyToID(p.Name));
-                    material.SetColor(p.Name, (Color)Convert(p.Value, typeof(Color), null));
-                }
-            }
-            if (data.TryGetProperty("vectors", out JsonElement vectors))
-            {
-                foreach (JsonProperty p in vectors.EnumerateObject())
-                {
-                    material.Declare(Shader.PropertyToID(p.Name));
-                    material.SetVector(p.Name, (Vector4)Convert(p.Value, typeof(Vector4), null));
+                    int id = Shader.PropertyToID(p.Name);
+                    Color value = (Color)Convert(p.Value, typeof(Color), null);
+                    shader.Declared.TryAdd(id, value);
+                    material.SetColor(id, value);
                 }
             }
             if (data.TryGetProperty("keywords", out JsonElement keywords))
@@ -278,11 +258,6 @@ namespace UnityEngine
             switch (type)
             {
                 case "float": return typeof(float);
-                case "int": return typeof(int);
-                case "uint": return typeof(uint);
-                case "bool": return typeof(bool);
-                case "Vector2": return typeof(Vector2);
-                case "Vector3": return typeof(Vector3);
                 case "Vector4": return typeof(Vector4);
                 default: throw new InvalidOperationException("unknown exposed property type '" + type + "'");
             }
@@ -325,8 +300,6 @@ namespace UnityEngine
                     {
                         ParticleSystem.Burst burst = new ParticleSystem.Burst(Number(b, "time", 0f), new ParticleSystem.MinMaxCurve(Number(b, "count", 30f)));
                         burst.probability = Number(b, "probability", 1f);
-                        burst.cycleCount = (int)Number(b, "cycles", 1f);
-                        burst.repeatInterval = Number(b, "interval", 0.01f);
                         bursts.Add(burst);
                     }
                     system.SetAuthoredBursts(bursts.ToArray());

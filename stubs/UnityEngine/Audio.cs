@@ -26,12 +26,8 @@ namespace UnityEngine
     {
         private int _samples;
         private int _frequency = 44100;
-        private int _channels = 1;
 
         public float length => _frequency > 0 ? (float)_samples / _frequency : 0f;
-        public int samples => _samples;
-        public int frequency => _frequency;
-        public int channels => _channels;
 
         // The silent data of a stand-in clip is there from creation.
         public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
@@ -42,7 +38,6 @@ namespace UnityEngine
             {
                 name = name,
                 _samples = Math.Max(0, lengthSamples),
-                _channels = Math.Max(1, channels),
                 _frequency = Math.Max(1, frequency)
             };
         }
@@ -67,10 +62,8 @@ namespace UnityEngine
         public int priority { get; set; } = 128;
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
-        // Stand-in only: Play and PlayOneShot calls on this source, and the last one-shot clip.
+        // Stand-in only: Play and PlayOneShot calls on this source.
         public int playCount { get; private set; }
-        public int oneShotCount { get; private set; }
-        public AudioClip lastOneShot { get; private set; }
 
         // Stand-in only: every clip started by any source, PlayClipAtPoint included.
         public static int totalPlays { get; private set; }
@@ -92,17 +85,6 @@ namespace UnityEngine
             }
         }
 
-        // Seconds into the clip that Play started.
-        public float time
-        {
-            get
-            {
-                if (_playStarted < 0f || clip == null || clip.length <= 0f) return 0f;
-                float played = (Time.unscaledTime - _playStarted) * Mathf.Abs(pitch);
-                return loop ? played % clip.length : Mathf.Min(played, clip.length);
-            }
-        }
-
         public void Play()
         {
             _playStarted = Time.unscaledTime;
@@ -110,27 +92,16 @@ namespace UnityEngine
             totalPlays++;
         }
 
-        public void Stop()
-        {
-            _playStarted = -1f;
-            _oneShotEnds = -1f;
-        }
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) return;
-            oneShotCount++;
+            playCount++;
             totalPlays++;
-            lastOneShot = clip;
             float ends = Time.unscaledTime + clip.length / Mathf.Max(0.01f, Mathf.Abs(pitch));
             _oneShotEnds = Mathf.Max(_oneShotEnds, ends);
         }
 
         // A temporary source at the point, removed when the clip has played.
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
-
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
         {
             if (clip == null) return;

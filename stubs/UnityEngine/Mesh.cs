@@ -1,5 +1,6 @@
-// Stand-in for UnityEngine's Mesh (engine stand-in): vertex, normal, uv and per-sub-mesh index
-// data kept in plain arrays, with bounds and normals computed from them. Nothing is uploaded.
+// Stand-in for UnityEngine's Mesh (engine stand-in): vertex, normal, uv, bone-weight and
+// per-sub-mesh triangle data kept in plain arrays, with bounds computed from the vertices.
+// Nothing is uploaded or drawn.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -13,44 +14,37 @@ namespace UnityEngine
         Points = 5
     }
 
+    public struct BoneWeight
+    {
+        public int boneIndex0;
+        public int boneIndex1;
+        public int boneIndex2;
+        public int boneIndex3;
+        public float weight0;
+        public float weight1;
+        public float weight2;
+        public float weight3;
+    }
+
     public sealed partial class Mesh : Object
     {
         private Vector3[] _vertices = new Vector3[0];
         private Vector3[] _normals = new Vector3[0];
         private Vector2[] _uv = new Vector2[0];
+        private BoneWeight[] _boneWeights = new BoneWeight[0];
         private List<int[]> _subMeshes = new List<int[]> { new int[0] };
-        private Bounds _bounds;
 
         public Mesh()
         {
         }
 
-        public bool isDynamic { get; private set; }
-        public bool isReadable { get; private set; } = true;
+        public Rendering.IndexFormat indexFormat { get; set; }
+        public Bounds bounds { get; set; }
         public int vertexCount => _vertices.Length;
-        public Bounds bounds { get { return _bounds; } set { _bounds = value; } }
-
-        public Vector3[] vertices
-        {
-            get { return (Vector3[])_vertices.Clone(); }
-            set
-            {
-                _vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0];
-                RecalculateBounds();
-            }
-        }
-
-        public Vector3[] normals
-        {
-            get { return (Vector3[])_normals.Clone(); }
-            set { _normals = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
-        }
-
-        public Vector2[] uv
-        {
-            get { return (Vector2[])_uv.Clone(); }
-            set { _uv = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
-        }
+        public Vector3[] vertices => (Vector3[])_vertices.Clone();
+        public Vector3[] normals => (Vector3[])_normals.Clone();
+        public Vector2[] uv => (Vector2[])_uv.Clone();
+        public BoneWeight[] boneWeights => (BoneWeight[])_boneWeights.Clone();
 
         // All sub-meshes' triangles, one after another.
         public int[] triangles
@@ -60,10 +54,6 @@ namespace UnityEngine
                 List<int> all = new List<int>();
                 foreach (int[] indices in _subMeshes) all.AddRange(indices);
                 return all.ToArray();
-            }
-            set
-            {
-                _subMeshes = new List<int[]> { value != null ? (int[])value.Clone() : new int[0] };
             }
         }
 
@@ -78,43 +68,39 @@ namespace UnityEngine
             }
         }
 
-        public void Clear() => Clear(true);
-
-        public void Clear(bool keepVertexLayout)
+        public void Clear()
         {
             _vertices = new Vector3[0];
             _normals = new Vector3[0];
             _uv = new Vector2[0];
+            _boneWeights = new BoneWeight[0];
             _subMeshes = new List<int[]> { new int[0] };
-            _bounds = default(Bounds);
+            bounds = default(Bounds);
         }
 
-        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices != null ? inVertices.ToArray() : null;
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals != null ? inNormals.ToArray() : null;
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
+        public void SetVertices(List<Vector3> inVertices)
+        {
+            _vertices = inVertices.ToArray();
+            RecalculateBounds();
+        }
+
+        public void SetNormals(List<Vector3> inNormals) => _normals = inNormals.ToArray();
 
         public void SetUVs(int channel, List<Vector2> uvs)
         {
-            if (channel == 0) uv = uvs != null ? uvs.ToArray() : null;
+            if (channel == 0) _uv = uvs.ToArray();
         }
 
-        public void SetUVs(int channel, Vector2[] uvs)
-        {
-            if (channel == 0) uv = uvs;
-        }
-
-        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles != null ? triangles.ToArray() : null, submesh);
-
-        public void SetTriangles(int[] triangles, int submesh)
+        public void SetTriangles(List<int> triangles, int submesh)
         {
             if (submesh >= _subMeshes.Count) subMeshCount = submesh + 1;
-            _subMeshes[submesh] = triangles != null ? (int[])triangles.Clone() : new int[0];
+            _subMeshes[submesh] = triangles.ToArray();
         }
 
         public int[] GetTriangles(int submesh) => (int[])_subMeshes[submesh].Clone();
         public MeshTopology GetTopology(int submesh) => MeshTopology.Triangles;
 
+        // Sub-meshes are laid out one after another in the index buffer.
         public uint GetIndexStart(int submesh)
         {
             uint start = 0;
@@ -128,39 +114,12 @@ namespace UnityEngine
         {
             if (_vertices.Length == 0)
             {
-                _bounds = default(Bounds);
+                bounds = default(Bounds);
                 return;
             }
             Bounds box = new Bounds(_vertices[0], Vector3.zero);
             for (int i = 1; i < _vertices.Length; i++) box.Encapsulate(_vertices[i]);
-            _bounds = box;
-        }
-
-        // Area-weighted face normals summed per vertex.
-        public void RecalculateNormals()
-        {
-            Vector3[] sums = new Vector3[_vertices.Length];
-            foreach (int[] indices in _subMeshes)
-            {
-                for (int t = 0; t + 2 < indices.Length; t += 3)
-                {
-                    int a = indices[t], b = indices[t + 1], c = indices[t + 2];
-                    if (a >= sums.Length || b >= sums.Length || c >= sums.Length) continue;
-                    Vector3 face = Vector3.Cross(_vertices[b] - _vertices[a], _vertices[c] - _vertices[a]);
-                    sums[a] += face;
-                    sums[b] += face;
-                    sums[c] += face;
-                }
-            }
-            for (int i = 0; i < sums.Length; i++) sums[i] = sums[i].normalized;
-            _normals = sums;
-        }
-
-        public void MarkDynamic() => isDynamic = true;
-
-        public void UploadMeshData(bool markNoLongerReadable)
-        {
-            if (markNoLongerReadable) isReadable = false;
+            bounds = box;
         }
 
         internal void CopyFrom(Mesh source)
@@ -168,9 +127,10 @@ namespace UnityEngine
             _vertices = (Vector3[])source._vertices.Clone();
             _normals = (Vector3[])source._normals.Clone();
             _uv = (Vector2[])source._uv.Clone();
+            _boneWeights = (BoneWeight[])source._boneWeights.Clone();
             _subMeshes = new List<int[]>();
             foreach (int[] indices in source._subMeshes) _subMeshes.Add((int[])indices.Clone());
-            _bounds = source._bounds;
+            bounds = source.bounds;
         }
 
         // A unit cube centred on the origin: the blank stand-in for missing art.
@@ -183,14 +143,22 @@ namespace UnityEngine
                 corners.Add(new Vector3((i & 1) != 0 ? 0.5f : -0.5f, (i & 2) != 0 ? 0.5f : -0.5f, (i & 4) != 0 ? 0.5f : -0.5f));
             }
             mesh.SetVertices(corners);
-            mesh.triangles = new int[]
+            mesh.SetTriangles(new List<int>
             {
                 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6,
                 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7,
                 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5
-            };
-            mesh.RecalculateNormals();
+            }, 0);
             return mesh;
         }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum IndexFormat
+    {
+        UInt16 = 0,
+        UInt32 = 1
     }
 }

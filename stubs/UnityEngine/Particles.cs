@@ -40,13 +40,6 @@ namespace UnityEngine
         Edge = 12
     }
 
-    public enum ParticleSystemSimulationSpace
-    {
-        Local = 0,
-        World = 1,
-        Custom = 2
-    }
-
     public partial class ParticleSystem : Component
     {
         // Every system that may need stepping; cleaned of destroyed ones as it is walked.
@@ -58,14 +51,11 @@ namespace UnityEngine
         private bool _playOnAwake = true;
         private MinMaxCurve _startLifetime = new MinMaxCurve(5f);
         private MinMaxCurve _startSpeed = new MinMaxCurve(5f);
-        private MinMaxCurve _startSize = new MinMaxCurve(1f);
         private int _maxParticles = 1000;
         private float _simulationSpeed = 1f;
         private ParticleSystemStopAction _stopAction;
-        private ParticleSystemSimulationSpace _simulationSpace;
 
         // emission
-        private bool _emissionEnabled = true;
         private float _rateOverTime = 10f;
         private Burst[] _bursts = new Burst[0];
 
@@ -81,11 +71,10 @@ namespace UnityEngine
 
         // playback
         private bool _playing;
-        private bool _paused;
         private bool _emitting;
         private float _time;
         private float _rateCarry;
-        private int[] _burstCycles = new int[0];
+        private bool[] _burstsFired = new bool[0];
         private List<float> _lives = new List<float>();
         private bool _finishedPending;
 
@@ -107,50 +96,20 @@ namespace UnityEngine
         public CollisionModule collision => new CollisionModule(this);
         public SubEmittersModule subEmitters => new SubEmittersModule(this);
 
-        public bool isPlaying => _playing && !_paused;
-        public bool isPaused => _paused;
-        public bool isEmitting => _playing && !_paused && _emitting;
-        public bool isStopped => !_playing && !_paused && _lives.Count == 0;
+        // The state a frame of the stand-in leaves: playing until it has finished, and how many
+        // particles are alive.
+        public bool isPlaying => _playing;
         public int particleCount => _lives.Count;
-        public float time => _time;
-
-        public bool IsAlive() => IsAlive(true);
-
-        public bool IsAlive(bool withChildren)
-        {
-            foreach (ParticleSystem system in Family(withChildren))
-            {
-                if (system._playing || system._lives.Count > 0) return true;
-            }
-            return false;
-        }
-
-        public void Play() => Play(true);
 
         public void Play(bool withChildren)
         {
             foreach (ParticleSystem system in Family(withChildren)) system.PlaySelf();
         }
 
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
-
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem system in Family(withChildren)) system.StopSelf(stopBehavior);
         }
-
-        public void Pause() => Pause(true);
-
-        public void Pause(bool withChildren)
-        {
-            foreach (ParticleSystem system in Family(withChildren))
-            {
-                if (system._playing) system._paused = true;
-            }
-        }
-
-        public void Clear() => Clear(true);
 
         public void Clear(bool withChildren)
         {
@@ -162,26 +121,6 @@ namespace UnityEngine
             if (count <= 0) return;
             Track();
             for (int i = 0; i < count && _lives.Count < _maxParticles; i++) _lives.Add(Sample(_startLifetime));
-        }
-
-        // Advances the system (and its children) by t seconds, as if that time had played.
-        public void Simulate(float t) => Simulate(t, true, true);
-        public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true);
-
-        public void Simulate(float t, bool withChildren, bool restart)
-        {
-            foreach (ParticleSystem system in Family(withChildren))
-            {
-                if (restart)
-                {
-                    system._lives.Clear();
-                    system._playing = false;
-                    system._paused = false;
-                    system.PlaySelf();
-                }
-                system.Step(t);
-                system._paused = true;
-            }
         }
 
         private List<ParticleSystem> Family(bool withChildren)
@@ -198,25 +137,19 @@ namespace UnityEngine
         private void PlaySelf()
         {
             Track();
-            if (_paused)
-            {
-                _paused = false;
-                return;
-            }
             if (_playing && _emitting) return;
             _playing = true;
             _emitting = true;
             _finishedPending = false;
             _time = 0f;
             _rateCarry = 0f;
-            _burstCycles = new int[_bursts.Length];
+            _burstsFired = new bool[_bursts.Length];
         }
 
         private void StopSelf(ParticleSystemStopBehavior behavior)
         {
             bool wasRunning = _playing || _lives.Count > 0;
             _playing = false;
-            _paused = false;
             _emitting = false;
             if (behavior == ParticleSystemStopBehavior.StopEmittingAndClear) _lives.Clear();
             if (wasRunning) _finishedPending = true;
@@ -246,7 +179,6 @@ namespace UnityEngine
 
         private void Step(float deltaTime)
         {
-            if (_paused) return;
             float dt = deltaTime * _simulationSpeed;
             if (dt <= 0f) return;
 
@@ -265,7 +197,7 @@ namespace UnityEngine
                     if (_loop)
                     {
                         _time -= _duration;
-                        _burstCycles = new int[_bursts.Length];
+                        _burstsFired = new bool[_bursts.Length];
                     }
                     else
                     {
@@ -289,7 +221,6 @@ namespace UnityEngine
 
         private void EmitOver(float from, float to)
         {
-            if (!_emissionEnabled) return;
             _rateCarry += _rateOverTime * (to - from);
             int whole = (int)_rateCarry;
             _rateCarry -= whole;
@@ -297,16 +228,11 @@ namespace UnityEngine
             for (int b = 0; b < _bursts.Length; b++)
             {
                 Burst burst = _bursts[b];
-                int cycles = burst.cycleCount <= 0 ? 1 : burst.cycleCount;
-                while (_burstCycles[b] < cycles)
+                if (_burstsFired[b] || burst.time >= to) continue;
+                _burstsFired[b] = true;
+                if (burst.probability >= 1f || Random.value < burst.probability)
                 {
-                    float at = burst.time + _burstCycles[b] * burst.repeatInterval;
-                    if (at >= to) break;
-                    _burstCycles[b]++;
-                    if (burst.probability >= 1f || Random.value < burst.probability)
-                    {
-                        Emit(Mathf.RoundToInt(Sample(burst.count)));
-                    }
+                    Emit(Mathf.RoundToInt(Sample(burst.count)));
                 }
             }
         }
@@ -345,12 +271,7 @@ namespace UnityEngine
         internal void SetAuthoredBursts(Burst[] bursts)
         {
             _bursts = bursts != null ? (Burst[])bursts.Clone() : new Burst[0];
-            _burstCycles = new int[_bursts.Length];
-        }
-
-        internal void SetAuthoredSubEmitters(ParticleSystem[] systems)
-        {
-            _subEmitterSystems = systems != null ? (ParticleSystem[])systems.Clone() : new ParticleSystem[0];
+            _burstsFired = new bool[_bursts.Length];
         }
 
         public struct MinMaxCurve
@@ -381,8 +302,6 @@ namespace UnityEngine
             public float constantMin { get { return _min; } set { _min = value; } }
             public float constantMax { get { return _max; } set { _max = value; } }
             public float curveMultiplier { get { return _multiplier; } set { _multiplier = value; } }
-
-            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         public struct Burst
@@ -390,25 +309,16 @@ namespace UnityEngine
             private float _probability;
             private bool _probabilitySet;
 
-            public Burst(float time, short count)
-                : this(time, new MinMaxCurve(count))
-            {
-            }
-
             public Burst(float time, MinMaxCurve count)
             {
                 this.time = time;
                 this.count = count;
-                cycleCount = 1;
-                repeatInterval = 0.01f;
                 _probability = 1f;
                 _probabilitySet = true;
             }
 
             public float time { get; set; }
             public MinMaxCurve count { get; set; }
-            public int cycleCount { get; set; }
-            public float repeatInterval { get; set; }
 
             public float probability
             {
@@ -431,11 +341,9 @@ namespace UnityEngine
             public bool playOnAwake { get { return _system._playOnAwake; } set { _system._playOnAwake = value; } }
             public MinMaxCurve startLifetime { get { return _system._startLifetime; } set { _system._startLifetime = value; } }
             public MinMaxCurve startSpeed { get { return _system._startSpeed; } set { _system._startSpeed = value; } }
-            public MinMaxCurve startSize { get { return _system._startSize; } set { _system._startSize = value; } }
             public int maxParticles { get { return _system._maxParticles; } set { _system._maxParticles = Math.Max(0, value); } }
             public float simulationSpeed { get { return _system._simulationSpeed; } set { _system._simulationSpeed = value; } }
             public ParticleSystemStopAction stopAction { get { return _system._stopAction; } set { _system._stopAction = value; } }
-            public ParticleSystemSimulationSpace simulationSpace { get { return _system._simulationSpace; } set { _system._simulationSpace = value; } }
         }
 
         public struct EmissionModule
@@ -447,7 +355,6 @@ namespace UnityEngine
                 _system = system;
             }
 
-            public bool enabled { get { return _system._emissionEnabled; } set { _system._emissionEnabled = value; } }
             public float rateOverTimeMultiplier { get { return _system._rateOverTime; } set { _system._rateOverTime = value; } }
             public int burstCount => _system._bursts.Length;
 

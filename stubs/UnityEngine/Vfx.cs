@@ -50,7 +50,7 @@ namespace UnityEngine.VFX
     {
         private static readonly List<VisualEffect> Live = new List<VisualEffect>();
 
-        private Dictionary<int, object> _overrides = new Dictionary<int, object>();
+        private Dictionary<int, Vector4> _overrides = new Dictionary<int, Vector4>();
         private List<float> _lives = new List<float>();
         private bool _spawning = true;
         private float _spawnCarry;
@@ -77,15 +77,11 @@ namespace UnityEngine.VFX
         public bool pause { get; set; }
         public float playRate { get; set; } = 1f;
 
-        // Stand-in only: how many times Play() was called.
-        public int playCount { get; private set; }
-
         public int aliveParticleCount => _lives.Count;
         public bool culled => !isActiveAndEnabled;
 
         public void Play()
         {
-            playCount++;
             _spawning = true;
             EffectDriver.Ensure();
         }
@@ -107,46 +103,24 @@ namespace UnityEngine.VFX
             for (uint i = 0; i < stepCount; i++) Step(stepDeltaTime);
         }
 
-        public bool HasFloat(int nameID) => Exposes(nameID, typeof(float));
-        public bool HasInt(int nameID) => Exposes(nameID, typeof(int));
-        public bool HasBool(int nameID) => Exposes(nameID, typeof(bool));
-        public bool HasVector3(int nameID) => Exposes(nameID, typeof(Vector3));
-        public bool HasVector4(int nameID) => Exposes(nameID, typeof(Vector4));
-        public bool HasFloat(string name) => HasFloat(Shader.PropertyToID(name));
-        public bool HasVector4(string name) => HasVector4(Shader.PropertyToID(name));
+        public bool HasVector4(int nameID) => visualEffectAsset != null && visualEffectAsset.TypeOf(nameID) == typeof(Vector4);
 
-        public float GetFloat(int nameID) => Read<float>(nameID);
-        public int GetInt(int nameID) => Read<int>(nameID);
-        public bool GetBool(int nameID) => Read<bool>(nameID);
-        public Vector3 GetVector3(int nameID) => Read<Vector3>(nameID);
-        public Vector4 GetVector4(int nameID) => Read<Vector4>(nameID);
-        public Vector4 GetVector4(string name) => GetVector4(Shader.PropertyToID(name));
-
-        public void SetFloat(int nameID, float f) => Write(nameID, f);
-        public void SetInt(int nameID, int i) => Write(nameID, i);
-        public void SetBool(int nameID, bool b) => Write(nameID, b);
-        public void SetVector3(int nameID, Vector3 v) => Write(nameID, v);
-        public void SetVector4(int nameID, Vector4 v) => Write(nameID, v);
-        public void SetVector4(string name, Vector4 v) => SetVector4(Shader.PropertyToID(name), v);
-
-        // Drops the instance's value so the asset's own applies again.
-        public void ResetOverride(int nameID) => _overrides.Remove(nameID);
-        public void ResetOverride(string name) => ResetOverride(Shader.PropertyToID(name));
-
-        private bool Exposes(int nameID, Type type) => visualEffectAsset != null && visualEffectAsset.TypeOf(nameID) == type;
-
-        private T Read<T>(int nameID)
+        public Vector4 GetVector4(int nameID)
         {
-            if (_overrides.TryGetValue(nameID, out object value) && value is T own) return own;
-            if (visualEffectAsset != null && visualEffectAsset.Defaults.TryGetValue(nameID, out object authored) && authored is T asset) return asset;
-            return default(T);
+            if (_overrides.TryGetValue(nameID, out Vector4 own)) return own;
+            return visualEffectAsset != null && visualEffectAsset.Defaults.TryGetValue(nameID, out object authored) && authored is Vector4 asset
+                ? asset
+                : default(Vector4);
         }
 
         // Like Unity, a value for a property the graph does not expose is dropped.
-        private void Write<T>(int nameID, T value)
+        public void SetVector4(int nameID, Vector4 v)
         {
-            if (Exposes(nameID, typeof(T))) _overrides[nameID] = value;
+            if (HasVector4(nameID)) _overrides[nameID] = v;
         }
+
+        // Drops the instance's value so the asset's own applies again.
+        public void ResetOverride(int nameID) => _overrides.Remove(nameID);
 
         internal static void StepAll(float deltaTime)
         {
