@@ -433,7 +433,7 @@ namespace Unity.Netcode
                 {
                     m_LocalInbox.Add((LocalClientId, body));
                 }
-                else if (m_Clients.TryGetValue(clientId, out LoopbackConnection client))
+                else if (m_ConnectedClientsIds.Contains(clientId) && m_Clients.TryGetValue(clientId, out LoopbackConnection client))
                 {
                     client.Send(body, body.Length);
                 }
