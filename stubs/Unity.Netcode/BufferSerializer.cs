@@ -5,8 +5,6 @@ namespace Unity.Netcode
 {
     public interface IReaderWriter
     {
-        bool IsReader { get; }
-
         bool IsWriter { get; }
 
         FastBufferReader GetFastBufferReader();
@@ -22,8 +20,6 @@ namespace Unity.Netcode
         {
             m_Reader = reader;
         }
-
-        public bool IsReader => true;
 
         public bool IsWriter => false;
 
@@ -47,8 +43,6 @@ namespace Unity.Netcode
             m_Writer = writer;
         }
 
-        public bool IsReader => false;
-
         public bool IsWriter => true;
 
         public FastBufferReader GetFastBufferReader()
@@ -70,8 +64,6 @@ namespace Unity.Netcode
         {
             m_Implementation = implementation;
         }
-
-        public bool IsReader => m_Implementation.IsReader;
 
         public bool IsWriter => m_Implementation.IsWriter;
 

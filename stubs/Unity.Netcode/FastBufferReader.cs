@@ -8,7 +8,7 @@ using Unity.Collections;
 
 namespace Unity.Netcode
 {
-    public struct FastBufferReader : IDisposable
+    public struct FastBufferReader
     {
         internal sealed class Handle
         {
@@ -19,7 +19,7 @@ namespace Unity.Netcode
 
         internal Handle m_Handle;
 
-        public FastBufferReader(byte[] buffer, Allocator copyAllocator, int length = -1, int offset = 0)
+        internal FastBufferReader(byte[] buffer, Allocator copyAllocator, int length = -1, int offset = 0)
         {
             if (length < 0)
             {
@@ -30,13 +30,6 @@ namespace Unity.Netcode
             System.Buffer.BlockCopy(buffer, offset, copy, 0, length);
             m_Handle = new Handle { Buffer = copy, Length = length };
         }
-
-        public FastBufferReader(FastBufferWriter writer, Allocator copyAllocator, int length = -1, int offset = 0)
-            : this(writer.ToArray(), copyAllocator, length, offset)
-        {
-        }
-
-        public bool IsInitialized => m_Handle != null;
 
         public int Position => Live.Position;
 
@@ -55,7 +48,7 @@ namespace Unity.Netcode
             }
         }
 
-        public void Dispose()
+        internal void Dispose()
         {
             m_Handle = null;
         }
@@ -79,7 +72,7 @@ namespace Unity.Netcode
             m_Handle.Position += size;
         }
 
-        public void ReadValueSafe<T>(out T value) where T : unmanaged
+        internal void ReadValueSafe<T>(out T value) where T : unmanaged
         {
             int size = Unsafe.SizeOf<T>();
             Take(size);
@@ -87,7 +80,7 @@ namespace Unity.Netcode
             m_Handle.Position += size;
         }
 
-        public void ReadValueSafe(out string value, bool oneByteChars = false)
+        internal void ReadValueSafe(out string value, bool oneByteChars = false)
         {
             ReadValueSafe(out uint chars);
             if (oneByteChars)

@@ -33,11 +33,7 @@ namespace Unity.Netcode
             };
         }
 
-        public bool IsInitialized => m_Handle != null;
-
-        public int Position => Live.Position;
-
-        public int Length => Live.Position;
+        internal int Length => Live.Position;
 
         private Handle Live
         {
@@ -57,7 +53,7 @@ namespace Unity.Netcode
             m_Handle = null;
         }
 
-        public byte[] ToArray()
+        internal byte[] ToArray()
         {
             Handle handle = Live;
             byte[] copy = new byte[Length];
@@ -84,7 +80,7 @@ namespace Unity.Netcode
         }
 
         // Unmanaged values (numbers, bools, enums, vectors) as their little-endian bytes.
-        public void WriteValueSafe<T>(in T value) where T : unmanaged
+        internal void WriteValueSafe<T>(in T value) where T : unmanaged
         {
             int size = Unsafe.SizeOf<T>();
             Reserve(size);
@@ -94,7 +90,7 @@ namespace Unity.Netcode
         }
 
         // A string as its length in chars (uint) and then UTF-16 chars, or single bytes when asked.
-        public void WriteValueSafe(string value, bool oneByteChars = false)
+        internal void WriteValueSafe(string value, bool oneByteChars = false)
         {
             value ??= string.Empty;
             WriteValueSafe((uint)value.Length);

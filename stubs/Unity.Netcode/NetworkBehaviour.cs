@@ -31,15 +31,11 @@ namespace Unity.Netcode
 
         private static readonly Dictionary<(Type, string, int), MethodInfo> s_Methods = new Dictionary<(Type, string, int), MethodInfo>();
 
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
+        internal NetworkManager NetworkManager => NetworkManager.Singleton;
 
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>(true);
 
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
 
         public bool IsOwner
         {
@@ -50,30 +46,12 @@ namespace Unity.Netcode
             }
         }
 
-        public bool IsSpawned
-        {
-            get
-            {
-                NetworkObject networkObject = NetworkObject;
-                return networkObject != null && networkObject.IsSpawned;
-            }
-        }
-
         public ulong NetworkObjectId
         {
             get
             {
                 NetworkObject networkObject = NetworkObject;
                 return networkObject != null ? networkObject.NetworkObjectId : 0;
-            }
-        }
-
-        public ulong OwnerClientId
-        {
-            get
-            {
-                NetworkObject networkObject = NetworkObject;
-                return networkObject != null ? networkObject.OwnerClientId : 0;
             }
         }
 
@@ -150,13 +128,6 @@ namespace Unity.Netcode
             if (manager.IsServer)
             {
                 InvokeRpc(method, args);
-                return false;
-            }
-
-            ServerRpcAttribute attribute = method.GetCustomAttribute<ServerRpcAttribute>();
-            if (attribute != null && attribute.RequireOwnership && !IsOwner)
-            {
-                Debug.LogError($"[Netcode] Only the owner can invoke a ServerRpc that requires ownership! ({methodName})");
                 return false;
             }
 
@@ -309,13 +280,6 @@ namespace Unity.Netcode
             if (method == null)
             {
                 Debug.LogWarning($"[Netcode] Dropped {methodName}: no such RPC on behaviour {behaviourIndex} of object {objectId}.");
-                return;
-            }
-
-            ServerRpcAttribute attribute = method.GetCustomAttribute<ServerRpcAttribute>();
-            if (serverRpc && attribute != null && attribute.RequireOwnership && senderClientId != networkObject.OwnerClientId)
-            {
-                Debug.LogError($"[Netcode] Only the owner can invoke a ServerRpc that requires ownership! ({methodName} from client {senderClientId})");
                 return;
             }
 

@@ -4,9 +4,6 @@ namespace Unity.Netcode
 {
     public enum NetworkDelivery
     {
-        Unreliable,
-        UnreliableSequenced,
-        Reliable,
         ReliableSequenced,
         ReliableFragmentedSequenced,
     }

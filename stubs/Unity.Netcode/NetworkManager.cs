@@ -26,11 +26,13 @@ namespace Unity.Netcode
     {
         public const ulong ServerClientId = 0;
 
+        // How long StartClient keeps retrying while the host is not listening yet.
+        private const float ConnectTimeoutSeconds = 5f;
+
         private readonly List<ulong> m_ConnectedClientsIds = new List<ulong>();
         private readonly Dictionary<ulong, LoopbackConnection> m_Clients = new Dictionary<ulong, LoopbackConnection>();
         private readonly List<(ulong Sender, byte[] Body)> m_LocalInbox = new List<(ulong, byte[])>();
         private readonly List<byte[]> m_Frames = new List<byte[]>();
-        private readonly List<GameObject> m_Prefabs = new List<GameObject>();
         private NetworkPrefabHandler m_PrefabHandler;
         private LoopbackListener m_Listener;
         private LoopbackConnection m_Server;
@@ -43,17 +45,9 @@ namespace Unity.Netcode
 
         public event Action<ulong> OnClientDisconnectCallback;
 
-        // Stand-in: the port StartHost()/StartClient() use on 127.0.0.1.
-        public int Port { get; set; } = 7777;
-
-        // Stand-in: how long StartClient keeps retrying while the host is not listening yet.
-        public float ConnectTimeoutSeconds { get; set; } = 5f;
-
         public bool IsServer { get; private set; }
 
-        public bool IsClient { get; private set; }
-
-        public bool IsHost => IsServer && IsClient;
+        internal bool IsClient { get; private set; }
 
         public bool IsListening { get; private set; }
 
@@ -70,8 +64,6 @@ namespace Unity.Netcode
         public CustomMessagingManager CustomMessagingManager { get; private set; }
 
         public NetworkPrefabHandler PrefabHandler => m_PrefabHandler ??= new NetworkPrefabHandler();
-
-        internal IReadOnlyList<GameObject> Prefabs => m_Prefabs;
 
         private void Awake()
         {
@@ -103,19 +95,6 @@ namespace Unity.Netcode
             Pump();
         }
 
-        public void AddNetworkPrefab(GameObject prefab)
-        {
-            if (prefab != null && prefab.GetComponent<NetworkObject>() != null && !m_Prefabs.Contains(prefab))
-            {
-                m_Prefabs.Add(prefab);
-            }
-        }
-
-        public bool StartHost()
-        {
-            return StartHost(Port);
-        }
-
         // Listens on 127.0.0.1:port, spawns the scene's NetworkObjects and connects the host's own
         // client (id 0).
         public bool StartHost(int port)
@@ -136,7 +115,6 @@ namespace Unity.Netcode
                 return false;
             }
 
-            Port = port;
             Singleton = this;
             BeginSession();
             IsServer = true;
@@ -148,11 +126,6 @@ namespace Unity.Netcode
             SpawnManager.SpawnSceneObjects(true);
             OnClientConnectedCallback?.Invoke(ServerClientId);
             return true;
-        }
-
-        public bool StartClient()
-        {
-            return StartClient(Port);
         }
 
         // Connects to a host on 127.0.0.1:port. The client counts as connected (IsConnectedClient, its
@@ -172,7 +145,6 @@ namespace Unity.Netcode
                 return false;
             }
 
-            Port = port;
             Singleton = this;
             m_Server = server;
             BeginSession();

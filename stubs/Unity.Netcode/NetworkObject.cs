@@ -45,7 +45,7 @@ namespace Unity.Netcode
             set { State.CheckObjectVisibility = value; }
         }
 
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
+        internal NetworkManager NetworkManager => NetworkManager.Singleton;
 
         public ulong NetworkObjectId => State.NetworkObjectId;
 
@@ -53,7 +53,7 @@ namespace Unity.Netcode
 
         public bool IsSpawned => State.IsSpawned;
 
-        public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
+        internal bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
 
         // The NetworkBehaviours this object carries, in hierarchy order; an RPC names its behaviour by
         // the index in this list, the same on every machine.
@@ -92,11 +92,6 @@ namespace Unity.Netcode
         public void NetworkShow(ulong clientId)
         {
             RequireManager().SpawnManager.Show(this, clientId);
-        }
-
-        public void NetworkHide(ulong clientId)
-        {
-            RequireManager().SpawnManager.Hide(this, clientId);
         }
 
         public bool IsNetworkVisibleTo(ulong clientId)

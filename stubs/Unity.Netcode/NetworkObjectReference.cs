@@ -23,8 +23,6 @@ namespace Unity.Netcode
             m_NetworkObjectId = networkObject.NetworkObjectId;
         }
 
-        public ulong NetworkObjectId => m_NetworkObjectId;
-
         public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
         {
             networkManager ??= NetworkManager.Singleton;
@@ -32,11 +30,6 @@ namespace Unity.Netcode
             return networkManager != null && networkManager.SpawnManager != null
                 && networkManager.SpawnManager.SpawnedObjects.TryGetValue(m_NetworkObjectId, out networkObject)
                 && networkObject != null;
-        }
-
-        public static implicit operator NetworkObjectReference(NetworkObject networkObject)
-        {
-            return new NetworkObjectReference(networkObject);
         }
     }
 }

@@ -16,25 +16,10 @@ namespace Unity.Netcode
     {
         private readonly Dictionary<uint, INetworkPrefabInstanceHandler> m_Handlers = new Dictionary<uint, INetworkPrefabInstanceHandler>();
 
-        public bool AddHandler(GameObject networkPrefabAsset, INetworkPrefabInstanceHandler instanceHandler)
-        {
-            return AddHandler(networkPrefabAsset.GetComponent<NetworkObject>().GlobalObjectIdHash, instanceHandler);
-        }
-
         // False when the hash already has a handler.
         public bool AddHandler(uint globalObjectIdHash, INetworkPrefabInstanceHandler instanceHandler)
         {
             return m_Handlers.TryAdd(globalObjectIdHash, instanceHandler);
-        }
-
-        public bool RemoveHandler(GameObject networkPrefabAsset)
-        {
-            return RemoveHandler(networkPrefabAsset.GetComponent<NetworkObject>().GlobalObjectIdHash);
-        }
-
-        public bool RemoveHandler(uint globalObjectIdHash)
-        {
-            return m_Handlers.Remove(globalObjectIdHash);
         }
 
         internal INetworkPrefabInstanceHandler GetHandler(uint globalObjectIdHash)

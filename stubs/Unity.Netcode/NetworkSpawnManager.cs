@@ -33,7 +33,7 @@ namespace Unity.Netcode
         internal void SpawnSceneObjects(bool spawnNow)
         {
             List<NetworkObject> found = Object.FindObjectsOfType<NetworkObject>()
-                .Where(o => !o.IsSpawned && !m_NetworkManager.Prefabs.Contains(o.gameObject))
+                .Where(o => !o.IsSpawned)
                 .OrderBy(o => o.GlobalObjectIdHash)
                 .ToList();
             SceneObjectCount = found.Count;
@@ -147,22 +147,6 @@ namespace Unity.Netcode
 
             networkObject.State.Observers.Add(clientId);
             SendSpawn(networkObject, clientId);
-        }
-
-        internal void Hide(NetworkObject networkObject, ulong clientId)
-        {
-            RequireSpawnedOnServer(networkObject);
-            if (clientId == NetworkManager.ServerClientId)
-            {
-                throw new InvalidOperationException("Cannot hide an object from the server");
-            }
-
-            if (!networkObject.State.Observers.Remove(clientId))
-            {
-                throw new InvalidOperationException("The object is already hidden");
-            }
-
-            m_NetworkManager.SendFrame(clientId, DespawnBody(networkObject, true));
         }
 
         private void RequireSpawnedOnServer(NetworkObject networkObject)
@@ -318,30 +302,17 @@ namespace Unity.Netcode
             return networkObject;
         }
 
+        // Dynamic objects are made by the prefab handler registered for their hash.
         private NetworkObject Instantiate(uint hash, ulong owner, Vector3 position, Quaternion rotation)
         {
             INetworkPrefabInstanceHandler handler = m_NetworkManager.PrefabHandler.GetHandler(hash);
-            if (handler != null)
+            NetworkObject made = handler != null ? handler.Instantiate(owner, position, rotation) : null;
+            if (made == null)
             {
-                NetworkObject made = handler.Instantiate(owner, position, rotation);
-                if (made == null)
-                {
-                    Debug.LogWarning($"[Netcode] The prefab handler for hash {hash} made no object.");
-                }
-
-                return made;
+                Debug.LogWarning($"[Netcode] No prefab handler made an object for hash {hash}; it is not spawned here.");
             }
 
-            foreach (GameObject prefab in m_NetworkManager.Prefabs)
-            {
-                if (prefab != null && prefab.GetComponent<NetworkObject>().GlobalObjectIdHash == hash)
-                {
-                    return Object.Instantiate(prefab, position, rotation).GetComponent<NetworkObject>();
-                }
-            }
-
-            Debug.LogWarning($"[Netcode] No prefab or prefab handler for hash {hash}; the object is not spawned here.");
-            return null;
+            return made;
         }
 
         private void SpawnLocally(NetworkObject networkObject, ulong id, ulong owner, bool sceneObject)
