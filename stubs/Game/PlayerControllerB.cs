@@ -1,0 +1,460 @@
+// Stand-in for the game's PlayerControllerB (game stand-in): a player's health, damage, critical state and
+// heal through the owner, server and client RPC steps; death (KillPlayer -> KillPlayerServerRpc ->
+// KillPlayerClientRpc) with the dead body spawned from StartOfRound.playerRagdolls[deathAnimation]; vanilla
+// blood drops, footsteps, the rig, renderers, cameras and the flags the plugin reads.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace GameNetcodeStuff
+{
+    public class PlayerControllerB : NetworkBehaviour
+    {
+        public StartOfRound playersManager;
+
+        // Identity: the slot (playerClientId) and the connected client's id.
+        public ulong playerClientId;
+        public ulong actualClientId;
+        public string playerUsername = "Player";
+        public int currentSuitID;
+
+        // Health and state.
+        public int health = 100;
+        public bool criticallyInjured;
+        public bool bleedingHeavily;
+        public bool isPlayerDead;
+        public bool isPlayerControlled;
+        public CauseOfDeath causeOfDeath;
+        public Vector3 placeOfDeath;
+        public DeadBodyInfo deadBody;
+        public bool overrideDontSpawnBody;
+
+        // Where the player is.
+        public bool isInsideFactory;
+        public bool isInHangarShipRoom;
+        public bool isInElevator;
+        public Transform physicsParent;
+        public Transform overridePhysicsParent;
+
+        // Movement flags.
+        public bool isJumping;
+        public bool isFallingFromJump;
+        public bool isFallingNoJump;
+        public bool isClimbingLadder;
+        public bool isUnderwater;
+        public bool inSpecialInteractAnimation;
+        public EnemyAI inAnimationWithEnemy;
+
+        // Body, rig and renderers.
+        public CharacterController thisController;
+        public Transform thisPlayerBody;
+        public SkinnedMeshRenderer thisPlayerModel;
+        public SkinnedMeshRenderer thisPlayerModelLOD1;
+        public SkinnedMeshRenderer thisPlayerModelLOD2;
+        public SkinnedMeshRenderer thisPlayerModelArms;
+        public Transform playerModelArmsMetarig;
+        public Transform upperSpine;
+        public Transform lowerSpine;
+        public Animator playerBodyAnimator;
+        public Camera gameplayCamera;
+        public Transform cameraContainerTransform;
+        public AudioSource movementAudio;
+        public AudioClip[] footstepClips;
+
+        // Vanilla blood: drops left on the floor and the decals on the body.
+        public List<GameObject> playerBloodPooledObjects = new List<GameObject>();
+        public int currentBloodIndex;
+        public GameObject[] bodyBloodDecals = new GameObject[0];
+
+        // Below this health the player is critically injured; regeneration stops at it.
+        private const int CriticalHealth = 20;
+        private const float RegenInterval = 1f;
+        private float _regenTimer;
+
+        private void Awake()
+        {
+            if (thisPlayerBody == null)
+            {
+                thisPlayerBody = transform;
+            }
+        }
+
+        private void Start()
+        {
+            if (playersManager == null)
+            {
+                playersManager = StartOfRound.Instance;
+            }
+        }
+
+        private void Update()
+        {
+            StartOfRound round = playersManager != null ? playersManager : StartOfRound.Instance;
+            if (round != null && !isPlayerDead)
+            {
+                Vector3 position = transform.position;
+                isInElevator = round.shipBounds != null && round.shipBounds.bounds.Contains(position);
+                isInHangarShipRoom = round.shipInnerRoomBounds != null && round.shipInnerRoomBounds.bounds.Contains(position);
+            }
+
+            // The owner regenerates slowly while below the critical line and heals out of it.
+            if (!IsOwner || isPlayerDead || !isPlayerControlled || health >= CriticalHealth)
+            {
+                _regenTimer = 0f;
+                return;
+            }
+            _regenTimer += Time.deltaTime;
+            if (_regenTimer < RegenInterval)
+            {
+                return;
+            }
+            _regenTimer = 0f;
+            health = Mathf.Min(health + 1, 100);
+            if (health >= CriticalHealth && criticallyInjured)
+            {
+                MakeCriticallyInjured(false);
+            }
+        }
+
+        public bool AllowPlayerDeath()
+        {
+            StartOfRound round = StartOfRound.Instance;
+            return round != null && round.allowLocalPlayerDeath;
+        }
+
+        // ---- damage -------------------------------------------------------------------------
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true,
+            CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false,
+            Vector3 force = default(Vector3))
+        {
+            if (!IsOwner || isPlayerDead || !AllowPlayerDeath())
+            {
+                return;
+            }
+
+            if (health - damageNumber <= 0)
+            {
+                health = 0;
+                KillPlayer(force, true, causeOfDeath, deathAnimation);
+                return;
+            }
+
+            health = Mathf.Clamp(health - damageNumber, 0, 100);
+            if (callRPC)
+            {
+                DamagePlayerServerRpc(damageNumber, health);
+            }
+            if (health < CriticalHealth && !criticallyInjured)
+            {
+                MakeCriticallyInjured(true);
+            }
+            if (damageNumber >= 10)
+            {
+                DropBlood(force.sqrMagnitude > 0f ? force.normalized : Vector3.down);
+            }
+        }
+
+        public void DamagePlayerServerRpc(int damageNumber, int newHealthAmount)
+        {
+            if (!RunServerRpc(nameof(DamagePlayerServerRpc), damageNumber, newHealthAmount)) return;
+            DamagePlayerClientRpc(damageNumber, newHealthAmount);
+        }
+
+        public void DamagePlayerClientRpc(int damageNumber, int newHealthAmount)
+        {
+            if (!RunClientRpc(nameof(DamagePlayerClientRpc), damageNumber, newHealthAmount)) return;
+            DamageOnOtherClients(damageNumber, newHealthAmount);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DamageOnOtherClients(int damageNumber, int newHealthAmount)
+        {
+            if (IsOwner)
+            {
+                return;
+            }
+            health = newHealthAmount;
+            if (damageNumber >= 10)
+            {
+                DropBlood(Vector3.down);
+            }
+        }
+
+        // A hit from another player (a shovel, say): the hitter asks the server, the server tells every
+        // client, and the victim's owner takes the damage.
+        public void DamagePlayerFromOtherClientServerRpc(int damageAmount, Vector3 hitDirection, int playerWhoHit)
+        {
+            if (!RunServerRpc(nameof(DamagePlayerFromOtherClientServerRpc), damageAmount, hitDirection, playerWhoHit)) return;
+            int newHealth = Mathf.Clamp(health - damageAmount, 0, 100);
+            DamagePlayerFromOtherClientClientRpc(damageAmount, hitDirection, playerWhoHit, newHealth);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DamagePlayerFromOtherClientClientRpc(int damageAmount, Vector3 hitDirection, int playerWhoHit, int newHealthAmount)
+        {
+            if (!RunClientRpc(nameof(DamagePlayerFromOtherClientClientRpc), damageAmount, hitDirection, playerWhoHit, newHealthAmount)) return;
+            if (!AllowPlayerDeath())
+            {
+                return;
+            }
+            if (IsOwner)
+            {
+                DamagePlayer(damageAmount, true, true, CauseOfDeath.Bludgeoning, 0, false, hitDirection * 30f);
+            }
+        }
+
+        public void MakeCriticallyInjured(bool enable)
+        {
+            criticallyInjured = enable;
+            bleedingHeavily = enable;
+            if (enable)
+            {
+                MakeCriticallyInjuredServerRpc();
+            }
+            else
+            {
+                HealServerRpc();
+            }
+        }
+
+        public void MakeCriticallyInjuredServerRpc()
+        {
+            if (!RunServerRpc(nameof(MakeCriticallyInjuredServerRpc))) return;
+            MakeCriticallyInjuredClientRpc();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void MakeCriticallyInjuredClientRpc()
+        {
+            if (!RunClientRpc(nameof(MakeCriticallyInjuredClientRpc))) return;
+            bleedingHeavily = true;
+            criticallyInjured = true;
+        }
+
+        public void HealServerRpc()
+        {
+            if (!RunServerRpc(nameof(HealServerRpc))) return;
+            HealClientRpc();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void HealClientRpc()
+        {
+            if (!RunClientRpc(nameof(HealClientRpc))) return;
+            bleedingHeavily = false;
+            criticallyInjured = false;
+        }
+
+        // ---- death --------------------------------------------------------------------------
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown,
+            int deathAnimation = 0, Vector3 positionOffset = default(Vector3), bool setOverrideDropItems = false)
+        {
+            if (!IsOwner || isPlayerDead || !AllowPlayerDeath())
+            {
+                return;
+            }
+
+            isPlayerDead = true;
+            isPlayerControlled = false;
+            health = 0;
+            criticallyInjured = false;
+            bleedingHeavily = false;
+            this.causeOfDeath = causeOfDeath;
+            placeOfDeath = transform.position;
+            inSpecialInteractAnimation = false;
+
+            // A bloom growing in this player bursts out of the corpse and leaves no body.
+            CadaverBloomAI bloom = CadaverBloomAI.InfectionOf(this);
+            if (bloom != null)
+            {
+                overrideDontSpawnBody = true;
+                bloom.BurstForth(this, true, transform.position + Vector3.up, transform.forward);
+            }
+            if (overrideDontSpawnBody)
+            {
+                spawnBody = false;
+            }
+
+            if (spawnBody)
+            {
+                SpawnDeadBody((int)playerClientId, bodyVelocity, (int)causeOfDeath, this, deathAnimation, null, positionOffset);
+            }
+            KillPlayerServerRpc((int)playerClientId, spawnBody, bodyVelocity, (int)causeOfDeath, deathAnimation, positionOffset);
+        }
+
+        public void KillPlayerServerRpc(int playerId, bool spawnBody, Vector3 bodyVelocity, int causeOfDeath, int deathAnimation, Vector3 positionOffset)
+        {
+            if (!RunServerRpc(nameof(KillPlayerServerRpc), playerId, spawnBody, bodyVelocity, causeOfDeath, deathAnimation, positionOffset)) return;
+            KillPlayerClientRpc(playerId, spawnBody, bodyVelocity, causeOfDeath, deathAnimation, positionOffset);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void KillPlayerClientRpc(int playerId, bool spawnBody, Vector3 bodyVelocity, int causeOfDeath, int deathAnimation, Vector3 positionOffset)
+        {
+            if (!RunClientRpc(nameof(KillPlayerClientRpc), playerId, spawnBody, bodyVelocity, causeOfDeath, deathAnimation, positionOffset)) return;
+            StartOfRound round = playersManager != null ? playersManager : StartOfRound.Instance;
+            PlayerControllerB player = round != null && playerId >= 0 && playerId < round.allPlayerScripts.Length
+                ? round.allPlayerScripts[playerId]
+                : this;
+            if (player.IsOwner)
+            {
+                // The owner already died and spawned its body in KillPlayer.
+                return;
+            }
+            player.isPlayerDead = true;
+            player.isPlayerControlled = false;
+            player.health = 0;
+            player.criticallyInjured = false;
+            player.bleedingHeavily = false;
+            player.causeOfDeath = (CauseOfDeath)causeOfDeath;
+            player.placeOfDeath = player.transform.position;
+            if (spawnBody)
+            {
+                player.SpawnDeadBody(playerId, bodyVelocity, causeOfDeath, player, deathAnimation, null, positionOffset);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SpawnDeadBody(int playerId, Vector3 bodyVelocity, int causeOfDeath, PlayerControllerB deadPlayerController,
+            int deathAnimation = 0, Transform overridePosition = null, Vector3 positionOffset = default(Vector3))
+        {
+            StartOfRound round = playersManager != null ? playersManager : StartOfRound.Instance;
+            if (round == null || round.playerRagdolls == null || round.playerRagdolls.Count == 0)
+            {
+                return;
+            }
+            if (deathAnimation < 0 || deathAnimation >= round.playerRagdolls.Count)
+            {
+                deathAnimation = 0;
+            }
+
+            Transform at = overridePosition != null ? overridePosition : deadPlayerController.thisPlayerBody;
+            Vector3 position = at.position + positionOffset;
+            GameObject instance = Object.Instantiate(round.playerRagdolls[deathAnimation], position, at.rotation);
+            DeadBodyInfo body = instance.GetComponent<DeadBodyInfo>();
+            body.playerObjectId = playerId;
+            body.playerScript = deadPlayerController;
+            body.causeOfDeath = (CauseOfDeath)causeOfDeath;
+            body.overrideSpawnPosition = overridePosition != null;
+            deadPlayerController.deadBody = body;
+            instance.SetActive(true);
+            if (body.bodyParts != null)
+            {
+                for (int i = 0; i < body.bodyParts.Length; i++)
+                {
+                    if (body.bodyParts[i] != null)
+                    {
+                        body.bodyParts[i].velocity = bodyVelocity;
+                    }
+                }
+            }
+        }
+
+        // ---- vanilla blood ------------------------------------------------------------------
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DropBlood(Vector3 direction = default(Vector3), bool leaveBlood = true, bool leaveFootprint = false)
+        {
+            if (!leaveBlood || playerBloodPooledObjects == null || playerBloodPooledObjects.Count == 0)
+            {
+                return;
+            }
+            Vector3 origin = transform.position + Vector3.up * 0.5f + direction * 0.3f;
+            if (!Physics.Raycast(origin, Vector3.down, out RaycastHit hit, 3f, GameLayers.CollidersAndRoomMaskAndDefault,
+                    QueryTriggerInteraction.Ignore))
+            {
+                return;
+            }
+            GameObject drop = playerBloodPooledObjects[currentBloodIndex % playerBloodPooledObjects.Count];
+            currentBloodIndex = (currentBloodIndex + 1) % playerBloodPooledObjects.Count;
+            if (drop == null)
+            {
+                return;
+            }
+            drop.transform.position = hit.point + hit.normal * 0.01f;
+            drop.transform.rotation = Quaternion.LookRotation(-hit.normal);
+            drop.SetActive(true);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ResetPlayerBloodObjects(bool resetBodyBlood = true)
+        {
+            if (playerBloodPooledObjects != null)
+            {
+                for (int i = 0; i < playerBloodPooledObjects.Count; i++)
+                {
+                    if (playerBloodPooledObjects[i] != null)
+                    {
+                        playerBloodPooledObjects[i].SetActive(false);
+                    }
+                }
+            }
+            if (resetBodyBlood && bodyBloodDecals != null)
+            {
+                for (int i = 0; i < bodyBloodDecals.Length; i++)
+                {
+                    if (bodyBloodDecals[i] != null)
+                    {
+                        bodyBloodDecals[i].SetActive(false);
+                    }
+                }
+            }
+        }
+
+        // ---- footsteps ----------------------------------------------------------------------
+
+        // The walk animation's footstep event: only the owner plays its local footstep.
+        public void PlayFootstepSound()
+        {
+            if (IsOwner && !isPlayerDead)
+            {
+                PlayFootstepLocal();
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void PlayFootstepLocal()
+        {
+            if (movementAudio == null || footstepClips == null || footstepClips.Length == 0)
+            {
+                return;
+            }
+            AudioClip clip = footstepClips[Random.Range(0, footstepClips.Length)];
+            if (clip != null)
+            {
+                movementAudio.PlayOneShot(clip, 0.6f);
+            }
+        }
+
+        // ---- revive -------------------------------------------------------------------------
+
+        // Brings a dead player back at a spawn point: the body goes, health is full.
+        public void Revive(Vector3 spawnPosition)
+        {
+            if (deadBody != null)
+            {
+                Object.Destroy(deadBody.gameObject);
+            }
+            deadBody = null;
+            isPlayerDead = false;
+            isPlayerControlled = slotConnected;
+            health = 100;
+            criticallyInjured = false;
+            bleedingHeavily = false;
+            causeOfDeath = CauseOfDeath.Unknown;
+            overrideDontSpawnBody = false;
+            inSpecialInteractAnimation = false;
+            inAnimationWithEnemy = null;
+            transform.position = spawnPosition;
+            ResetPlayerBloodObjects(true);
+        }
+
+        // Stand-in only: whether a client holds this slot (set by StartOfRound on connect/disconnect).
+        public bool slotConnected;
+    }
+}
