@@ -116,7 +116,7 @@ public static class GameLevel
             : new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
 
         // Suits and items.
-        round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
+        round.unlockablesList = new UnlockablesList();
         for (int i = 0; i < SuitNames.Length; i++)
         {
             round.unlockablesList.unlockables.Add(new UnlockableItem
@@ -125,7 +125,7 @@ public static class GameLevel
                 suitMaterial = Mat(SuitNames[i].Replace(' ', '_')),
             });
         }
-        round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+        round.allItemsList = new AllItemsList();
 
         // The ragdoll prefabs: inactive templates.
         for (int i = 0; i < RagdollNames.Length; i++)
@@ -248,7 +248,7 @@ public static class GameLevel
 
     private static SelectableLevel BuildLevel()
     {
-        SelectableLevel level = ScriptableObject.CreateInstance<SelectableLevel>();
+        SelectableLevel level = new SelectableLevel();
         level.name = "ExperimentationLevel";
         level.PlanetName = "41 Experimentation";
         GameObject mine = new GameObject("Landmine");
@@ -270,10 +270,10 @@ public static class GameLevel
         root.transform.position = position;
         Network(root, PlayerHashBase + (uint)slot);
 
-        CapsuleCollider capsule = root.AddComponent<CapsuleCollider>();
-        capsule.center = new Vector3(0f, 0.9f, 0f);
-        capsule.height = 1.8f;
-        capsule.radius = 0.3f;
+        CharacterController controller = root.AddComponent<CharacterController>();
+        controller.center = new Vector3(0f, 0.9f, 0f);
+        controller.height = 1.8f;
+        controller.radius = 0.3f;
 
         PlayerControllerB player = root.AddComponent<PlayerControllerB>();
         player.playersManager = round;
@@ -281,7 +281,8 @@ public static class GameLevel
         player.actualClientId = (ulong)slot;
         player.playerUsername = "Player #" + slot;
         player.thisPlayerBody = root.transform;
-        player.thisController = root.AddComponent<CharacterController>();
+        player.thisController = controller;
+        player.localItemHolder = Child(root.transform, "LocalItemHolder", new Vector3(0.3f, 1.2f, 0.4f));
 
         // The body model and its rig.
         GameObject model = new GameObject("ScavengerModel");
@@ -438,7 +439,7 @@ public static class GameLevel
 
     private static Item ItemType(StartOfRound round, int id, string itemName, bool twoHanded, bool scrap)
     {
-        Item item = ScriptableObject.CreateInstance<Item>();
+        Item item = new Item();
         item.name = itemName.Replace(' ', '_');
         item.itemId = id;
         item.itemName = itemName;

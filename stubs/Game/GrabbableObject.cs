@@ -84,11 +84,13 @@ public class GrabbableObject : NetworkBehaviour
     // ---- players ------------------------------------------------------------------------
 
     // The owner of the grabbing player takes the item: held locally, then told to everyone.
+    // The grabbing player's machine takes the item into the hand.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GrabItemOnClient()
     {
         isHeld = true;
         hasHitGround = false;
+        fallTime = 1f;
         GrabItem();
         EquipItem();
     }
@@ -136,19 +138,6 @@ public class GrabbableObject : NetworkBehaviour
         }
     }
 
-    // A player picks this item up: held by that player on every machine.
-    public void GrabbedBy(PlayerControllerB player)
-    {
-        if (player == null || !grabbable || deactivated)
-        {
-            return;
-        }
-        playerHeldBy = player;
-        heldByPlayerOnServer = IsServer;
-        transform.SetParent(player.transform, true);
-        GrabItemOnClient();
-    }
-
     // The holder lets go: the item falls to the floor under it.
     public void DropFrom(PlayerControllerB player)
     {
@@ -156,6 +145,7 @@ public class GrabbableObject : NetworkBehaviour
         {
             return;
         }
+        hasHitGround = false;
         StartOfRound round = StartOfRound.Instance;
         Vector3 floor = transform.position;
         if (Physics.Raycast(transform.position + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 30f,

@@ -8,7 +8,7 @@ public class Item : ScriptableObject
     public int itemId;
     public string itemName;
     public GameObject spawnPrefab;
-    public Sprite itemIcon;
+    public Texture2D itemIcon;
 
     public bool twoHanded;
     public bool twoHandedAnimation;

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace GameNetcodeStuff
 {
@@ -66,6 +67,13 @@ namespace GameNetcodeStuff
         public List<GameObject> playerBloodPooledObjects = new List<GameObject>();
         public int currentBloodIndex;
         public GameObject[] bodyBloodDecals = new GameObject[0];
+
+        // Held items.
+        public GrabbableObject[] ItemSlots = new GrabbableObject[4];
+        public int currentItemSlot;
+        public GrabbableObject currentlyHeldObjectServer;
+        public bool isHoldingObject;
+        public Transform localItemHolder;
 
         // Below this health the player is critically injured; regeneration stops at it.
         private const int CriticalHealth = 20;
@@ -408,6 +416,32 @@ namespace GameNetcodeStuff
 
         // ---- footsteps ----------------------------------------------------------------------
 
+        // The owner walks one step: the controller moves (held down onto the floor) and the step's
+        // footstep plays. Stand-in for the game's input-driven movement.
+        public void WalkStep(Vector3 direction, float stepLength = 0.7f)
+        {
+            if (!IsOwner || isPlayerDead || inSpecialInteractAnimation)
+            {
+                return;
+            }
+            direction.y = 0f;
+            if (direction.sqrMagnitude > 0.0001f)
+            {
+                direction.Normalize();
+                transform.rotation = Quaternion.LookRotation(direction);
+            }
+            Vector3 motion = direction * stepLength + Vector3.down * 0.2f;
+            if (thisController != null)
+            {
+                thisController.Move(motion);
+            }
+            else
+            {
+                transform.position += direction * stepLength;
+            }
+            PlayFootstepSound();
+        }
+
         // The walk animation's footstep event: only the owner plays its local footstep.
         public void PlayFootstepSound()
         {
@@ -430,6 +464,130 @@ namespace GameNetcodeStuff
                 movementAudio.PlayOneShot(clip, 0.6f);
             }
         }
+
+        // ---- items --------------------------------------------------------------------------
+
+        // The owner picks an item up; every other machine sees it in this player's hands.
+        public void GrabObject(GrabbableObject item)
+        {
+            if (!IsOwner || isPlayerDead || item == null || !item.grabbable || item.isHeld || item.isHeldByEnemy || item.deactivated)
+            {
+                return;
+            }
+            int slot = System.Array.IndexOf(ItemSlots, null);
+            if (slot < 0)
+            {
+                return;
+            }
+            TakeItem(item, slot);
+            item.GrabItemOnClient();
+            NetworkObject networkObject = item.NetworkObject;
+            if (networkObject != null && networkObject.IsSpawned)
+            {
+                GrabObjectServerRpc(new NetworkObjectReference(networkObject), slot);
+            }
+        }
+
+        public void GrabObjectServerRpc(NetworkObjectReference grabbedObject, int slot)
+        {
+            if (!RunServerRpc(nameof(GrabObjectServerRpc), grabbedObject, slot)) return;
+            if (grabbedObject.TryGet(out NetworkObject networkObject))
+            {
+                GrabbableObject item = networkObject.GetComponent<GrabbableObject>();
+                if (item != null)
+                {
+                    item.heldByPlayerOnServer = true;
+                }
+            }
+            GrabObjectClientRpc(grabbedObject, slot);
+        }
+
+        public void GrabObjectClientRpc(NetworkObjectReference grabbedObject, int slot)
+        {
+            if (!RunClientRpc(nameof(GrabObjectClientRpc), grabbedObject, slot)) return;
+            if (IsOwner || !grabbedObject.TryGet(out NetworkObject networkObject))
+            {
+                return;
+            }
+            GrabbableObject item = networkObject.GetComponent<GrabbableObject>();
+            if (item != null && slot >= 0 && slot < ItemSlots.Length)
+            {
+                TakeItem(item, slot);
+                item.EquipItem();
+            }
+        }
+
+        private void TakeItem(GrabbableObject item, int slot)
+        {
+            ItemSlots[slot] = item;
+            currentItemSlot = slot;
+            currentlyHeldObjectServer = item;
+            isHoldingObject = true;
+            item.isHeld = true;
+            item.playerHeldBy = this;
+            item.transform.SetParent(localItemHolder != null ? localItemHolder : transform, true);
+        }
+
+        // Every held item falls to the floor, on every machine.
+        public void DropAllHeldItemsAndSyncNonexact()
+        {
+            DropAllHeldItems();
+            if (IsServer)
+            {
+                DropAllHeldItemsClientRpc();
+            }
+            else
+            {
+                DropAllHeldItemsServerRpc();
+            }
+        }
+
+        public void DropAllHeldItemsServerRpc()
+        {
+            if (!RunServerRpc(nameof(DropAllHeldItemsServerRpc))) return;
+            DropAllHeldItemsClientRpc();
+        }
+
+        public void DropAllHeldItemsClientRpc()
+        {
+            if (!RunClientRpc(nameof(DropAllHeldItemsClientRpc))) return;
+            DropAllHeldItems();
+        }
+
+        public void DropAllHeldItems()
+        {
+            for (int i = 0; i < ItemSlots.Length; i++)
+            {
+                GrabbableObject item = ItemSlots[i];
+                ItemSlots[i] = null;
+                if (item != null && item.playerHeldBy == this)
+                {
+                    item.DropFrom(this);
+                }
+            }
+            currentlyHeldObjectServer = null;
+            isHoldingObject = false;
+        }
+
+        // The local player sees its own arms and only the shadow of its body; other players are
+        // seen whole, without first-person arms.
+        public void SetViewedLocally(bool local)
+        {
+            if (thisPlayerModel != null)
+            {
+                thisPlayerModel.shadowCastingMode = local ? ShadowCastingMode.ShadowsOnly : ShadowCastingMode.On;
+            }
+            if (thisPlayerModelArms != null)
+            {
+                thisPlayerModelArms.gameObject.layer = local ? 0 : HiddenArmsLayer;
+            }
+            if (gameplayCamera != null)
+            {
+                gameplayCamera.enabled = local;
+            }
+        }
+
+        private const int HiddenArmsLayer = 31;
 
         // ---- revive -------------------------------------------------------------------------
 

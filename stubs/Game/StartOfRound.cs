@@ -65,10 +65,6 @@ public class StartOfRound : NetworkBehaviour
             network.OnClientDisconnectCallback += OnClientDisconnectCallback;
         }
         SetLocalPlayer();
-        if (activeCamera == null && localPlayerController != null)
-        {
-            activeCamera = localPlayerController.gameplayCamera;
-        }
     }
 
     public override void OnDestroy()
@@ -183,6 +179,11 @@ public class StartOfRound : NetworkBehaviour
         if (slot >= 0 && slot < allPlayerScripts.Length)
         {
             localPlayerController = allPlayerScripts[slot];
+            for (int i = 0; i < allPlayerScripts.Length; i++)
+            {
+                allPlayerScripts[i].SetViewedLocally(i == slot);
+            }
+            activeCamera = localPlayerController.gameplayCamera;
             GameNetworkManager game = GameNetworkManager.Instance;
             if (game != null)
             {
