@@ -7,6 +7,26 @@ namespace TelviVia.Experience.BloodFX
     // capability, tearable limbs, yaw, seed) and this class never touches an
     // engine object.
 
+    // Why a post-death hit did or did not gib the corpse, in the order the plan checks; Explain
+    // words each for the host's log.
+    internal enum BloodFXGibCorpseVerdict
+    {
+        Accepted,
+        NotHost,
+        Unavailable,
+        NoPolicy,
+        BadSlot,
+        BadSourceKey,
+        BadGeometry,
+        NoCorpse,
+        CorpseHeld,
+        AlreadyGibbed,
+        SourceOff,
+        KindNotAllowed,
+        NoCapablePeers,
+        ChanceMissed
+    }
+
     // What the host decided when a post-death hit detonates the corpse. An
     // accepted decision carries the kind, the canonical source key and the
     // tear limb.
@@ -479,7 +499,7 @@ namespace TelviVia.Experience.BloodFX
         {
             // With no pieces selected, the geometry pass leaves into untouched.
             int count = BloodFXGibLayout.Select(seed, variantCounts, survivorMax, chunkMax,
-                into, confined: true);
+                into, blast: true);
             if (count <= 0)
             {
                 return 0;
@@ -632,10 +652,10 @@ namespace TelviVia.Experience.BloodFX
         {
             switch (category)
             {
-                case BloodFXGibCategory.Survivor:
-                case BloodFXGibCategory.Arm:
-                case BloodFXGibCategory.Leg:
-                case BloodFXGibCategory.Limb:
+                case BloodFXGibCategory.ArmLeft:
+                case BloodFXGibCategory.ArmRight:
+                case BloodFXGibCategory.LegLeft:
+                case BloodFXGibCategory.LegRight:
                     planeMin = LimbPlaneMin; planeMax = LimbPlaneMax;
                     normalMin = LimbNormalMin; normalMax = LimbNormalMax; return;
                 case BloodFXGibCategory.Chunk:
