@@ -52,10 +52,23 @@ public class StartOfRound : NetworkBehaviour
     public void Awake()
     {
         Instance = this;
+        AddCallbacks();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
+    {
+        AddCallbacks();
+        // A host started before this round existed has connected already: it takes its own slot now.
+        NetworkManager network = NetworkManager.Singleton;
+        if (IsServer && network != null && !ClientPlayerList.ContainsKey(network.LocalClientId))
+        {
+            OnClientConnect(network.LocalClientId);
+        }
+        SetLocalPlayer();
+    }
+
+    private void AddCallbacks()
     {
         NetworkManager network = NetworkManager.Singleton;
         if (network != null && !_callbacksAdded)
@@ -64,7 +77,6 @@ public class StartOfRound : NetworkBehaviour
             network.OnClientConnectedCallback += OnClientConnectedCallback;
             network.OnClientDisconnectCallback += OnClientDisconnectCallback;
         }
-        SetLocalPlayer();
     }
 
     public override void OnDestroy()
