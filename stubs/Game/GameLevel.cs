@@ -79,6 +79,8 @@ public static class GameLevel
         playerCount = Mathf.Clamp(playerCount, 1, MaxPlayers);
         GameLayers.Register();
         _lit = Shader.Find("HDRP/Lit");
+        HoarderBugAI.grabbableObjectsInMap.Clear();
+        HoarderBugAI.HoarderBugItems.Clear();
 
         List<GameObject> roots = new List<GameObject>();
 

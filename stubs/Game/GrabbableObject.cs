@@ -49,7 +49,7 @@ public class GrabbableObject : NetworkBehaviour
         targetFloorPosition = transform.localPosition;
         fallTime = 1f;
         hasHitGround = true;
-        if (itemProperties != null && itemProperties.isScrap && !HoarderBugAI.grabbableObjectsInMap.Contains(gameObject))
+        if (grabbableToEnemies && !deactivated && !HoarderBugAI.grabbableObjectsInMap.Contains(gameObject))
         {
             HoarderBugAI.grabbableObjectsInMap.Add(gameObject);
         }

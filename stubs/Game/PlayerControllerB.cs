@@ -526,6 +526,7 @@ namespace GameNetcodeStuff
             item.isHeld = true;
             item.playerHeldBy = this;
             item.transform.SetParent(localItemHolder != null ? localItemHolder : transform, true);
+            item.transform.localPosition = Vector3.zero;
         }
 
         // Every held item falls to the floor, on every machine.
