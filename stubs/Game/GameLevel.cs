@@ -221,7 +221,7 @@ public static class GameLevel
 
     private static void BuildShip(Transform ship, out Collider bounds, out Collider innerRoom, out AudioSource audio)
     {
-        Solid("ShipFloor", ship, new Vector3(0f, -0.1f, 0f), new Vector3(ShipSize.x, 0.2f, ShipSize.z), GameLayers.Colliders, "ShipFloor");
+        // The ship stands on the room's floor; its back wall is its own.
         Solid("ShipWallBack", ship, new Vector3(0f, 2f, ShipSize.z * 0.5f + 0.1f), new Vector3(ShipSize.x, 4f, 0.2f), GameLayers.Room, "ShipWall");
 
         GameObject boundsObject = new GameObject("ShipBounds");

@@ -439,7 +439,39 @@ namespace GameNetcodeStuff
             {
                 transform.position += direction * stepLength;
             }
+            UpdatePlayerPositionServerRpc(transform.position, transform.eulerAngles.y, isInElevator, isInHangarShipRoom);
             PlayFootstepSound();
+        }
+
+        // The owner's position, on every other machine.
+        public void UpdatePlayerPositionServerRpc(Vector3 newPos, float newYRot, bool inElevator, bool inShipRoom)
+        {
+            if (!RunServerRpc(nameof(UpdatePlayerPositionServerRpc), newPos, newYRot, inElevator, inShipRoom)) return;
+            UpdatePlayerPositionClientRpc(newPos, newYRot, inElevator, inShipRoom);
+        }
+
+        public void UpdatePlayerPositionClientRpc(Vector3 newPos, float newYRot, bool inElevator, bool inShipRoom)
+        {
+            if (!RunClientRpc(nameof(UpdatePlayerPositionClientRpc), newPos, newYRot, inElevator, inShipRoom)) return;
+            if (IsOwner)
+            {
+                return;
+            }
+            transform.position = newPos;
+            transform.rotation = Quaternion.Euler(0f, newYRot, 0f);
+            isInElevator = inElevator;
+            isInHangarShipRoom = inShipRoom;
+        }
+
+        // Stand-in only: the server has this player's owner die (an entry point for the example, as an
+        // enemy's kill is).
+        public void KillPlayerOnOwnerClientRpc(Vector3 bodyVelocity, bool spawnBody, int causeOfDeath, int deathAnimation)
+        {
+            if (!RunClientRpc(nameof(KillPlayerOnOwnerClientRpc), bodyVelocity, spawnBody, causeOfDeath, deathAnimation)) return;
+            if (IsOwner)
+            {
+                KillPlayer(bodyVelocity, spawnBody, (CauseOfDeath)causeOfDeath, deathAnimation);
+            }
         }
 
         // The walk animation's footstep event: only the owner plays its local footstep.

@@ -345,6 +345,13 @@ public class StartOfRound : NetworkBehaviour
         shipIsLeaving = false;
     }
 
+    // Stand-in only: the server revives every dead player on every machine (as the end of a game does).
+    public void ReviveDeadPlayersClientRpc()
+    {
+        if (!RunClientRpc(nameof(ReviveDeadPlayersClientRpc))) return;
+        ReviveDeadPlayers();
+    }
+
     // Every machine: every dead player comes back at its spawn point, bodies and blood cleared.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ReviveDeadPlayers()
