@@ -288,6 +288,7 @@ namespace GameNetcodeStuff
                 spawnBody = false;
             }
 
+            SetPlayerModelVisible(false);
             if (spawnBody)
             {
                 SpawnDeadBody((int)playerClientId, bodyVelocity, (int)causeOfDeath, this, deathAnimation, null, positionOffset);
@@ -321,6 +322,7 @@ namespace GameNetcodeStuff
             player.bleedingHeavily = false;
             player.causeOfDeath = (CauseOfDeath)causeOfDeath;
             player.placeOfDeath = player.transform.position;
+            player.SetPlayerModelVisible(false);
             if (spawnBody)
             {
                 player.SpawnDeadBody(playerId, bodyVelocity, causeOfDeath, player, deathAnimation, null, positionOffset);
@@ -622,6 +624,19 @@ namespace GameNetcodeStuff
 
         private const int HiddenArmsLayer = 31;
 
+        // A dead player's own model is hidden: its ragdoll (if any) stands for it.
+        public void SetPlayerModelVisible(bool visible)
+        {
+            SkinnedMeshRenderer[] renderers = { thisPlayerModel, thisPlayerModelLOD1, thisPlayerModelLOD2, thisPlayerModelArms };
+            for (int i = 0; i < renderers.Length; i++)
+            {
+                if (renderers[i] != null)
+                {
+                    renderers[i].enabled = visible;
+                }
+            }
+        }
+
         // ---- revive -------------------------------------------------------------------------
 
         // Brings a dead player back at a spawn point: the body goes, health is full.
@@ -642,6 +657,7 @@ namespace GameNetcodeStuff
             inSpecialInteractAnimation = false;
             inAnimationWithEnemy = null;
             transform.position = spawnPosition;
+            SetPlayerModelVisible(true);
             ResetPlayerBloodObjects(true);
         }
 

@@ -233,6 +233,7 @@ public class StartOfRound : NetworkBehaviour
             player.deadBody = null;
         }
         player.ResetPlayerBloodObjects(true);
+        player.SetPlayerModelVisible(true);
         if (IsServer && player.NetworkObject != null && player.NetworkObject.OwnerClientId != NetworkManager.ServerClientId)
         {
             player.NetworkObject.ChangeOwnership(NetworkManager.ServerClientId);
