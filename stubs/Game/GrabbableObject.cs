@@ -126,7 +126,7 @@ public class GrabbableObject : NetworkBehaviour
         AudioSource source = GetComponent<AudioSource>();
         if (source != null && itemProperties != null && itemProperties.dropSFX != null)
         {
-            source.PlayOneShot(itemProperties.dropSFX);
+            source.PlayOneShot(itemProperties.dropSFX, 1f);
         }
     }
 
