@@ -465,12 +465,12 @@ namespace TelviVia.Experience.BloodFX
 
             var shape = new BloodFXGibPrefabShape(
                 meshFilterCount: meshFilters.Length,
-                meshFilterHasMesh: meshFilter != null && meshFilter.sharedMesh != null,
-                meshFilterHasRenderer: meshFilter != null && meshFilter.GetComponent<MeshRenderer>() != null,
-                skinnedMeshRendererCount: prefab.GetComponentsInChildren<SkinnedMeshRenderer>(true).Length,
+                meshAssigned: meshFilter != null && meshFilter.sharedMesh != null,
+                rendererBesideFilter: meshFilter != null && meshFilter.GetComponent<MeshRenderer>() != null,
+                skinnedRendererCount: prefab.GetComponentsInChildren<SkinnedMeshRenderer>(true).Length,
                 colliderCount: prefab.GetComponentsInChildren<Collider>(true).Length,
                 rootColliderCount: colliders.Length,
-                rootColliderIsBoxSphereOrCapsule: collider is BoxCollider || collider is SphereCollider || collider is CapsuleCollider,
+                rootColliderIsPrimitive: collider is BoxCollider || collider is SphereCollider || collider is CapsuleCollider,
                 rigidbodyCount: prefab.GetComponentsInChildren<Rigidbody>(true).Length);
             return BloodFXGibPrefabContract.FindViolation(shape);
         }

@@ -353,7 +353,7 @@ namespace TelviVia.Experience.BloodFX
                 if (_gatedKey != NoGatedPlayer)
                 {
                     // The subject left the local seat: hand its decals back whole.
-                    BloodFXDecalRegistry.SetBodyProjectors(_gatedKey, projectorsLive: true, null);
+                    BloodFXDecalRegistry.SetBodyProjectors(_gatedKey, enabled: true, null);
                 }
                 _gatedKey = key;
                 _gateApplied = false;
@@ -459,7 +459,7 @@ namespace TelviVia.Experience.BloodFX
         {
             if (body == null || direction.sqrMagnitude <= 0.0001f)
             {
-                return BloodFXWoundBones.FacingSide(known: false, facingDot: 0d);
+                return BloodFXWoundBones.FacingSide(directionKnown: false, lateral: 0d);
             }
             // The hit travels attacker→target; the body faces where the hit arrived FROM.
             Vector3 incoming = -direction;
@@ -468,11 +468,11 @@ namespace TelviVia.Experience.BloodFX
             incoming.y = 0f;
             if (incoming.sqrMagnitude <= 0.0001f)
             {
-                return BloodFXWoundBones.FacingSide(known: true, facingDot: 0d);
+                return BloodFXWoundBones.FacingSide(directionKnown: true, lateral: 0d);
             }
             // The dot runs from -1 to 1. A positive value means the hit came from the body's right
             // side.
-            return BloodFXWoundBones.FacingSide(known: true, facingDot: Vector3.Dot(incoming.normalized, body.right));
+            return BloodFXWoundBones.FacingSide(directionKnown: true, lateral: Vector3.Dot(incoming.normalized, body.right));
         }
 
         private static bool IsLocalLivingOwner(PlayerControllerB player)

@@ -41,12 +41,12 @@ namespace TelviVia.Experience.BloodFX
 
         /// <summary>The profile the warm-up body mark is painted with.</summary>
         private static readonly BloodFXBodyDecals.Profile MarkProfile = new BloodFXBodyDecals.Profile(
-            spreadAngleDeg: 0.30f,
-            internalUpDegrees: 0.32f,
-            normalOutset: 0.48f,
-            minScale: 0.34f,
-            normalNudge: 0.040f,
-            termFloorPadding: 1.15f);
+            radius: 0.30f,
+            minWidth: 0.32f,
+            maxWidth: 0.48f,
+            depth: 0.34f,
+            frontMargin: 0.040f,
+            heavyScale: 1.15f);
 
         /// <summary>Reused scratch for collecting a lent instance's visual effects.</summary>
         private static readonly System.Collections.Generic.List<UnityEngine.VFX.VisualEffect> ScratchEffects =

@@ -183,6 +183,30 @@ internal static class BloodFXWoundBones
     }
 
     /// <summary>
+    /// SegmentSpan kept far enough from the segment's ends that a decal of decalWidth stays on the
+    /// segment. When the segment is too short for that, the middle of the span is used; with no
+    /// segment (length 0) the span is returned as it is.
+    /// </summary>
+    internal static void DrawSpan(int wound, float segmentLength, float decalWidth, out float low, out float high)
+    {
+        SegmentSpan(wound, out low, out high);
+        if (segmentLength <= 0f)
+            return;
+
+        float half = decalWidth * 0.5f / segmentLength;
+        float from = System.Math.Max(low, half);
+        float to = System.Math.Min(high, 1f - half);
+        if (from > to)
+        {
+            low = high = (low + high) * 0.5f;
+            return;
+        }
+
+        low = from;
+        high = to;
+    }
+
+    /// <summary>
     /// The struck side from the lateral part of the hit. Positive is
     /// right. Without a known direction the side is Center
     /// </summary>

@@ -48,6 +48,15 @@ internal sealed class BloodFXWoundGate
     /// </summary>
     private readonly Dictionary<int, double> _lastHeal = new Dictionary<int, double>(8);
 
+    /// <summary>
+    /// Whether a player's body decals should project: always for anyone but the local living
+    /// owner; for the owner only while the body model is shown, enabled and not shadows-only.
+    /// </summary>
+    internal static bool BodyProjectorsLive(bool localLivingOwner, bool modelVisible, bool modelInBodyShadows)
+    {
+        return !localLivingOwner || (modelVisible && !modelInBodyShadows);
+    }
+
     internal BloodFXWoundGate(double duplicateSeconds, double directionSeconds)
     {
         // Negative windows become zero, and a zero window admits every call.
