@@ -29,6 +29,8 @@ public static class BloodFXBootstrap
     internal static ConfigEntry<bool> SuppressVanillaBlood { get; private set; }
     internal static ConfigEntry<bool> DebugLogging { get; private set; }
     internal static ConfigEntry<bool> EnableDecalsOnRoomMaterials { get; private set; }
+    // Carried from the legacy layout and no longer bound: body decal-layer isolation reads as off.
+    internal static ConfigEntry<bool> IsolateBodyDecalsOnDecalLayer { get; private set; }
     internal static ConfigEntry<string> GoreDeaths { get; private set; }
     internal static ConfigEntry<string> GibDeathCauses { get; private set; }
     internal static ConfigEntry<float> GibPieceLifetimeSeconds { get; private set; }

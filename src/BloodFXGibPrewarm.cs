@@ -117,6 +117,9 @@ namespace TelviVia.Experience.BloodFX
                     return;
                 }
 
+                // The code warm-up starts with the first pass that prepares gibs; later calls do nothing.
+                BloodFXGibCodeWarm.Install();
+
                 // Banking runs on every pass and reports only what it added, so a repeat pass with
                 // full banks reports zero additions.
                 Tally tally = Bank(in targets);
@@ -260,7 +263,7 @@ namespace TelviVia.Experience.BloodFX
             // A null config entry counts as off. Gibs still prewarm when the local setting is off
             // but the current policy allows them.
             bool enabled = (BloodFXBootstrap.Enabled?.Value ?? false) &&
-                ((BloodFXBootstrap.GibDeathsEnabled?.Value ?? false) || BloodFXNet.Policy.GibAllowed);
+                (BloodFXGoreDeaths.Parse(BloodFXBootstrap.GoreDeaths?.Value) != BloodFXGoreDeathsMode.Off || BloodFXNet.Policy.GibAllowed);
             if (!enabled)
             {
                 return default;
