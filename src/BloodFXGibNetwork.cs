@@ -73,11 +73,6 @@ namespace TelviVia.Experience.BloodFX
                 }
             }
 
-            // The spill handler passes the style: a mouth spill follows the giant, a burst the bloom.
-            public bool TryResolveAnchor(BloodFXGibSpillStyle style, int slot, in BloodFXGibVec3 deathPlace, out BloodFXGibSpillAnchor anchor)
-                => TryResolveAnchor(style == BloodFXGibSpillStyle.Mouth ? BloodFXGibSourceTable.ForestGiantIndex
-                    : BloodFXGibSourceTable.CadaverBloomIndex, slot, in deathPlace, out anchor);
-
             public void Publish(in BloodFXGibSpill spill)
             {
                 BloodFXGibNetwork.PublishSpill(in spill);

@@ -47,6 +47,7 @@ internal sealed class BloodFXGibSpillHandler : IBloodFXGibKindHandler
             Seed = outcome.Seed,
             Slot = slot,
             Style = StyleFor(outcome.SourceKey),
+            Source = BloodFXGibSourceTable.TryFind(outcome.SourceKey, out int source) ? source : -1,
             Fallback = outcome.Position,
             InShip = outcome.InShip,
             ChunkCount = BloodFXGibSpillLayout.ChunkCount(outcome.ChunkMax),
@@ -124,7 +125,7 @@ internal sealed class BloodFXGibSpillHandler : IBloodFXGibKindHandler
 
     private bool TryPublishAnchored(in PendingSpill entry)
     {
-        if (!_scene.TryResolveAnchor(entry.Style, entry.Slot, in entry.Fallback, out BloodFXGibSpillAnchor anchor))
+        if (!_scene.TryResolveAnchor(entry.Source, entry.Slot, in entry.Fallback, out BloodFXGibSpillAnchor anchor))
         {
             return false;
         }
@@ -172,6 +173,7 @@ internal sealed class BloodFXGibSpillHandler : IBloodFXGibKindHandler
         internal uint Seed;
         internal int Slot;
         internal BloodFXGibSpillStyle Style;
+        internal int Source;
         internal BloodFXGibVec3 Fallback;
         internal bool InShip;
         internal int ChunkCount;

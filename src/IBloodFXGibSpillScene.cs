@@ -12,7 +12,7 @@ internal interface IBloodFXGibSpillScene
     /// the method returns false.
     /// </summary>
     bool TryResolveAnchor(
-        BloodFXGibSpillStyle style,
+        int source,
         int slot,
         in BloodFXGibVec3 deathPlace,
         out BloodFXGibSpillAnchor anchor);
