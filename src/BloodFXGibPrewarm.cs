@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using GameNetcodeStuff;
+using HarmonyLib;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
