@@ -79,9 +79,9 @@ namespace Unity.Netcode
             RequireManager().SpawnManager.SpawnDynamic(this, NetworkManager.ServerClientId);
         }
 
-        public void Despawn(bool destroyObject = true)
+        public void Despawn(bool destroy = true)
         {
-            RequireManager().SpawnManager.Despawn(this, destroyObject);
+            RequireManager().SpawnManager.Despawn(this, destroy);
         }
 
         public void ChangeOwnership(ulong newOwnerClientId)
