@@ -231,6 +231,8 @@ namespace BepInEx.Configuration
         public Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
+        public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
+
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
 
