@@ -92,6 +92,8 @@ namespace UnityEngine
             totalPlays++;
         }
 
+        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) return;
