@@ -44,7 +44,6 @@ namespace UnityEngine
         internal HumanBone[] Human = new HumanBone[0];
 
         public bool isHuman => Human.Length > 0;
-        public bool isValid => true;
     }
 
     public static partial class AvatarBuilder

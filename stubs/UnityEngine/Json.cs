@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's JsonUtility (engine stand-in), handing on to System.Text.Json with
-// Unity's rules as far as the callers need: public fields are read and written, keys the type
+// Unity's rules as far as the callers need: public fields are read, keys the type
 // lacks are ignored, and fields the JSON lacks keep the values the type's constructor gave them.
 using System;
 using System.Text.Json;

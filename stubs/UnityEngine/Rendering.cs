@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's rendering objects (engine stand-in): Shader, Material,
-// MaterialPropertyBlock, Sprite, Texture/Texture2D/RenderTexture, Renderer, MeshRenderer,
+// MaterialPropertyBlock, Texture/Texture2D/RenderTexture, Renderer, MeshRenderer,
 // SkinnedMeshRenderer, MeshFilter, Camera, Light, GraphicsSettings and the rendering enums.
 // Nothing is drawn: each object keeps the state the plugin sets and reads.
 using System;
@@ -143,10 +143,6 @@ namespace UnityEngine
             target.Colors.Clear();
             foreach (KeyValuePair<int, Color> pair in Colors) target.Colors[pair.Key] = pair.Value;
         }
-    }
-
-    public partial class Sprite : Object
-    {
     }
 
     public partial class Texture : Object
