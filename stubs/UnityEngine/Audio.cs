@@ -74,6 +74,14 @@ namespace UnityEngine
             if (playOnAwake && clip != null && !isPlaying) Play();
         }
 
+        // A disabled source falls silent.
+        protected internal override void OnStandInDisable()
+        {
+            base.OnStandInDisable();
+            _playStarted = -1f;
+            _oneShotEnds = -1f;
+        }
+
         public bool isPlaying
         {
             get

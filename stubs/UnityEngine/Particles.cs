@@ -90,6 +90,16 @@ namespace UnityEngine
             if (_playOnAwake && !_playing) Play(false);
         }
 
+        // A deactivated system stops and loses its particles.
+        protected internal override void OnStandInDisable()
+        {
+            base.OnStandInDisable();
+            _playing = false;
+            _emitting = false;
+            _finishedPending = false;
+            _lives.Clear();
+        }
+
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
         public ShapeModule shape => new ShapeModule(this);

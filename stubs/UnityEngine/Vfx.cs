@@ -54,23 +54,24 @@ namespace UnityEngine.VFX
         private List<float> _lives = new List<float>();
         private bool _spawning = true;
         private float _spawnCarry;
-        private bool _started;
 
         public VisualEffect()
         {
             Live.Add(this);
         }
 
-        // A graph starts playing when its object becomes active, as Unity's initial event does.
+        // A graph restarts each time it is enabled, as Unity's initial play event does.
         protected internal override void OnStandInEnable()
         {
             base.OnStandInEnable();
-            if (!_started)
-            {
-                _started = true;
-                Reinit();
-            }
+            Reinit();
             EffectDriver.Ensure();
+        }
+
+        protected internal override void OnStandInDisable()
+        {
+            base.OnStandInDisable();
+            _lives.Clear();
         }
 
         public VisualEffectAsset visualEffectAsset { get; set; }
