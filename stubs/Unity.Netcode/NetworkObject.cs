@@ -19,6 +19,7 @@ namespace Unity.Netcode
             internal bool IsSpawned;
             internal bool IsSceneObject;
             internal VisibilityDelegate CheckObjectVisibility;
+            internal List<NetworkBehaviour> Behaviours;
         }
 
         private readonly SpawnState m_State = new SpawnState();
@@ -55,12 +56,17 @@ namespace Unity.Netcode
 
         internal bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
 
-        // The NetworkBehaviours this object carries, in hierarchy order; an RPC names its behaviour by
-        // the index in this list, the same on every machine.
+        // The NetworkBehaviours this object carries, in hierarchy order, as found when it spawned; an RPC
+        // names its behaviour by the index in this list, the same on every machine.
         internal List<NetworkBehaviour> ChildNetworkBehaviours
         {
             get
             {
+                if (m_State.Behaviours != null)
+                {
+                    return m_State.Behaviours;
+                }
+
                 var behaviours = new List<NetworkBehaviour>();
                 foreach (NetworkBehaviour behaviour in GetComponentsInChildren<NetworkBehaviour>(true))
                 {

@@ -322,6 +322,8 @@ namespace Unity.Netcode
             state.OwnerClientId = owner;
             state.IsSceneObject = sceneObject;
             state.IsSpawned = true;
+            state.Behaviours = null;
+            state.Behaviours = networkObject.ChildNetworkBehaviours;
             SpawnedObjects[id] = networkObject;
         }
 
@@ -343,6 +345,7 @@ namespace Unity.Netcode
             SpawnedObjects.Remove(state.NetworkObjectId);
             state.IsSpawned = false;
             state.Observers.Clear();
+            state.Behaviours = null;
             if (!destroy || networkObject == null)
             {
                 return;
