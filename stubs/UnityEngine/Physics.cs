@@ -146,6 +146,7 @@ namespace UnityEngine
 
         private const float SleepTime = 0.3f;
         private const float Skin = 0.001f;
+        private const float ContactSlop = 0.02f;
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
@@ -201,17 +202,19 @@ namespace UnityEngine
             }
         }
 
-        internal static void StandInTransformMoved(Transform t)
-        {
-        }
-
+        // A collider left the simulation: bodies resting on it wake, and its own body loses its contacts.
         internal static void WakeTouching(Collider c)
         {
+            Rigidbody owner = c.m_GameObject is null ? null : c.attachedRigidbody;
             foreach (Rigidbody rb in s_Bodies)
             {
                 if (rb.m_Touching.Remove(c))
                 {
                     rb.WakeUp();
+                }
+                if (ReferenceEquals(rb, owner))
+                {
+                    rb.m_Touching.Clear();
                 }
             }
         }
@@ -667,14 +670,21 @@ namespace UnityEngine
             }
             else
             {
+                // The body is swept as one sphere: its collider's inner sphere, or the inner sphere of
+                // the bounds of several colliders.
                 Bounds b = own[0].bounds;
-                for (int i = 1; i < own.Count; i++)
+                float radius = own[0].StandInInnerRadius();
+                if (own.Count > 1)
                 {
-                    b.Encapsulate(own[i].bounds);
+                    for (int i = 1; i < own.Count; i++)
+                    {
+                        b.Encapsulate(own[i].bounds);
+                    }
+                    Vector3 ext = b.extents;
+                    radius = Math.Min(ext.x, Math.Min(ext.y, ext.z));
                 }
+                radius = Math.Max(0.005f, radius);
                 Vector3 center = b.center;
-                Vector3 ext = b.extents;
-                float radius = Math.Max(0.005f, Math.Min(ext.x, Math.Min(ext.y, ext.z)));
                 Vector3 offset = center - t.position;
 
                 center = Depenetrate(rb, own, center, radius, touching);
@@ -729,6 +739,15 @@ namespace UnityEngine
                     }
                 }
                 t.position = center - offset;
+
+                // Contacts within the contact distance persist (a body resting or sliding on them).
+                foreach (Collider c in rb.m_Touching)
+                {
+                    if (!touching.Contains(c) && !Ignored(rb, own, c) && (c.StandInClosest(center) - center).magnitude <= radius + ContactSlop)
+                    {
+                        touching.Add(c);
+                    }
+                }
             }
 
             if (w.sqrMagnitude > 1E-12f)
@@ -738,11 +757,7 @@ namespace UnityEngine
             rb.m_Velocity = v;
             rb.m_AngularVelocity = w;
 
-            // Contacts persist while the body rests on them; a body that left them loses them.
-            if (touching.Count > 0 || v.sqrMagnitude > 1E-6f)
-            {
-                rb.m_Touching = touching;
-            }
+            rb.m_Touching = touching;
 
             float energy = 0.5f * (v.sqrMagnitude + w.sqrMagnitude);
             if (energy < rb.sleepThreshold)
@@ -776,12 +791,35 @@ namespace UnityEngine
             }
             foreach (Collider c in own)
             {
-                if (GetIgnoreLayerCollision(c.gameObject.layer, other.gameObject.layer) || s_IgnoredPairs.Contains(PairKey(c, other)))
+                if (!LayersCollide(c, other) || s_IgnoredPairs.Contains(PairKey(c, other)))
                 {
                     return true;
                 }
             }
             return false;
+        }
+
+        // The layer matrix, then the colliders' include/exclude overrides (the higher priority wins a conflict).
+        private static bool LayersCollide(Collider a, Collider b)
+        {
+            int la = a.gameObject.layer;
+            int lb = b.gameObject.layer;
+            bool collide = !GetIgnoreLayerCollision(la, lb);
+            bool aInclude = (a.includeLayers & (1 << lb)) != 0;
+            bool bInclude = (b.includeLayers & (1 << la)) != 0;
+            bool aExclude = (a.excludeLayers & (1 << lb)) != 0;
+            bool bExclude = (b.excludeLayers & (1 << la)) != 0;
+            if (aInclude || bInclude)
+            {
+                collide = true;
+            }
+            if (aExclude || bExclude)
+            {
+                bool includeWins = (aInclude && a.layerOverridePriority > b.layerOverridePriority && !aExclude)
+                    || (bInclude && b.layerOverridePriority > a.layerOverridePriority && !bExclude);
+                collide = includeWins;
+            }
+            return collide;
         }
 
         private static bool Sweep(Rigidbody rb, List<Collider> own, Vector3 center, Vector3 dir, float radius, float maxDist, out Collider hitCollider, out float hitDist, out Vector3 hitNormal)
