@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.Audio;
 using UnityEngine.Rendering;
 
 public static class GameLevel
@@ -29,6 +30,7 @@ public static class GameLevel
     public static readonly Vector3 ShipSize = new Vector3(8f, 4f, 10f);
 
     private static Shader _lit;
+    private static AudioMixerGroup _sfxGroup;
 
     // The bone names of the player rig, parent first.
     private static readonly string[][] RigBones =
@@ -79,6 +81,8 @@ public static class GameLevel
         playerCount = Mathf.Clamp(playerCount, 1, MaxPlayers);
         GameLayers.Register();
         _lit = Shader.Find("HDRP/Lit");
+        _sfxGroup = new AudioMixerGroup();
+        _sfxGroup.name = "SFX";
         HoarderBugAI.grabbableObjectsInMap.Clear();
         HoarderBugAI.HoarderBugItems.Clear();
 
@@ -154,15 +158,15 @@ public static class GameLevel
 
         // Scene items: a flashlight, a scrap bottle and a belt bag, in the room.
         Item flashlight = ItemType(round, 1, "Flashlight", false, false);
-        Item bottle = ItemType(round, 2, "Bottles", false, true);
+        Item bottle = ItemType(round, 2, "Mug", false, true);
         Item beltBag = ItemType(round, 3, "Belt bag", false, false);
         Item body = ItemType(round, 4, "Body", true, false);
         flashlight.spawnPrefab = ItemPrefab<GrabbableObject>("FlashlightItem", flashlight);
-        bottle.spawnPrefab = ItemPrefab<GrabbableObject>("BottleBin", bottle);
+        bottle.spawnPrefab = ItemPrefab<GrabbableObject>("MugItem", bottle);
         beltBag.spawnPrefab = ItemPrefab<BeltBagItem>("BeltBag", beltBag);
         body.spawnPrefab = null;
         SceneItem<GrabbableObject>("FlashlightItem", flashlight, ItemHashBase + 1, props.transform, new Vector3(3f, 0f, 3f));
-        SceneItem<GrabbableObject>("BottleBin", bottle, ItemHashBase + 2, props.transform, new Vector3(-3f, 0f, 3f));
+        SceneItem<GrabbableObject>("MugItem", bottle, ItemHashBase + 2, props.transform, new Vector3(-3f, 0f, 3f));
         SceneItem<BeltBagItem>("BeltBag", beltBag, ItemHashBase + 3, props.transform, new Vector3(0f, 0f, 4f));
 
         // The suit rack in the ship.
@@ -245,7 +249,7 @@ public static class GameLevel
         GameObject speaker = new GameObject("Ship3DAudio");
         speaker.transform.SetParent(ship, false);
         speaker.transform.localPosition = new Vector3(0f, 3f, 0f);
-        audio = speaker.AddComponent<AudioSource>();
+        audio = Speaker(speaker);
     }
 
     private static SelectableLevel BuildLevel()
@@ -255,7 +259,7 @@ public static class GameLevel
         level.PlanetName = "41 Experimentation";
         GameObject mine = new GameObject("Landmine");
         mine.SetActive(false);
-        AudioSource mineAudio = mine.AddComponent<AudioSource>();
+        AudioSource mineAudio = Speaker(mine);
         mine.AddComponent<Landmine>().mineAudio = mineAudio;
         level.spawnableMapObjects = new[] { new SpawnableMapObject { prefabToSpawn = mine } };
         return level;
@@ -316,7 +320,7 @@ public static class GameLevel
         // Voice and footsteps.
         GameObject movement = new GameObject("Audios");
         movement.transform.SetParent(root.transform, false);
-        player.movementAudio = movement.AddComponent<AudioSource>();
+        player.movementAudio = Speaker(movement);
         player.footstepClips = new[] { Clip("Footstep1"), Clip("Footstep2"), Clip("Footstep3") };
 
         // Vanilla blood: pooled floor drops and body decals, all off.
@@ -451,6 +455,11 @@ public static class GameLevel
         item.grabSFX = Clip(item.name + "Grab");
         item.dropSFX = Clip(item.name + "Drop");
         item.pocketSFX = Clip(item.name + "Pocket");
+        item.throwSFX = Clip(item.name + "Throw");
+        item.itemIcon = new Texture2D(64, 64);
+        item.itemIcon.name = item.name + "Icon";
+        item.grabAnim = twoHanded ? "HoldLung" : "HoldOneHanded";
+        item.positionOffset = new Vector3(0f, 0.05f, 0.1f);
         round.allItemsList.itemsList.Add(item);
         return item;
     }
@@ -482,7 +491,7 @@ public static class GameLevel
         MeshRenderer renderer = go.AddComponent<MeshRenderer>();
         renderer.sharedMaterial = Mat(item.name + "Mat");
         go.AddComponent<MeshFilter>().sharedMesh = BoxMesh(item.name + "Mesh", new Vector3(0.3f, 0.3f, 0.3f), Vector3.zero);
-        go.AddComponent<AudioSource>();
+        Speaker(go);
         T grabbable = go.AddComponent<T>();
         grabbable.itemProperties = item;
         grabbable.mainObjectRenderer = renderer;
@@ -545,6 +554,13 @@ public static class GameLevel
         Material material = new Material(_lit);
         material.name = name;
         return material;
+    }
+
+    private static AudioSource Speaker(GameObject go)
+    {
+        AudioSource source = go.AddComponent<AudioSource>();
+        source.outputAudioMixerGroup = _sfxGroup;
+        return source;
     }
 
     private static AudioClip Clip(string name)
