@@ -624,9 +624,14 @@ namespace GameNetcodeStuff
 
         private const int HiddenArmsLayer = 31;
 
-        // A dead player's own model is hidden: its ragdoll (if any) stands for it.
+        // A dead player's own model is hidden and its body no longer collides: its ragdoll (if any)
+        // stands for it.
         public void SetPlayerModelVisible(bool visible)
         {
+            if (thisController != null)
+            {
+                thisController.enabled = visible;
+            }
             SkinnedMeshRenderer[] renderers = { thisPlayerModel, thisPlayerModelLOD1, thisPlayerModelLOD2, thisPlayerModelArms };
             for (int i = 0; i < renderers.Length; i++)
             {
