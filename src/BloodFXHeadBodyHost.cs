@@ -411,7 +411,7 @@ namespace TelviVia.Experience.BloodFX
 
                 // The death id is read before Despawn destroys the object.
                 var outcome = head.Tag.DeathId;
-                networkObject.Despawn(destroy: true);
+                networkObject.Despawn(destroyObject: true);
                 BloodFXBootstrap.Trace(TracePrefix + $"Head of gib death #{outcome} removed: {reason}.");
             }
             catch (Exception exception)

@@ -85,9 +85,9 @@ namespace Unity.Netcode
             RequireManager().SpawnManager.SpawnDynamic(this, NetworkManager.ServerClientId);
         }
 
-        public void Despawn(bool destroy = true)
+        public void Despawn(bool destroyObject = true)
         {
-            RequireManager().SpawnManager.Despawn(this, destroy);
+            RequireManager().SpawnManager.Despawn(this, destroyObject);
         }
 
         public void ChangeOwnership(ulong newOwnerClientId)
