@@ -150,6 +150,7 @@ namespace BloodFX.Example
             }
             text.Append($" gibPieces={BloodFXGibPieces.LiveCount}");
             text.Append($" heads={Object.FindObjectsOfType<BloodFXHeadBody>().Length}");
+            text.Append($" patchedMethods={HarmonyLib.Harmony.GetAllPatchedMethods().Count()}");
             var projectors = Object.FindObjectsOfType<DecalProjector>().Where(p => p.isActiveAndEnabled)
                 .GroupBy(p => p.gameObject.name).Select(g => $"{g.Key}={g.Count()}");
             text.Append("\n  projectors: " + string.Join(", ", projectors));

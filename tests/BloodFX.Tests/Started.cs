@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using BloodFX.Example;
+
+namespace BloodFX.Tests
+{
+    /// <summary>
+    /// The plugin started once for the test process, through the example's path: loader folder,
+    /// plugin load, first scene load, level, host on 127.0.0.1. Console lines are kept for the tests.
+    /// </summary>
+    internal static class Started
+    {
+        private static ExampleHost _host;
+        private static Commands _commands;
+        private static readonly StringBuilder Output = new StringBuilder();
+
+        internal static ExampleHost Host
+        {
+            get
+            {
+                Ensure();
+                return _host;
+            }
+        }
+
+        internal static Commands Commands
+        {
+            get
+            {
+                Ensure();
+                return _commands;
+            }
+        }
+
+        /// <summary>Everything printed since the start.</summary>
+        internal static string Log
+        {
+            get
+            {
+                lock (Output)
+                {
+                    return Output.ToString();
+                }
+            }
+        }
+
+        /// <summary>Runs example commands and returns what they printed.</summary>
+        internal static string Run(params string[] lines)
+        {
+            Ensure();
+            int from = Log.Length;
+            foreach (string line in lines)
+            {
+                _commands.Run(line);
+            }
+            return Log.Substring(from);
+        }
+
+        internal static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static void Ensure()
+        {
+            if (_host != null)
+            {
+                return;
+            }
+            Console.SetOut(new Tee(Console.Out, Output));
+            ExampleHost.LayOut(Path.Combine(Path.GetTempPath(), "bloodfx-tests-" + Guid.NewGuid().ToString("N")));
+            _host = new ExampleHost();
+            _host.LoadPlugin();
+            if (!_host.StartGame(true, FreePort()))
+            {
+                throw new InvalidOperationException("the host did not start");
+            }
+            UnityEngine.EngineLoop.Frames(10);
+            _commands = new Commands(_host);
+        }
+
+        private sealed class Tee : TextWriter
+        {
+            private readonly TextWriter _inner;
+            private readonly StringBuilder _copy;
+
+            internal Tee(TextWriter inner, StringBuilder copy)
+            {
+                _inner = inner;
+                _copy = copy;
+            }
+
+            public override Encoding Encoding => _inner.Encoding;
+
+            public override void Write(char value)
+            {
+                lock (_copy)
+                {
+                    _copy.Append(value);
+                }
+                _inner.Write(value);
+            }
+
+            public override void Write(string value)
+            {
+                lock (_copy)
+                {
+                    _copy.Append(value);
+                }
+                _inner.Write(value);
+            }
+        }
+    }
+}
