@@ -60,6 +60,49 @@ namespace BloodFX.Tests
             return Log.Substring(from);
         }
 
+        internal static int Port { get; private set; }
+
+        /// <summary>
+        /// Starts the example as a client of this host in a second process, playing clientLines; once
+        /// it has joined, this host plays hostLines, then keeps its frames going until the client ends.
+        /// Returns the client's output.
+        /// </summary>
+        internal static string WithClient(string[] clientLines, params string[] hostLines)
+        {
+            Ensure();
+            string example = Path.Combine(AppContext.BaseDirectory, "BloodFX.Example.dll");
+            string root = Path.Combine(Path.GetTempPath(), "bloodfx-client-" + Guid.NewGuid().ToString("N"));
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet", $"\"{example}\" --client {Port} --root \"{root}\"")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            using System.Diagnostics.Process client = System.Diagnostics.Process.Start(start);
+            var output = new StringBuilder();
+            client.OutputDataReceived += (_, e) =>
+            {
+                lock (output)
+                {
+                    output.AppendLine(e.Data);
+                }
+            };
+            client.BeginOutputReadLine();
+            int clients = _host.Network.ConnectedClientsIds.Count;
+            ExampleHost.Until(() => _host.Network.ConnectedClientsIds.Count > clients, 30f);
+            foreach (string line in clientLines)
+            {
+                client.StandardInput.WriteLine(line);
+            }
+            client.StandardInput.Close();
+            Run(hostLines);
+            ExampleHost.Until(() => client.HasExited, 60f);
+            client.WaitForExit();
+            lock (output)
+            {
+                return output.ToString();
+            }
+        }
+
         internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -79,7 +122,8 @@ namespace BloodFX.Tests
             ExampleHost.LayOut(Path.Combine(Path.GetTempPath(), "bloodfx-tests-" + Guid.NewGuid().ToString("N")));
             _host = new ExampleHost();
             _host.LoadPlugin();
-            if (!_host.StartGame(true, FreePort()))
+            Port = FreePort();
+            if (!_host.StartGame(true, Port))
             {
                 throw new InvalidOperationException("the host did not start");
             }
