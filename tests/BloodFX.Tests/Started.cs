@@ -69,8 +69,18 @@ namespace BloodFX.Tests
         /// </summary>
         internal static string WithClient(string[] clientLines, params string[] hostLines)
         {
+            return WithClientFrom(AppContext.BaseDirectory, clientLines, _ => Run(hostLines));
+        }
+
+        /// <summary>
+        /// As WithClient, with the example started from folder (this test folder or a copy of it,
+        /// e.g. with other data files), and onJoined run on this host with the client's id once it
+        /// has joined.
+        /// </summary>
+        internal static string WithClientFrom(string folder, string[] clientLines, Action<ulong> onJoined)
+        {
             Ensure();
-            string example = Path.Combine(AppContext.BaseDirectory, "BloodFX.Example.dll");
+            string example = Path.Combine(folder, "BloodFX.Example.dll");
             string root = Path.Combine(Path.GetTempPath(), "bloodfx-client-" + Guid.NewGuid().ToString("N"));
             var start = new System.Diagnostics.ProcessStartInfo("dotnet", $"\"{example}\" --client {Port} --root \"{root}\"")
             {
@@ -94,7 +104,8 @@ namespace BloodFX.Tests
                 client.StandardInput.WriteLine(line);
             }
             client.StandardInput.Close();
-            Run(hostLines);
+            IReadOnlyList<ulong> ids = _host.Network.ConnectedClientsIds;
+            onJoined(ids[ids.Count - 1]);
             ExampleHost.Until(() => client.HasExited, 60f);
             client.WaitForExit();
             lock (output)
