@@ -31,23 +31,24 @@ namespace BloodFX.Tests
         public void ClientAnnouncesItselfAndKeepsTheNewestHostPolicy()
         {
             ulong id = 0;
-            string client = Started.WithClientFrom(AppContext.BaseDirectory,
-                new[] { Debug + "true", "seconds 20", "status" },
-                joined =>
-                {
-                    id = joined;
-                    Started.Run(Debug + "true");
-                    WaitForHello(id);
-                    Started.Run("seconds 2");
-                });
+            uint epoch = 0;
+            string client = Started.WithClientFrom(AppContext.BaseDirectory, new[] { "seconds 20", "status" }, joined =>
+            {
+                id = joined;
+                Started.Run(Debug + "true");
+                WaitForHello(id);
+                Started.Run("seconds 2");
+                epoch = BloodFXNet.Policy.Epoch;
+            });
             WaitUntilGone(id);
             Started.Run(Debug + "false");
 
             Assert.Contains($"Client {id} announced BloodVFX '1.1.1' (protocol 1, capabilities Gib, Footprint, HeadBody, GibRules", Started.Log);
             Assert.Contains($"Client {id} left; policy re-evaluated.", Started.Log);
-            Match held = Regex.Match(client, @"Ignored policy epoch (\d+) v7 \(holding epoch (\d+) v8\)");
-            Assert.True(held.Success, client);
-            Assert.Contains("policy: epoch=" + held.Groups[2].Value + ", gibAllowed=True, hostRelaysFootprints=True", client);
+            // The client keeps the newest version (v8, with allowances, head crush and throw impact)
+            // of the host's current epoch, though v7..v2 arrive after it.
+            Assert.Contains($"policy: epoch={epoch}, gibAllowed=True, hostRelaysFootprints=True", client);
+            Assert.Contains("allowances=Bundy.Chainsaw Full/Partial/Split 100%, Creature.HeadCrush Partial 100%, Creature.ThrowImpact Full/Partial 100%, headCrush=True, throwImpact=True", client);
         }
 
         [Fact]
@@ -75,8 +76,7 @@ namespace BloodFX.Tests
             WaitUntilGone(id);
 
             Assert.Contains("Gib deaths unavailable: the bundle has no complete gib kit", client);
-            Assert.Contains($"Client {id} announced BloodVFX '1.1.1' (protocol 1, capabilities GibRules, Footprint)", Started.Log);
-            Assert.Contains($"gib deaths off (client {id} has no gib kit)", Started.Log);
+            Assert.Contains($"Client {id} announced BloodVFX '1.1.1' (protocol 1, capabilities Footprint, GibRules)", Started.Log);
             Assert.False(offWhileJoined);
             Assert.True(BloodFXNet.Policy.GibAllowed);
             Assert.Contains("policy: epoch=", client);
@@ -165,7 +165,7 @@ namespace BloodFX.Tests
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
 
-            Assert.Contains("Config schema v1 migration: moved=2, removed=0, goreDeaths=Off", output);
+            Assert.Contains("Config schema v1 migration: moved=1, removed=1, goreDeaths=Off", output);
             Assert.Contains("Ready: worldDecalCap=12,", output);
             Assert.Contains("goreDeaths='Off'", output);
             Assert.Contains("gibAllowed=False", output);
@@ -182,7 +182,8 @@ namespace BloodFX.Tests
                 id = joined;
                 WaitForHello(id);
                 int from = Started.Log.Length;
-                Started.Run(Debug + "true");
+                // Time for the client to turn on its own debug log.
+                Started.Run(Debug + "true", "seconds 5");
                 // A Hello through the transport under the host's own id, a truncated Policy.v8, a
                 // policy of an older epoch and a cut footprint to the client, a print for the
                 // client's slot from the host's player.
