@@ -19,8 +19,8 @@ namespace BloodFX.Example
         public NetworkManager Network { get; private set; }
         public StartOfRound Round { get; private set; }
 
-        /// <summary>Lays out root/BepInEx (config, plugins/BloodVFX with the plugin's data files)
-        /// and points the loader's paths at it. An existing config file is kept.</summary>
+        /// <summary>Lays out root/BepInEx (config, plugins/BloodVFX with the plugin's data files that
+        /// are there) and points the loader's paths at it. An existing config file is kept.</summary>
         public static string LayOut(string root)
         {
             string bepInEx = Path.Combine(Path.GetFullPath(root), "BepInEx");
@@ -29,7 +29,10 @@ namespace BloodFX.Example
             Directory.CreateDirectory(Path.Combine(bepInEx, "config"));
             foreach (string file in new[] { "zenririx-bloodfx.manifest.json", "zenririx-bloodfx.bundle", "BloodFX.dll" })
             {
-                File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(pluginFolder, file), true);
+                if (File.Exists(Path.Combine(AppContext.BaseDirectory, file)))
+                {
+                    File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(pluginFolder, file), true);
+                }
             }
             Paths.SetRoot(bepInEx);
             return bepInEx;

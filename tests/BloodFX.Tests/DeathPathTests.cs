@@ -1,0 +1,24 @@
+using Xunit;
+
+namespace BloodFX.Tests
+{
+    public class DeathPathTests
+    {
+        /// <summary>
+        /// A client's player dies: owner -> server RPC -> every client's KillPlayerClientRpc -> a dead
+        /// body on the host too, with the plugin's death blood on it.
+        /// </summary>
+        [Fact]
+        public void ClientDeathReachesTheHostAsACorpseWithDeathBlood()
+        {
+            int from = Started.Log.Length;
+            string client = Started.WithClient(new[] { "kill 1 Bludgeoning", "seconds 4", "status" }, "seconds 2", "status");
+            string host = Started.Log.Substring(from);
+            Started.Run("revive", "seconds 1");
+
+            Assert.Contains("(dead, corpse=yes)", client);
+            Assert.Contains("bodyDecals[1]=0(dead, corpse=yes)", host);
+            Assert.Contains("pools=1", host);
+        }
+    }
+}
