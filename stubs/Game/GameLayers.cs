@@ -21,6 +21,9 @@ public static class GameLayers
     // Default, Room and Colliders: the mask the game casts blood and decals against.
     public const int CollidersAndRoomMaskAndDefault = (1 << Default) | (1 << Room) | (1 << Colliders);
 
+    // Room, Colliders and Railing: what a dropped item lands on.
+    public const int ItemFallMask = (1 << Room) | (1 << Colliders) | (1 << Railing);
+
     public static void Register()
     {
         LayerMask.SetLayerName(Player, "Player");

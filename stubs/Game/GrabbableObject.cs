@@ -49,6 +49,10 @@ public class GrabbableObject : NetworkBehaviour
         targetFloorPosition = transform.localPosition;
         fallTime = 1f;
         hasHitGround = true;
+        if (itemProperties == null || itemProperties.itemSpawnsOnGround)
+        {
+            FallToGround();
+        }
         if (grabbableToEnemies && !deactivated && !HoarderBugAI.grabbableObjectsInMap.Contains(gameObject))
         {
             HoarderBugAI.grabbableObjectsInMap.Add(gameObject);
@@ -67,6 +71,25 @@ public class GrabbableObject : NetworkBehaviour
         {
             hasHitGround = true;
             PlayDropSFX();
+        }
+    }
+
+    // The item drops from where it is onto the floor below it, over the next frames.
+    public void FallToGround()
+    {
+        Vector3 origin = transform.position;
+        Vector3 floor = origin;
+        if (Physics.Raycast(origin, Vector3.down, out RaycastHit hit, 80f, GameLayers.ItemFallMask, QueryTriggerInteraction.Ignore))
+        {
+            floor = hit.point + Vector3.up * (itemProperties != null ? itemProperties.verticalOffset : 0f);
+        }
+        Transform parent = transform.parent;
+        startFallingPosition = parent != null ? parent.InverseTransformPoint(origin) : origin;
+        targetFloorPosition = parent != null ? parent.InverseTransformPoint(floor) : floor;
+        if ((floor - origin).sqrMagnitude > 0.0001f)
+        {
+            fallTime = 0f;
+            hasHitGround = false;
         }
     }
 
@@ -149,7 +172,7 @@ public class GrabbableObject : NetworkBehaviour
         StartOfRound round = StartOfRound.Instance;
         Vector3 floor = transform.position;
         if (Physics.Raycast(transform.position + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 30f,
-                GameLayers.CollidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
+                GameLayers.ItemFallMask, QueryTriggerInteraction.Ignore))
         {
             floor = hit.point + Vector3.up * (itemProperties != null ? itemProperties.verticalOffset : 0f);
         }
