@@ -29,6 +29,7 @@ public static class GameLevel
     public static readonly Vector3 ShipPosition = new Vector3(0f, 0f, 14f);
     public static readonly Vector3 ShipSize = new Vector3(8f, 4f, 10f);
 
+    private static readonly List<Object> Built = new List<Object>();
     private static Shader _lit;
     private static AudioMixerGroup _sfxGroup;
 
@@ -79,6 +80,7 @@ public static class GameLevel
     public static StartOfRound Build(int playerCount)
     {
         playerCount = Mathf.Clamp(playerCount, 1, MaxPlayers);
+        Clear();
         GameLayers.Register();
         _lit = Shader.Find("HDRP/Lit");
         _sfxGroup = new AudioMixerGroup();
@@ -117,9 +119,18 @@ public static class GameLevel
         RoundManager manager = managerObject.AddComponent<RoundManager>();
         manager.spawnedScrapContainer = props.transform;
 
-        GameNetworkManager gameNetwork = NetworkManager.Singleton != null
-            ? NetworkManager.Singleton.gameObject.AddComponent<GameNetworkManager>()
-            : new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+        // The session holder sits next to the NetworkManager, as in the game.
+        GameNetworkManager gameNetwork;
+        if (NetworkManager.Singleton != null)
+        {
+            gameNetwork = NetworkManager.Singleton.gameObject.AddComponent<GameNetworkManager>();
+            Built.Add(gameNetwork);
+        }
+        else
+        {
+            gameNetwork = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+            Built.Add(gameNetwork.gameObject);
+        }
 
         // Suits and items.
         round.unlockablesList = new UnlockablesList();
@@ -210,6 +221,19 @@ public static class GameLevel
         return round;
     }
 
+    /// <summary>Destroys what the last Build made (at the end of the frame, as Destroy does).</summary>
+    public static void Clear()
+    {
+        for (int i = 0; i < Built.Count; i++)
+        {
+            if (Built[i] != null)
+            {
+                Object.Destroy(Built[i]);
+            }
+        }
+        Built.Clear();
+    }
+
     // ---- room and ship ------------------------------------------------------------------------
 
     private static void BuildRoom(Transform parent)
@@ -259,6 +283,7 @@ public static class GameLevel
         level.PlanetName = "41 Experimentation";
         GameObject mine = new GameObject("Landmine");
         mine.SetActive(false);
+        Built.Add(mine);
         AudioSource mineAudio = Speaker(mine);
         mine.AddComponent<Landmine>().mineAudio = mineAudio;
         level.spawnableMapObjects = new[] { new SpawnableMapObject { prefabToSpawn = mine } };
@@ -385,6 +410,7 @@ public static class GameLevel
     {
         GameObject root = new GameObject(name);
         root.SetActive(false);
+        Built.Add(root);
         root.layer = GameLayers.PlayerRagdoll;
         DeadBodyInfo body = root.AddComponent<DeadBodyInfo>();
 
@@ -468,6 +494,7 @@ public static class GameLevel
     {
         GameObject prefab = ItemObject<T>(name, item);
         prefab.SetActive(false);
+        Built.Add(prefab);
         return prefab;
     }
 
@@ -520,6 +547,7 @@ public static class GameLevel
         GameObject go = new GameObject(name);
         go.SetActive(false);
         roots.Add(go);
+        Built.Add(go);
         return go;
     }
 

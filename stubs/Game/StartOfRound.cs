@@ -186,6 +186,11 @@ public class StartOfRound : NetworkBehaviour
     private void SetLocalPlayer()
     {
         NetworkManager network = NetworkManager.Singleton;
+        if (network != null && network.IsClient && !network.IsServer && !network.IsConnectedClient)
+        {
+            // A joining client learns its slot when the host tells it.
+            return;
+        }
         ulong local = network != null ? network.LocalClientId : 0UL;
         int slot = ClientPlayerList.TryGetValue(local, out int found) ? found : (int)local;
         if (slot >= 0 && slot < allPlayerScripts.Length)
