@@ -64,10 +64,11 @@ public static class GameLevel
         "spine.003", "spine", "thigh.L", "shin.L", "thigh.R", "shin.R",
     };
 
-    // The ragdoll prefabs by deathAnimation index.
+    // The ragdoll prefabs by deathAnimation index; the last one's head comes off as its own object.
     public static readonly string[] RagdollNames =
     {
         "PlayerRagdoll", "PlayerRagdollHeadBurst", "PlayerRagdollHeadGone", "PlayerRagdollSlicedInHalf",
+        "PlayerRagdollDetachedHead",
     };
 
     public static readonly string[] SuitNames = { "Orange suit", "Green suit", "Hazard suit" };
@@ -133,7 +134,7 @@ public static class GameLevel
         }
 
         // Suits and items.
-        round.unlockablesList = new UnlockablesList();
+        round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
         for (int i = 0; i < SuitNames.Length; i++)
         {
             round.unlockablesList.unlockables.Add(new UnlockableItem
@@ -142,12 +143,12 @@ public static class GameLevel
                 suitMaterial = Mat(SuitNames[i].Replace(' ', '_')),
             });
         }
-        round.allItemsList = new AllItemsList();
+        round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
 
         // The ragdoll prefabs: inactive templates.
         for (int i = 0; i < RagdollNames.Length; i++)
         {
-            round.playerRagdolls.Add(BuildRagdoll(RagdollNames[i], round));
+            round.playerRagdolls.Add(BuildRagdoll(RagdollNames[i], round, i == RagdollNames.Length - 1));
         }
 
         // Players.
@@ -278,7 +279,7 @@ public static class GameLevel
 
     private static SelectableLevel BuildLevel()
     {
-        SelectableLevel level = new SelectableLevel();
+        SelectableLevel level = ScriptableObject.CreateInstance<SelectableLevel>();
         level.name = "ExperimentationLevel";
         level.PlanetName = "41 Experimentation";
         GameObject mine = new GameObject("Landmine");
@@ -406,7 +407,7 @@ public static class GameLevel
 
     // ---- ragdolls -----------------------------------------------------------------------------
 
-    private static GameObject BuildRagdoll(string name, StartOfRound round)
+    private static GameObject BuildRagdoll(string name, StartOfRound round, bool detachedHead)
     {
         GameObject root = new GameObject(name);
         root.SetActive(false);
@@ -456,6 +457,20 @@ public static class GameLevel
         radar.SetActive(false);
         body.radarDot = radar;
 
+        if (detachedHead)
+        {
+            GameObject head = new GameObject("DetachedHead");
+            head.layer = GameLayers.PlayerRagdoll;
+            head.transform.SetParent(root.transform, false);
+            head.transform.localPosition = rig["spine.004"].position - root.transform.position + Vector3.up * 0.15f;
+            head.AddComponent<MeshFilter>().sharedMesh = BoxMesh("DetachedHeadMesh", new Vector3(0.25f, 0.3f, 0.25f), Vector3.zero);
+            head.AddComponent<MeshRenderer>().sharedMaterial = suit;
+            head.AddComponent<BoxCollider>().size = new Vector3(0.25f, 0.3f, 0.25f);
+            head.AddComponent<Rigidbody>().mass = 2f;
+            body.detachedHead = true;
+            body.detachedHeadObject = head.transform;
+        }
+
         GameObject grab = new GameObject("GrabBody");
         grab.layer = GameLayers.Props;
         grab.transform.SetParent(rig["spine.003"], false);
@@ -471,7 +486,7 @@ public static class GameLevel
 
     private static Item ItemType(StartOfRound round, int id, string itemName, bool twoHanded, bool scrap)
     {
-        Item item = new Item();
+        Item item = ScriptableObject.CreateInstance<Item>();
         item.name = itemName.Replace(' ', '_');
         item.itemId = id;
         item.itemName = itemName;
