@@ -33,29 +33,43 @@ public static class GameLevel
     private static Shader _lit;
     private static AudioMixerGroup _sfxGroup;
 
-    // The bone names of the player rig, parent first.
-    private static readonly string[][] RigBones =
+    // The bone names of the player rig, parent first, with each bone's offset from its parent.
+    private static readonly Bone[] RigBones =
     {
-        new[] { "spine", "metarig", "0", "0.95", "0" },
-        new[] { "spine.001", "spine", "0", "0.12", "0" },
-        new[] { "spine.002", "spine.001", "0", "0.12", "0" },
-        new[] { "spine.003", "spine.002", "0", "0.15", "0" },
-        new[] { "spine.004", "spine.003", "0", "0.2", "0" },
-        new[] { "shoulder.L", "spine.003", "-0.08", "0.12", "0" },
-        new[] { "arm.L_upper", "shoulder.L", "-0.12", "0", "0" },
-        new[] { "arm.L_lower", "arm.L_upper", "-0.28", "0", "0" },
-        new[] { "hand.L", "arm.L_lower", "-0.25", "0", "0" },
-        new[] { "shoulder.R", "spine.003", "0.08", "0.12", "0" },
-        new[] { "arm.R_upper", "shoulder.R", "0.12", "0", "0" },
-        new[] { "arm.R_lower", "arm.R_upper", "0.28", "0", "0" },
-        new[] { "hand.R", "arm.R_lower", "0.25", "0", "0" },
-        new[] { "thigh.L", "spine", "-0.1", "-0.05", "0" },
-        new[] { "shin.L", "thigh.L", "0", "-0.42", "0" },
-        new[] { "foot.L", "shin.L", "0", "-0.4", "0.05" },
-        new[] { "thigh.R", "spine", "0.1", "-0.05", "0" },
-        new[] { "shin.R", "thigh.R", "0", "-0.42", "0" },
-        new[] { "foot.R", "shin.R", "0", "-0.4", "0.05" },
+        new Bone("spine", "metarig", new Vector3(0f, 0.95f, 0f)),
+        new Bone("spine.001", "spine", new Vector3(0f, 0.12f, 0f)),
+        new Bone("spine.002", "spine.001", new Vector3(0f, 0.12f, 0f)),
+        new Bone("spine.003", "spine.002", new Vector3(0f, 0.15f, 0f)),
+        new Bone("spine.004", "spine.003", new Vector3(0f, 0.2f, 0f)),
+        new Bone("shoulder.L", "spine.003", new Vector3(-0.08f, 0.12f, 0f)),
+        new Bone("arm.L_upper", "shoulder.L", new Vector3(-0.12f, 0f, 0f)),
+        new Bone("arm.L_lower", "arm.L_upper", new Vector3(-0.28f, 0f, 0f)),
+        new Bone("hand.L", "arm.L_lower", new Vector3(-0.25f, 0f, 0f)),
+        new Bone("shoulder.R", "spine.003", new Vector3(0.08f, 0.12f, 0f)),
+        new Bone("arm.R_upper", "shoulder.R", new Vector3(0.12f, 0f, 0f)),
+        new Bone("arm.R_lower", "arm.R_upper", new Vector3(0.28f, 0f, 0f)),
+        new Bone("hand.R", "arm.R_lower", new Vector3(0.25f, 0f, 0f)),
+        new Bone("thigh.L", "spine", new Vector3(-0.1f, -0.05f, 0f)),
+        new Bone("shin.L", "thigh.L", new Vector3(0f, -0.42f, 0f)),
+        new Bone("foot.L", "shin.L", new Vector3(0f, -0.4f, 0.05f)),
+        new Bone("thigh.R", "spine", new Vector3(0.1f, -0.05f, 0f)),
+        new Bone("shin.R", "thigh.R", new Vector3(0f, -0.42f, 0f)),
+        new Bone("foot.R", "shin.R", new Vector3(0f, -0.4f, 0.05f)),
     };
+
+    private readonly struct Bone
+    {
+        public readonly string Name;
+        public readonly string Parent;
+        public readonly Vector3 Offset;
+
+        public Bone(string name, string parent, Vector3 offset)
+        {
+            Name = name;
+            Parent = parent;
+            Offset = offset;
+        }
+    }
 
     // The ragdoll's body parts in bodyParts order; index 5 is the chest, the part an enemy's jaw holds.
     private static readonly string[] RagdollParts =
@@ -75,8 +89,9 @@ public static class GameLevel
 
     /// <summary>
     /// Builds the level with <paramref name="playerCount"/> players (1 to 4) and returns its StartOfRound.
-    /// Call it before the NetworkManager starts (host or client), on every machine, so the scene network
-    /// objects match.
+    /// Call it on every machine after the NetworkManager exists (the GameNetworkManager joins its object)
+    /// and before it starts as host or client, so the scene network objects match; a second call first
+    /// clears the previous level.
     /// </summary>
     public static StartOfRound Build(int playerCount)
     {
@@ -376,11 +391,8 @@ public static class GameLevel
         bones["metarig"] = metarig.transform;
         for (int i = 0; i < RigBones.Length; i++)
         {
-            string[] bone = RigBones[i];
-            bones[bone[0]] = Child(bones[bone[1]], bone[0],
-                new Vector3(float.Parse(bone[2], System.Globalization.CultureInfo.InvariantCulture),
-                    float.Parse(bone[3], System.Globalization.CultureInfo.InvariantCulture),
-                    float.Parse(bone[4], System.Globalization.CultureInfo.InvariantCulture)));
+            Bone bone = RigBones[i];
+            bones[bone.Name] = Child(bones[bone.Parent], bone.Name, bone.Offset);
         }
         return bones;
     }
