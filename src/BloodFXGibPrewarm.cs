@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using GameNetcodeStuff;
+using HarmonyLib;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -116,6 +117,9 @@ namespace TelviVia.Experience.BloodFX
                 {
                     return;
                 }
+
+                // The code warm-up starts with the first pass that prepares gibs; later calls do nothing.
+                BloodFXGibCodeWarm.Install();
 
                 // Banking runs on every pass and reports only what it added, so a repeat pass with
                 // full banks reports zero additions.
@@ -260,7 +264,7 @@ namespace TelviVia.Experience.BloodFX
             // A null config entry counts as off. Gibs still prewarm when the local setting is off
             // but the current policy allows them.
             bool enabled = (BloodFXBootstrap.Enabled?.Value ?? false) &&
-                ((BloodFXBootstrap.GibDeathsEnabled?.Value ?? false) || BloodFXNet.Policy.GibAllowed);
+                (BloodFXGoreDeaths.Parse(BloodFXBootstrap.GoreDeaths?.Value) != BloodFXGoreDeathsMode.Off || BloodFXNet.Policy.GibAllowed);
             if (!enabled)
             {
                 return default;

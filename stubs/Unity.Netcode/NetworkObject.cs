@@ -19,6 +19,7 @@ namespace Unity.Netcode
             internal bool IsSpawned;
             internal bool IsSceneObject;
             internal VisibilityDelegate CheckObjectVisibility;
+            internal List<NetworkBehaviour> Behaviours;
         }
 
         private readonly SpawnState m_State = new SpawnState();
@@ -45,7 +46,7 @@ namespace Unity.Netcode
             set { State.CheckObjectVisibility = value; }
         }
 
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
+        internal NetworkManager NetworkManager => NetworkManager.Singleton;
 
         public ulong NetworkObjectId => State.NetworkObjectId;
 
@@ -53,14 +54,19 @@ namespace Unity.Netcode
 
         public bool IsSpawned => State.IsSpawned;
 
-        public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
+        internal bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
 
-        // The NetworkBehaviours this object carries, in hierarchy order; an RPC names its behaviour by
-        // the index in this list, the same on every machine.
+        // The NetworkBehaviours this object carries, in hierarchy order, as found when it spawned; an RPC
+        // names its behaviour by the index in this list, the same on every machine.
         internal List<NetworkBehaviour> ChildNetworkBehaviours
         {
             get
             {
+                if (m_State.Behaviours != null)
+                {
+                    return m_State.Behaviours;
+                }
+
                 var behaviours = new List<NetworkBehaviour>();
                 foreach (NetworkBehaviour behaviour in GetComponentsInChildren<NetworkBehaviour>(true))
                 {
@@ -92,11 +98,6 @@ namespace Unity.Netcode
         public void NetworkShow(ulong clientId)
         {
             RequireManager().SpawnManager.Show(this, clientId);
-        }
-
-        public void NetworkHide(ulong clientId)
-        {
-            RequireManager().SpawnManager.Hide(this, clientId);
         }
 
         public bool IsNetworkVisibleTo(ulong clientId)
