@@ -98,6 +98,14 @@ public class DressGirlAI : EnemyAI
         hauntingPlayer = PlayerAt(playerId);
     }
 
+    // Server: the girl haunts a player and chases it (state 1) on every machine.
+    public void ChasePlayerClientRpc(int playerId)
+    {
+        if (!RunClientRpc(nameof(ChasePlayerClientRpc), playerId)) return;
+        hauntingPlayer = PlayerAt(playerId);
+        SwitchToBehaviourState(1);
+    }
+
     // The haunted player's machine: touching the chasing girl kills the haunted player.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnCollideWithPlayer(Collider other)

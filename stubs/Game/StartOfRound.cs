@@ -186,9 +186,9 @@ public class StartOfRound : NetworkBehaviour
     private void SetLocalPlayer()
     {
         NetworkManager network = NetworkManager.Singleton;
-        if (network != null && network.IsClient && !network.IsServer && !network.IsConnectedClient)
+        if (network != null && !network.IsServer && !network.IsConnectedClient)
         {
-            // A joining client learns its slot when the host tells it.
+            // Not in a session yet, or a joining client: the slot comes when the host tells it.
             return;
         }
         ulong local = network != null ? network.LocalClientId : 0UL;
