@@ -184,8 +184,8 @@ internal static class BloodFXWoundBones
 
     /// <summary>
     /// SegmentSpan kept far enough from the segment's ends that a decal of decalWidth stays on the
-    /// segment. When the segment is too short for that, the middle of the span is used; with no
-    /// segment (length 0) the span is returned as it is.
+    /// segment. A segment too short for that, or no segment (length 0), keeps the whole span, so
+    /// repeated wounds still spread out.
     /// </summary>
     internal static void DrawSpan(int wound, float segmentLength, float decalWidth, out float low, out float high)
     {
@@ -197,10 +197,7 @@ internal static class BloodFXWoundBones
         float from = System.Math.Max(low, half);
         float to = System.Math.Min(high, 1f - half);
         if (from > to)
-        {
-            low = high = (low + high) * 0.5f;
             return;
-        }
 
         low = from;
         high = to;
