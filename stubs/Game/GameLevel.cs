@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.Audio;
 using UnityEngine.Rendering;
 
 public static class GameLevel
@@ -28,7 +29,9 @@ public static class GameLevel
     public static readonly Vector3 ShipPosition = new Vector3(0f, 0f, 14f);
     public static readonly Vector3 ShipSize = new Vector3(8f, 4f, 10f);
 
+    private static readonly List<Object> Built = new List<Object>();
     private static Shader _lit;
+    private static AudioMixerGroup _sfxGroup;
 
     // The bone names of the player rig, parent first.
     private static readonly string[][] RigBones =
@@ -77,8 +80,11 @@ public static class GameLevel
     public static StartOfRound Build(int playerCount)
     {
         playerCount = Mathf.Clamp(playerCount, 1, MaxPlayers);
+        Clear();
         GameLayers.Register();
         _lit = Shader.Find("HDRP/Lit");
+        _sfxGroup = new AudioMixerGroup();
+        _sfxGroup.name = "SFX";
         HoarderBugAI.grabbableObjectsInMap.Clear();
         HoarderBugAI.HoarderBugItems.Clear();
 
@@ -113,9 +119,18 @@ public static class GameLevel
         RoundManager manager = managerObject.AddComponent<RoundManager>();
         manager.spawnedScrapContainer = props.transform;
 
-        GameNetworkManager gameNetwork = NetworkManager.Singleton != null
-            ? NetworkManager.Singleton.gameObject.AddComponent<GameNetworkManager>()
-            : new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+        // The session holder sits next to the NetworkManager, as in the game.
+        GameNetworkManager gameNetwork;
+        if (NetworkManager.Singleton != null)
+        {
+            gameNetwork = NetworkManager.Singleton.gameObject.AddComponent<GameNetworkManager>();
+            Built.Add(gameNetwork);
+        }
+        else
+        {
+            gameNetwork = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+            Built.Add(gameNetwork.gameObject);
+        }
 
         // Suits and items.
         round.unlockablesList = new UnlockablesList();
@@ -154,15 +169,15 @@ public static class GameLevel
 
         // Scene items: a flashlight, a scrap bottle and a belt bag, in the room.
         Item flashlight = ItemType(round, 1, "Flashlight", false, false);
-        Item bottle = ItemType(round, 2, "Bottles", false, true);
+        Item bottle = ItemType(round, 2, "Mug", false, true);
         Item beltBag = ItemType(round, 3, "Belt bag", false, false);
         Item body = ItemType(round, 4, "Body", true, false);
         flashlight.spawnPrefab = ItemPrefab<GrabbableObject>("FlashlightItem", flashlight);
-        bottle.spawnPrefab = ItemPrefab<GrabbableObject>("BottleBin", bottle);
+        bottle.spawnPrefab = ItemPrefab<GrabbableObject>("MugItem", bottle);
         beltBag.spawnPrefab = ItemPrefab<BeltBagItem>("BeltBag", beltBag);
         body.spawnPrefab = null;
         SceneItem<GrabbableObject>("FlashlightItem", flashlight, ItemHashBase + 1, props.transform, new Vector3(3f, 0f, 3f));
-        SceneItem<GrabbableObject>("BottleBin", bottle, ItemHashBase + 2, props.transform, new Vector3(-3f, 0f, 3f));
+        SceneItem<GrabbableObject>("MugItem", bottle, ItemHashBase + 2, props.transform, new Vector3(-3f, 0f, 3f));
         SceneItem<BeltBagItem>("BeltBag", beltBag, ItemHashBase + 3, props.transform, new Vector3(0f, 0f, 4f));
 
         // The suit rack in the ship.
@@ -206,6 +221,19 @@ public static class GameLevel
         return round;
     }
 
+    /// <summary>Destroys what the last Build made (at the end of the frame, as Destroy does).</summary>
+    public static void Clear()
+    {
+        for (int i = 0; i < Built.Count; i++)
+        {
+            if (Built[i] != null)
+            {
+                Object.Destroy(Built[i]);
+            }
+        }
+        Built.Clear();
+    }
+
     // ---- room and ship ------------------------------------------------------------------------
 
     private static void BuildRoom(Transform parent)
@@ -245,7 +273,7 @@ public static class GameLevel
         GameObject speaker = new GameObject("Ship3DAudio");
         speaker.transform.SetParent(ship, false);
         speaker.transform.localPosition = new Vector3(0f, 3f, 0f);
-        audio = speaker.AddComponent<AudioSource>();
+        audio = Speaker(speaker);
     }
 
     private static SelectableLevel BuildLevel()
@@ -255,7 +283,8 @@ public static class GameLevel
         level.PlanetName = "41 Experimentation";
         GameObject mine = new GameObject("Landmine");
         mine.SetActive(false);
-        AudioSource mineAudio = mine.AddComponent<AudioSource>();
+        Built.Add(mine);
+        AudioSource mineAudio = Speaker(mine);
         mine.AddComponent<Landmine>().mineAudio = mineAudio;
         level.spawnableMapObjects = new[] { new SpawnableMapObject { prefabToSpawn = mine } };
         return level;
@@ -316,7 +345,7 @@ public static class GameLevel
         // Voice and footsteps.
         GameObject movement = new GameObject("Audios");
         movement.transform.SetParent(root.transform, false);
-        player.movementAudio = movement.AddComponent<AudioSource>();
+        player.movementAudio = Speaker(movement);
         player.footstepClips = new[] { Clip("Footstep1"), Clip("Footstep2"), Clip("Footstep3") };
 
         // Vanilla blood: pooled floor drops and body decals, all off.
@@ -381,6 +410,7 @@ public static class GameLevel
     {
         GameObject root = new GameObject(name);
         root.SetActive(false);
+        Built.Add(root);
         root.layer = GameLayers.PlayerRagdoll;
         DeadBodyInfo body = root.AddComponent<DeadBodyInfo>();
 
@@ -451,6 +481,11 @@ public static class GameLevel
         item.grabSFX = Clip(item.name + "Grab");
         item.dropSFX = Clip(item.name + "Drop");
         item.pocketSFX = Clip(item.name + "Pocket");
+        item.throwSFX = Clip(item.name + "Throw");
+        item.itemIcon = new Texture2D(64, 64);
+        item.itemIcon.name = item.name + "Icon";
+        item.grabAnim = twoHanded ? "HoldLung" : "HoldOneHanded";
+        item.positionOffset = new Vector3(0f, 0.05f, 0.1f);
         round.allItemsList.itemsList.Add(item);
         return item;
     }
@@ -459,6 +494,7 @@ public static class GameLevel
     {
         GameObject prefab = ItemObject<T>(name, item);
         prefab.SetActive(false);
+        Built.Add(prefab);
         return prefab;
     }
 
@@ -482,7 +518,7 @@ public static class GameLevel
         MeshRenderer renderer = go.AddComponent<MeshRenderer>();
         renderer.sharedMaterial = Mat(item.name + "Mat");
         go.AddComponent<MeshFilter>().sharedMesh = BoxMesh(item.name + "Mesh", new Vector3(0.3f, 0.3f, 0.3f), Vector3.zero);
-        go.AddComponent<AudioSource>();
+        Speaker(go);
         T grabbable = go.AddComponent<T>();
         grabbable.itemProperties = item;
         grabbable.mainObjectRenderer = renderer;
@@ -511,6 +547,7 @@ public static class GameLevel
         GameObject go = new GameObject(name);
         go.SetActive(false);
         roots.Add(go);
+        Built.Add(go);
         return go;
     }
 
@@ -545,6 +582,13 @@ public static class GameLevel
         Material material = new Material(_lit);
         material.name = name;
         return material;
+    }
+
+    private static AudioSource Speaker(GameObject go)
+    {
+        AudioSource source = go.AddComponent<AudioSource>();
+        source.outputAudioMixerGroup = _sfxGroup;
+        return source;
     }
 
     private static AudioClip Clip(string name)
