@@ -20,12 +20,17 @@ namespace BloodFX.Example
             "kill P CAUSE [ANIMATION] | enemy-kill jester|ghostgirl|dog|giant|bloom P | dog-carry | dog-drop |\n" +
             "walk P STEPS | suit P ID | round-start | ship-leave | revive | end-round | disconnect |\n" +
             "pickup P ITEM | drop P | bag ITEM | set \"SECTION\" \"KEY\" VALUE |\n" +
-            "api-gib P SOURCE KIND | api-corpse P KIND | creature-bleed X Y Z | creature-stream KEY X Y Z | creature-stream-end KEY |\n" +
-            "creature-wound KEY X Y Z | creature-wound-end KEY | creature-slash X Y Z | creature-mark X Y Z | impact-splatter X Y Z |\n" +
-            "creature-prewarm | finisher P | finisher-end | signal | status";
+            "api-gib P SOURCE KIND | api-corpse P KIND | creature-bleed KEY X Y Z [CONTACTS] |\n" +
+            "creature-stream KEY X Y Z [CREATURE] | creature-wound KEY X Y Z [CREATURE] | creature-pulse stream|wound KEY [INTENSITY] |\n" +
+            "creature-stream-end KEY | creature-wound-end KEY | creature-slash KEY X Y Z | creature-mark KEY X Y Z |\n" +
+            "impact-splatter KEY X Y Z NX NY NZ | creature-prewarm | finisher P | finisher-end | signal plain|gib|tint|throw|off | status";
 
         private readonly ExampleHost _host;
         private readonly List<string> _signals = new List<string>();
+        private readonly List<Action> _unsubscribe = new List<Action>();
+
+        /// <summary>The blood colour the example's modded creature bleeds.</summary>
+        private static readonly Color CreatureTint = new Color(0.2f, 0.6f, 0.1f, 1f);
 
         public Commands(ExampleHost host)
         {
@@ -95,44 +100,55 @@ namespace BloodFX.Example
                         Int(a, 1), a[2], Player(a, 1).transform.position, Vector3.up, Vector3.down * 20f));
                     break;
                 case "creature-bleed":
-                    Console.WriteLine("PlayCreatureBleed: " + BloodFXCreatureBlood.PlayCreatureBleed(1, Vec(a, 1), Vector3.up, Color.red, 3, 1f));
+                    Console.WriteLine($"IsAvailable: {BloodFXCreatureBlood.IsAvailable}, PlayCreatureBleed: " + BloodFXCreatureBlood.PlayCreatureBleed(
+                        Int(a, 1), Vec(a, 2), Vector3.up, CreatureTint, a.Count > 5 ? Int(a, 5) : 3, 1f));
                     break;
                 case "creature-stream":
+                    Transform streamSource = Creature(a, 5, a[1], Vec(a, 2)).transform;
                     Console.WriteLine("BeginCreatureStream: " + BloodFXCreatureBlood.BeginCreatureStream(
-                        Int(a, 1), Marker("Creature" + a[1], Vec(a, 2)).transform, Pose(Vec(a, 2)), 1f, "example"));
-                    BloodFXCreatureBlood.PulseCreatureStream(Int(a, 1), 1f);
+                        Int(a, 1), streamSource, Follow(streamSource), 1f, "example", CreatureTint));
                     break;
-                case "creature-stream-end": BloodFXCreatureBlood.EndCreatureStream(Int(a, 1), "example"); break;
                 case "creature-wound":
                     Console.WriteLine("BeginCreatureWound: " + BloodFXCreatureBlood.BeginCreatureWound(
-                        Int(a, 1), Marker("Wound" + a[1], Vec(a, 2)).transform, Vector3.zero, Vector3.up, Color.red, 1f, "example"));
-                    BloodFXCreatureBlood.PulseCreatureWound(Int(a, 1), 1f, Vector3.right);
+                        Int(a, 1), Creature(a, 5, a[1], Vec(a, 2)).transform, Vector3.up * 0.5f, Vector3.forward, CreatureTint, 1f, "example"));
                     break;
+                case "creature-pulse":
+                    float intensity = a.Count > 3 ? Float(a, 3) : 1f;
+                    if (a[1] == "wound")
+                    {
+                        BloodFXCreatureBlood.PulseCreatureWound(Int(a, 2), intensity, Vector3.right);
+                    }
+                    else
+                    {
+                        BloodFXCreatureBlood.PulseCreatureStream(Int(a, 2), intensity);
+                    }
+                    break;
+                case "creature-stream-end": BloodFXCreatureBlood.EndCreatureStream(Int(a, 1), "example"); break;
                 case "creature-wound-end": BloodFXCreatureBlood.EndCreatureWound(Int(a, 1), "example"); break;
                 case "creature-slash":
-                    Console.WriteLine("PlayCreatureSlash: " + BloodFXCreatureBlood.PlayCreatureSlash(2, Vec(a, 1), Vector3.forward, Color.red, 1f));
+                    Console.WriteLine("PlayCreatureSlash: " + BloodFXCreatureBlood.PlayCreatureSlash(Int(a, 1), Vec(a, 2), Vector3.forward, CreatureTint, 1f));
                     break;
                 case "creature-mark":
+                    Transform body = Creature(a, 5, a[1], Vec(a, 2)).transform;
                     Console.WriteLine("PlaceCreatureBodyMark: " + (BloodFXCreatureBlood.PlaceCreatureBodyMark(
-                        3, Marker("Creature", Vec(a, 1)).transform, Vec(a, 1), Vector3.up, Color.red, 1f, "example") != null));
+                        Int(a, 1), body, body.position + Vector3.up * 0.5f, Vector3.forward, CreatureTint, 1f, "example") != null));
                     break;
                 case "impact-splatter":
-                    Console.WriteLine("PlayImpactSplatter: " + BloodFXCreatureBlood.PlayImpactSplatter(4, Vec(a, 1), Vector3.back, Vector3.forward * 10f, 1f));
+                    Console.WriteLine("PlayImpactSplatter: " + BloodFXCreatureBlood.PlayImpactSplatter(
+                        Int(a, 1), Vec(a, 2), Vec(a, 5), Vec(a, 5) * -10f, 1f));
                     break;
                 case "creature-prewarm":
-                    Console.WriteLine("PrewarmCreatureBlood: " + BloodFXCreatureBlood.PrewarmCreatureBlood());
+                    Console.WriteLine($"PrewarmCreatureBlood: {BloodFXCreatureBlood.PrewarmCreatureBlood()}, " +
+                        $"IsCreatureBloodPrewarmed: {BloodFXCreatureBlood.IsCreatureBloodPrewarmed()}");
                     break;
                 case "finisher":
                     PlayerControllerB victim = Player(a, 1);
                     Console.WriteLine("BeginFinisherGore: " + (BloodFXDirector.FinisherGoreReady &&
-                        BloodFXDirector.BeginFinisherGore(7, victim.transform, Pose(victim.transform.position + Vector3.up),
+                        BloodFXDirector.BeginFinisherGore(7, victim.transform, Follow(victim.transform),
                         new BloodFXFinisherTargets(victim, victim.transform, 0), 1f, "example")));
                     break;
                 case "finisher-end": BloodFXDirector.EndFinisherGore(7, "example"); break;
-                case "signal":
-                    BloodFXGoreSignal.SubscribeWithGibFlag((origin, direction, weight, gib) =>
-                        _signals.Add($"gore at {origin} weight {weight:F2} gib={gib}"));
-                    break;
+                case "signal": Signal(a[1]); break;
                 case "status": Console.WriteLine(Status()); break;
                 default: Console.WriteLine("unknown command; commands:\n" + Help); break;
             }
@@ -185,18 +201,58 @@ namespace BloodFX.Example
             return () => Time.time >= end;
         }
 
-        private static BloodFXWoundPose Pose(Vector3 origin) => (out Vector3 point, out Vector3 direction) =>
+        /// <summary>The pose a mod hands over: a point above the transform, lost once it is destroyed.</summary>
+        private static BloodFXWoundPose Follow(Transform source) => (out Vector3 point, out Vector3 direction) =>
         {
-            point = origin;
+            point = source != null ? source.position + Vector3.up : Vector3.zero;
             direction = Vector3.up;
-            return true;
+            return source != null;
         };
 
-        private static GameObject Marker(string name, Vector3 position)
+        /// <summary>A modded creature: the named object (default "Creature" + key), placed at the position.</summary>
+        private static GameObject Creature(List<string> a, int nameIndex, string key, Vector3 position)
         {
-            GameObject marker = GameObject.Find(name) ?? new GameObject(name);
-            marker.transform.position = position;
-            return marker;
+            string name = a.Count > nameIndex ? a[nameIndex] : "Creature" + key;
+            GameObject creature = GameObject.Find(name) ?? new GameObject(name);
+            creature.transform.position = position;
+            return creature;
+        }
+
+        /// <summary>Subscribes one gore signal listener of a kind, or unsubscribes every one ("off").</summary>
+        private void Signal(string kind)
+        {
+            switch (kind)
+            {
+                case "plain":
+                    Action<Vector3, Vector3, float> plain = (origin, direction, weight) =>
+                        _signals.Add($"plain at {origin} dir {direction} weight {weight:F2}");
+                    BloodFXGoreSignal.Subscribe(plain);
+                    _unsubscribe.Add(() => BloodFXGoreSignal.Unsubscribe(plain));
+                    break;
+                case "gib":
+                    Action<Vector3, Vector3, float, bool> gib = (origin, direction, weight, isGib) =>
+                        _signals.Add($"gib at {origin} dir {direction} weight {weight:F2} gib={isGib}");
+                    BloodFXGoreSignal.SubscribeWithGibFlag(gib);
+                    _unsubscribe.Add(() => BloodFXGoreSignal.UnsubscribeWithGibFlag(gib));
+                    break;
+                case "tint":
+                    Action<Vector3, Vector3, float, bool, Color> tint = (origin, direction, weight, isGib, color) =>
+                        _signals.Add($"tint at {origin} dir {direction} weight {weight:F2} gib={isGib} tint={color}");
+                    BloodFXGoreSignal.SubscribeWithTint(tint);
+                    _unsubscribe.Add(() => BloodFXGoreSignal.UnsubscribeWithTint(tint));
+                    break;
+                case "throw":
+                    Action<Vector3, Vector3, float> faulty = (origin, direction, weight) =>
+                        throw new InvalidOperationException("example listener fault");
+                    BloodFXGoreSignal.Subscribe(faulty);
+                    _unsubscribe.Add(() => BloodFXGoreSignal.Unsubscribe(faulty));
+                    break;
+                case "off":
+                    _unsubscribe.ForEach(unsubscribe => unsubscribe());
+                    _unsubscribe.Clear();
+                    break;
+                default: Console.WriteLine("unknown signal kind " + kind); break;
+            }
         }
 
         private PlayerControllerB Player(List<string> a, int index) => Round.allPlayerScripts[Int(a, index)];
