@@ -64,7 +64,7 @@ namespace BloodFX.Tests
         }
 
         [Fact]
-        public void StreamsKeepTheirCapsNearerReplaceFartherAndFollowTheirPose()
+        public void StreamsKeepTheirCapsNearerReplaceFartherAndFollowTheirSource()
         {
             string output = Started.Run(
                 Debug(true),
@@ -80,8 +80,10 @@ namespace BloodFX.Tests
             Started.Run("frames 2");
             bool followed = Object.FindObjectsOfType<BloodFXCreatureStream>()
                 .Any(s => (s.transform.position - new Vector3(2f, 2f, 3f)).sqrMagnitude < 0.01f);
-            Started.Run(
-                "creature-stream-end 121", "creature-stream-end 122", "creature-stream-end 125",
+            Object.Destroy(GameObject.Find("Creature125"));
+            output += Started.Run(
+                "frames 2",
+                "creature-stream-end 121", "creature-stream-end 122",
                 Set(Section, "Max Streams Per Creature", "6"),
                 Set(Section, "Max Streams Total", "12"),
                 Debug(false));
@@ -93,6 +95,7 @@ namespace BloodFX.Tests
             Assert.Contains("creature stream END key=124 label='example' beats=0 decals=0 reason=evicted (far).", output);
             Assert.Contains("creature stream REFUSED key=126 label='example' reason=GlobalCap", output);
             Assert.True(followed);
+            Assert.Contains("creature stream END key=125 label='example' beats=0 decals=0 reason=source destroyed.", output);
         }
 
         [Fact]

@@ -19,7 +19,7 @@ namespace BloodFX.Tests
         }
 
         [Fact]
-        public void DoorsPrewarmIsCancelledByARoundClearAndRunsAtTheNextDoors()
+        public void ApiPrewarmIsCancelledByARoundClearAndTheDoorsRunItAgain()
         {
             // Creature blood off at start: Awake has nothing to warm.
             string root = Path.Combine(Path.GetTempPath(), "bloodfx-prewarm-" + System.Guid.NewGuid().ToString("N"));
@@ -31,15 +31,17 @@ namespace BloodFX.Tests
                 "creature-prewarm",
                 "set \"7 - Creature Blood\" \"Creature Streams Enabled\" true",
                 "set \"5 - Blood On Bodies\" \"Max Blood On Each Creature\" 10",
-                "round-start",
+                "creature-prewarm",
                 "revive",
-                "frames 10",
                 "round-start",
                 "frames 10",
                 "creature-prewarm");
 
             Assert.DoesNotContain("Creature blood prewarm (awake)", output);
+            // Nothing wanted yet: done. Then the API's run, still going, is cancelled by the round clear.
+            Assert.Contains("PrewarmCreatureBlood: True, IsCreatureBloodPrewarmed: False", output);
             Assert.Contains("creature blood prewarm stopped: the round was cleared.", output);
+            Assert.DoesNotContain("Creature blood prewarm (api)", output);
             Assert.Contains("Creature blood prewarm (doors): wound=1 splash=1 slash=4 body=1 over 4 frame(s)", output);
             Assert.Equal(2, output.Split("PrewarmCreatureBlood: True, IsCreatureBloodPrewarmed: True").Length - 1);
         }
