@@ -113,14 +113,14 @@ namespace BloodFX.Example
                         Int(a, 1), Creature(a, 5, a[1], Vec(a, 2)).transform, Vector3.up * 0.5f, Vector3.forward, CreatureTint, 1f, "example"));
                     break;
                 case "creature-pulse":
-                    float intensity = a.Count > 3 ? Float(a, 3) : 1f;
+                    float pulseIntensity = a.Count > 3 ? Float(a, 3) : 1f;
                     if (a[1] == "wound")
                     {
-                        BloodFXCreatureBlood.PulseCreatureWound(Int(a, 2), intensity, Vector3.right);
+                        BloodFXCreatureBlood.PulseCreatureWound(Int(a, 2), pulseIntensity, Vector3.right);
                     }
                     else
                     {
-                        BloodFXCreatureBlood.PulseCreatureStream(Int(a, 2), intensity);
+                        BloodFXCreatureBlood.PulseCreatureStream(Int(a, 2), pulseIntensity);
                     }
                     break;
                 case "creature-stream-end": BloodFXCreatureBlood.EndCreatureStream(Int(a, 1), "example"); break;
@@ -129,9 +129,9 @@ namespace BloodFX.Example
                     Console.WriteLine("PlayCreatureSlash: " + BloodFXCreatureBlood.PlayCreatureSlash(Int(a, 1), Vec(a, 2), Vector3.forward, CreatureTint, 1f));
                     break;
                 case "creature-mark":
-                    Transform body = Creature(a, 5, a[1], Vec(a, 2)).transform;
+                    Transform creatureBody = Creature(a, 5, a[1], Vec(a, 2)).transform;
                     Console.WriteLine("PlaceCreatureBodyMark: " + (BloodFXCreatureBlood.PlaceCreatureBodyMark(
-                        Int(a, 1), body, body.position + Vector3.up * 0.5f, Vector3.forward, CreatureTint, 1f, "example") != null));
+                        Int(a, 1), creatureBody, creatureBody.position + Vector3.up * 0.5f, Vector3.forward, CreatureTint, 1f, "example") != null));
                     break;
                 case "impact-splatter":
                     Console.WriteLine("PlayImpactSplatter: " + BloodFXCreatureBlood.PlayImpactSplatter(
