@@ -169,7 +169,11 @@ namespace BloodFX.Example
             switch (enemy)
             {
                 case "jester": Object.FindObjectOfType<JesterAI>().KillPlayerClientRpc(id); break;
-                case "ghostgirl": Object.FindObjectOfType<DressGirlAI>().OnCollideWithPlayer(player.GetComponent<Collider>()); break;
+                case "ghostgirl":
+                    DressGirlAI girl = Object.FindObjectOfType<DressGirlAI>();
+                    girl.ChasePlayerClientRpc(id);
+                    girl.OnCollideWithPlayer(player.GetComponent<Collider>());
+                    break;
                 case "dog": Object.FindObjectOfType<MouthDogAI>().KillPlayerClientRpc(id); break;
                 case "giant": Object.FindObjectOfType<ForestGiantAI>().GrabPlayerServerRpc(id); break;
                 case "bloom":
