@@ -97,15 +97,27 @@ namespace BloodFX.Tests
                 }
             };
             client.BeginOutputReadLine();
-            int clients = _host.Network.ConnectedClientsIds.Count;
-            ExampleHost.Until(() => _host.Network.ConnectedClientsIds.Count > clients, 30f);
+            // The new client is the id that was not there before (one that left may go meanwhile).
+            var before = new List<ulong>(_host.Network.ConnectedClientsIds);
+            ulong joined = 0;
+            ExampleHost.Until(() =>
+            {
+                foreach (ulong id in _host.Network.ConnectedClientsIds)
+                {
+                    if (!before.Contains(id))
+                    {
+                        joined = id;
+                        return true;
+                    }
+                }
+                return false;
+            }, 30f);
             foreach (string line in clientLines)
             {
                 client.StandardInput.WriteLine(line);
             }
             client.StandardInput.Close();
-            IReadOnlyList<ulong> ids = _host.Network.ConnectedClientsIds;
-            onJoined(ids[ids.Count - 1]);
+            onJoined(joined);
             ExampleHost.Until(() => client.HasExited, 60f);
             client.WaitForExit();
             lock (output)
