@@ -145,7 +145,7 @@ namespace BloodFX.Example
             text.Append($"status t={Time.time:F1}s: worldDecals={BloodFXDecalRegistry.WorldCount} pools={BloodFXDecalRegistry.PoolCount}");
             foreach (PlayerControllerB player in Round.allPlayerScripts)
             {
-                text.Append($" bodyDecals[{player.playerClientId}]={BloodFXDecalRegistry.BodyCount((int)player.playerClientId)}");
+                text.Append($" bodyDecals[{player.playerClientId}]={BloodFXDecalRegistry.BodyCount(player.GetInstanceID())}");
                 text.Append(player.isPlayerDead ? $"(dead, corpse={(player.deadBody != null ? "yes" : "no")})" : $"(hp {player.health})");
             }
             text.Append($" gibPieces={BloodFXGibPieces.LiveCount}");

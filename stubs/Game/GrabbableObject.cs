@@ -92,7 +92,6 @@ public class GrabbableObject : NetworkBehaviour
         hasHitGround = false;
         fallTime = 1f;
         GrabItem();
-        EquipItem();
     }
 
     public virtual void GrabItem()

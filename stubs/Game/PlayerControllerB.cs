@@ -515,6 +515,7 @@ namespace GameNetcodeStuff
             }
             TakeItem(item, slot);
             item.GrabItemOnClient();
+            item.EquipItem();
             NetworkObject networkObject = item.NetworkObject;
             if (networkObject != null && networkObject.IsSpawned)
             {
