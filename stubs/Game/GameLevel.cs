@@ -29,32 +29,47 @@ public static class GameLevel
     public static readonly Vector3 ShipPosition = new Vector3(0f, 0f, 14f);
     public static readonly Vector3 ShipSize = new Vector3(8f, 4f, 10f);
 
+    private static readonly List<Object> Built = new List<Object>();
     private static Shader _lit;
     private static AudioMixerGroup _sfxGroup;
 
-    // The bone names of the player rig, parent first.
-    private static readonly string[][] RigBones =
+    // The bone names of the player rig, parent first, with each bone's offset from its parent.
+    private static readonly Bone[] RigBones =
     {
-        new[] { "spine", "metarig", "0", "0.95", "0" },
-        new[] { "spine.001", "spine", "0", "0.12", "0" },
-        new[] { "spine.002", "spine.001", "0", "0.12", "0" },
-        new[] { "spine.003", "spine.002", "0", "0.15", "0" },
-        new[] { "spine.004", "spine.003", "0", "0.2", "0" },
-        new[] { "shoulder.L", "spine.003", "-0.08", "0.12", "0" },
-        new[] { "arm.L_upper", "shoulder.L", "-0.12", "0", "0" },
-        new[] { "arm.L_lower", "arm.L_upper", "-0.28", "0", "0" },
-        new[] { "hand.L", "arm.L_lower", "-0.25", "0", "0" },
-        new[] { "shoulder.R", "spine.003", "0.08", "0.12", "0" },
-        new[] { "arm.R_upper", "shoulder.R", "0.12", "0", "0" },
-        new[] { "arm.R_lower", "arm.R_upper", "0.28", "0", "0" },
-        new[] { "hand.R", "arm.R_lower", "0.25", "0", "0" },
-        new[] { "thigh.L", "spine", "-0.1", "-0.05", "0" },
-        new[] { "shin.L", "thigh.L", "0", "-0.42", "0" },
-        new[] { "foot.L", "shin.L", "0", "-0.4", "0.05" },
-        new[] { "thigh.R", "spine", "0.1", "-0.05", "0" },
-        new[] { "shin.R", "thigh.R", "0", "-0.42", "0" },
-        new[] { "foot.R", "shin.R", "0", "-0.4", "0.05" },
+        new Bone("spine", "metarig", new Vector3(0f, 0.95f, 0f)),
+        new Bone("spine.001", "spine", new Vector3(0f, 0.12f, 0f)),
+        new Bone("spine.002", "spine.001", new Vector3(0f, 0.12f, 0f)),
+        new Bone("spine.003", "spine.002", new Vector3(0f, 0.15f, 0f)),
+        new Bone("spine.004", "spine.003", new Vector3(0f, 0.2f, 0f)),
+        new Bone("shoulder.L", "spine.003", new Vector3(-0.08f, 0.12f, 0f)),
+        new Bone("arm.L_upper", "shoulder.L", new Vector3(-0.12f, 0f, 0f)),
+        new Bone("arm.L_lower", "arm.L_upper", new Vector3(-0.28f, 0f, 0f)),
+        new Bone("hand.L", "arm.L_lower", new Vector3(-0.25f, 0f, 0f)),
+        new Bone("shoulder.R", "spine.003", new Vector3(0.08f, 0.12f, 0f)),
+        new Bone("arm.R_upper", "shoulder.R", new Vector3(0.12f, 0f, 0f)),
+        new Bone("arm.R_lower", "arm.R_upper", new Vector3(0.28f, 0f, 0f)),
+        new Bone("hand.R", "arm.R_lower", new Vector3(0.25f, 0f, 0f)),
+        new Bone("thigh.L", "spine", new Vector3(-0.1f, -0.05f, 0f)),
+        new Bone("shin.L", "thigh.L", new Vector3(0f, -0.42f, 0f)),
+        new Bone("foot.L", "shin.L", new Vector3(0f, -0.4f, 0.05f)),
+        new Bone("thigh.R", "spine", new Vector3(0.1f, -0.05f, 0f)),
+        new Bone("shin.R", "thigh.R", new Vector3(0f, -0.42f, 0f)),
+        new Bone("foot.R", "shin.R", new Vector3(0f, -0.4f, 0.05f)),
     };
+
+    private readonly struct Bone
+    {
+        public readonly string Name;
+        public readonly string Parent;
+        public readonly Vector3 Offset;
+
+        public Bone(string name, string parent, Vector3 offset)
+        {
+            Name = name;
+            Parent = parent;
+            Offset = offset;
+        }
+    }
 
     // The ragdoll's body parts in bodyParts order; index 5 is the chest, the part an enemy's jaw holds.
     private static readonly string[] RagdollParts =
@@ -63,22 +78,25 @@ public static class GameLevel
         "spine.003", "spine", "thigh.L", "shin.L", "thigh.R", "shin.R",
     };
 
-    // The ragdoll prefabs by deathAnimation index.
+    // The ragdoll prefabs by deathAnimation index; the last one's head comes off as its own object.
     public static readonly string[] RagdollNames =
     {
         "PlayerRagdoll", "PlayerRagdollHeadBurst", "PlayerRagdollHeadGone", "PlayerRagdollSlicedInHalf",
+        "PlayerRagdollDetachedHead",
     };
 
     public static readonly string[] SuitNames = { "Orange suit", "Green suit", "Hazard suit" };
 
     /// <summary>
     /// Builds the level with <paramref name="playerCount"/> players (1 to 4) and returns its StartOfRound.
-    /// Call it before the NetworkManager starts (host or client), on every machine, so the scene network
-    /// objects match.
+    /// Call it on every machine after the NetworkManager exists (the GameNetworkManager joins its object)
+    /// and before it starts as host or client, so the scene network objects match; a second call first
+    /// clears the previous level.
     /// </summary>
     public static StartOfRound Build(int playerCount)
     {
         playerCount = Mathf.Clamp(playerCount, 1, MaxPlayers);
+        Clear();
         GameLayers.Register();
         _lit = Shader.Find("HDRP/Lit");
         _sfxGroup = new AudioMixerGroup();
@@ -117,12 +135,21 @@ public static class GameLevel
         RoundManager manager = managerObject.AddComponent<RoundManager>();
         manager.spawnedScrapContainer = props.transform;
 
-        GameNetworkManager gameNetwork = NetworkManager.Singleton != null
-            ? NetworkManager.Singleton.gameObject.AddComponent<GameNetworkManager>()
-            : new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+        // The session holder sits next to the NetworkManager, as in the game.
+        GameNetworkManager gameNetwork;
+        if (NetworkManager.Singleton != null)
+        {
+            gameNetwork = NetworkManager.Singleton.gameObject.AddComponent<GameNetworkManager>();
+            Built.Add(gameNetwork);
+        }
+        else
+        {
+            gameNetwork = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+            Built.Add(gameNetwork.gameObject);
+        }
 
         // Suits and items.
-        round.unlockablesList = new UnlockablesList();
+        round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
         for (int i = 0; i < SuitNames.Length; i++)
         {
             round.unlockablesList.unlockables.Add(new UnlockableItem
@@ -131,12 +158,12 @@ public static class GameLevel
                 suitMaterial = Mat(SuitNames[i].Replace(' ', '_')),
             });
         }
-        round.allItemsList = new AllItemsList();
+        round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
 
         // The ragdoll prefabs: inactive templates.
         for (int i = 0; i < RagdollNames.Length; i++)
         {
-            round.playerRagdolls.Add(BuildRagdoll(RagdollNames[i], round));
+            round.playerRagdolls.Add(BuildRagdoll(RagdollNames[i], round, i == RagdollNames.Length - 1));
         }
 
         // Players.
@@ -210,6 +237,19 @@ public static class GameLevel
         return round;
     }
 
+    /// <summary>Destroys what the last Build made (at the end of the frame, as Destroy does).</summary>
+    public static void Clear()
+    {
+        for (int i = 0; i < Built.Count; i++)
+        {
+            if (Built[i] != null)
+            {
+                Object.Destroy(Built[i]);
+            }
+        }
+        Built.Clear();
+    }
+
     // ---- room and ship ------------------------------------------------------------------------
 
     private static void BuildRoom(Transform parent)
@@ -254,11 +294,12 @@ public static class GameLevel
 
     private static SelectableLevel BuildLevel()
     {
-        SelectableLevel level = new SelectableLevel();
+        SelectableLevel level = ScriptableObject.CreateInstance<SelectableLevel>();
         level.name = "ExperimentationLevel";
         level.PlanetName = "41 Experimentation";
         GameObject mine = new GameObject("Landmine");
         mine.SetActive(false);
+        Built.Add(mine);
         AudioSource mineAudio = Speaker(mine);
         mine.AddComponent<Landmine>().mineAudio = mineAudio;
         level.spawnableMapObjects = new[] { new SpawnableMapObject { prefabToSpawn = mine } };
@@ -350,11 +391,8 @@ public static class GameLevel
         bones["metarig"] = metarig.transform;
         for (int i = 0; i < RigBones.Length; i++)
         {
-            string[] bone = RigBones[i];
-            bones[bone[0]] = Child(bones[bone[1]], bone[0],
-                new Vector3(float.Parse(bone[2], System.Globalization.CultureInfo.InvariantCulture),
-                    float.Parse(bone[3], System.Globalization.CultureInfo.InvariantCulture),
-                    float.Parse(bone[4], System.Globalization.CultureInfo.InvariantCulture)));
+            Bone bone = RigBones[i];
+            bones[bone.Name] = Child(bones[bone.Parent], bone.Name, bone.Offset);
         }
         return bones;
     }
@@ -381,10 +419,11 @@ public static class GameLevel
 
     // ---- ragdolls -----------------------------------------------------------------------------
 
-    private static GameObject BuildRagdoll(string name, StartOfRound round)
+    private static GameObject BuildRagdoll(string name, StartOfRound round, bool detachedHead)
     {
         GameObject root = new GameObject(name);
         root.SetActive(false);
+        Built.Add(root);
         root.layer = GameLayers.PlayerRagdoll;
         DeadBodyInfo body = root.AddComponent<DeadBodyInfo>();
 
@@ -430,6 +469,20 @@ public static class GameLevel
         radar.SetActive(false);
         body.radarDot = radar;
 
+        if (detachedHead)
+        {
+            GameObject head = new GameObject("DetachedHead");
+            head.layer = GameLayers.PlayerRagdoll;
+            head.transform.SetParent(root.transform, false);
+            head.transform.localPosition = rig["spine.004"].position - root.transform.position + Vector3.up * 0.15f;
+            head.AddComponent<MeshFilter>().sharedMesh = BoxMesh("DetachedHeadMesh", new Vector3(0.25f, 0.3f, 0.25f), Vector3.zero);
+            head.AddComponent<MeshRenderer>().sharedMaterial = suit;
+            head.AddComponent<BoxCollider>().size = new Vector3(0.25f, 0.3f, 0.25f);
+            head.AddComponent<Rigidbody>().mass = 2f;
+            body.detachedHead = true;
+            body.detachedHeadObject = head.transform;
+        }
+
         GameObject grab = new GameObject("GrabBody");
         grab.layer = GameLayers.Props;
         grab.transform.SetParent(rig["spine.003"], false);
@@ -445,7 +498,7 @@ public static class GameLevel
 
     private static Item ItemType(StartOfRound round, int id, string itemName, bool twoHanded, bool scrap)
     {
-        Item item = new Item();
+        Item item = ScriptableObject.CreateInstance<Item>();
         item.name = itemName.Replace(' ', '_');
         item.itemId = id;
         item.itemName = itemName;
@@ -468,6 +521,7 @@ public static class GameLevel
     {
         GameObject prefab = ItemObject<T>(name, item);
         prefab.SetActive(false);
+        Built.Add(prefab);
         return prefab;
     }
 
@@ -520,6 +574,7 @@ public static class GameLevel
         GameObject go = new GameObject(name);
         go.SetActive(false);
         roots.Add(go);
+        Built.Add(go);
         return go;
     }
 
