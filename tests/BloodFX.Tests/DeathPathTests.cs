@@ -17,7 +17,7 @@ namespace BloodFX.Tests
             Started.Run("revive", "seconds 1");
 
             Assert.Contains("(dead, corpse=yes)", client);
-            Assert.Contains("bodyDecals[1]=0(dead, corpse=yes)", host);
+            Assert.Contains("bodyDecals[1]=1(dead, corpse=yes)", host);
             Assert.Contains("pools=1", host);
         }
     }
