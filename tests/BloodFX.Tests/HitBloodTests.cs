@@ -17,12 +17,14 @@ namespace BloodFX.Tests
             try
             {
                 string output = Started.Run("revive", DebugOn, "damage 0 20", "frames 40", "damage 1 20", "frames 40",
-                    "damage 1 10", "damage 0 0", "status");
+                    "damage 1 10", "damage 0 0", "frames 1", "status");
 
                 Assert.Contains("hit player='Player #0' dmg=20 tier=Medium dirKnown=y path=owner burst=y.", output);
                 Assert.Contains("hit player='Player #1' dmg=10 tier=Small dirKnown=y path=owner burst=y.", output);
                 Assert.DoesNotContain("dmg=0", output);
                 Assert.Equal(3, Count(output, "splatter tier="));
+                Assert.True(Playing("BloodBurst") > 0);
+                Assert.True(Playing("BloodSpray") > 0);
                 Assert.True(World(output) > 0);
                 Assert.Equal(1, Body(output, 0));
                 Assert.Equal(2, Body(output, 1));
@@ -127,11 +129,11 @@ namespace BloodFX.Tests
             try
             {
                 Started.Run("revive", "seconds 6", "damage 1 20", "frames 1");
-                int plain = BurstParticles();
+                int plain = Playing("BloodBurst");
                 Started.Run(Set("1 - General", "Blood Amount", 2), "seconds 6", "damage 1 20", "frames 1");
 
                 Assert.True(plain > 0);
-                Assert.Equal(2 * plain, BurstParticles());
+                Assert.Equal(2 * plain, Playing("BloodBurst"));
             }
             finally
             {
@@ -165,8 +167,9 @@ namespace BloodFX.Tests
             }
         }
 
-        private static int BurstParticles() => Object.FindObjectsOfType<ParticleSystem>()
-            .Where(system => system.isPlaying && system.gameObject.name.StartsWith("BloodBurst"))
+        /// <summary>Live particles of the playing systems whose object name starts with the prefix.</summary>
+        private static int Playing(string prefix) => Object.FindObjectsOfType<ParticleSystem>()
+            .Where(system => system.isPlaying && system.gameObject.name.StartsWith(prefix))
             .Sum(system => system.particleCount);
     }
 }
