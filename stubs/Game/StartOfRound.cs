@@ -123,7 +123,7 @@ public class StartOfRound : NetworkBehaviour
         OnClientDisconnectClientRpc(slot, clientId);
     }
 
-    // Server: a client joined; it takes the first free slot (the host is client 0, slot 0).
+    // Server: a client joined; the host takes slot 0, a client the first slot no one holds.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnClientConnect(ulong clientId)
     {
@@ -131,8 +131,16 @@ public class StartOfRound : NetworkBehaviour
         {
             return;
         }
-        int slot = FreeSlot(clientId);
-        if (slot < 0)
+        int slot = 0;
+        if (clientId != NetworkManager.ServerClientId)
+        {
+            slot = 1;
+            while (slot < allPlayerScripts.Length && allPlayerScripts[slot].slotConnected)
+            {
+                slot++;
+            }
+        }
+        if (slot >= allPlayerScripts.Length)
         {
             return;
         }
@@ -152,23 +160,6 @@ public class StartOfRound : NetworkBehaviour
             slots[i] = ClientPlayerList[ids[i]];
         }
         OnPlayerConnectedClientRpc(clientId, slot, ids, slots);
-    }
-
-    // The slot this client holds already, or the first slot no client holds (the host takes slot 0).
-    private int FreeSlot(ulong clientId)
-    {
-        if (ClientPlayerList.TryGetValue(clientId, out int held))
-        {
-            return held;
-        }
-        for (int slot = 0; slot < allPlayerScripts.Length; slot++)
-        {
-            if (!ClientPlayerList.ContainsValue(slot))
-            {
-                return slot;
-            }
-        }
-        return -1;
     }
 
     public void OnPlayerConnectedClientRpc(ulong clientId, int assignedPlayerObjectId, ulong[] connectedPlayerIdsOrdered, int[] connectedSlots)
