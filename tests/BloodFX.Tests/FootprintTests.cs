@@ -104,7 +104,10 @@ namespace BloodFX.Tests
             FreshRound();
             try
             {
-                // Player 1 dies a step to the right of player 0; its pool wets player 0's boots.
+                // Player 1 dies two steps to the right of player 0, in a lane of their own (items other
+                // tests dropped lie at the spawn line); its pool wets player 0's boots.
+                Host.transform.position = new Vector3(-0.75f, 0f, -2f);
+                Started.Host.Round.allPlayerScripts[1].transform.position = new Vector3(0.75f, 0f, -2f);
                 string log = Started.Run(Debug + "true", Footprints + "\"Steps After A Blood Pool\" 3",
                     "kill 1 Bludgeoning", "seconds 3", "walk 0 8");
                 Assert.Contains("owner print #", log);
