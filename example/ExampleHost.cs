@@ -2,6 +2,7 @@
 // scene load, builds the game's level and starts the network as host or as a client of 127.0.0.1.
 using System;
 using System.IO;
+using System.Reflection;
 using BepInEx;
 using LanroZo;
 using Unity.Netcode;
@@ -38,12 +39,37 @@ namespace BloodFX.Example
             return bepInEx;
         }
 
-        /// <summary>Loads the plugin (Awake runs) and fires the first scene load.</summary>
+        /// <summary>Loads the plugin (Awake runs), then, as the loader does, the plugins of any other
+        /// DLL under the plugins folder, and fires the first scene load.</summary>
         public void LoadPlugin()
         {
             var manager = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(manager);
             Plugin = manager.AddComponent<BloodFXPlugin>();
+            foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories))
+            {
+                if (Path.GetFileName(dll) == "BloodFX.dll")
+                {
+                    continue;
+                }
+                Type[] types;
+                try
+                {
+                    types = Assembly.LoadFrom(dll).GetTypes();
+                }
+                catch (ReflectionTypeLoadException partly)
+                {
+                    types = partly.Types;
+                }
+                foreach (Type type in types)
+                {
+                    if (type != null && type.IsSubclassOf(typeof(BaseUnityPlugin)) && !type.IsAbstract
+                        && type.GetCustomAttribute<BepInPlugin>() != null)
+                    {
+                        manager.AddComponent(type);
+                    }
+                }
+            }
             SceneManager.LoadScene("SampleSceneRelay");
         }
 

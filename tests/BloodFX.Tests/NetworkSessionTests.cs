@@ -172,6 +172,29 @@ namespace BloodFX.Tests
         }
 
         [Fact]
+        public void TweaksPluginLoadedBesideGivesItsWarningOnTheFirstSceneLoad()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "bloodfx-tweaks-" + Guid.NewGuid().ToString("N"));
+            string tweaks = Path.Combine(root, "BepInEx", "plugins", "BloodVFXTweaks");
+            Directory.CreateDirectory(tweaks);
+            File.Copy(typeof(TweaksPluginStandIn).Assembly.Location, Path.Combine(tweaks, "BloodVFXTweaks.dll"));
+            string example = Path.Combine(AppContext.BaseDirectory, "BloodFX.Example.dll");
+            var start = new ProcessStartInfo("dotnet", $"\"{example}\" --host {Started.FreePort()} --root \"{root}\"")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            using Process process = Process.Start(start);
+            process.StandardInput.Close();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+
+            Assert.Contains("[Warning:  BloodVFX] [TelviVia.BloodFX] BloodVFXTweaks is loaded. Its settings no longer change BloodVFX", output);
+            Assert.Contains("BloodVFX's own settings are in BepInEx/config/com.zenririx.bloodfx.cfg.", output);
+            Assert.DoesNotContain("BloodVFXTweaks is loaded", Started.Log);
+        }
+
+        [Fact]
         public void MalformedOrMisdirectedMessagesAreDroppedWithAWarning()
         {
             NetworkManager network = Started.Host.Network;
