@@ -153,15 +153,7 @@ namespace BloodFX.Tests
             Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(root, "BepInEx", "config", "com.zenririx.bloodfx.cfg"),
                 "[08 - Blood FX]\nWorld Decal Cap = 12\nGib Deaths Enabled = false\n");
-            string example = Path.Combine(AppContext.BaseDirectory, "BloodFX.Example.dll");
-            var start = new ProcessStartInfo("dotnet", $"\"{example}\" --host {Started.FreePort()} --root \"{root}\"")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            using Process process = Process.Start(start);
-            process.StandardInput.WriteLine("status");
-            process.StandardInput.Close();
+            using Process process = Example($"--host {Started.FreePort()} --root \"{root}\"", "status");
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
 
@@ -178,20 +170,56 @@ namespace BloodFX.Tests
             string tweaks = Path.Combine(root, "BepInEx", "plugins", "BloodVFXTweaks");
             Directory.CreateDirectory(tweaks);
             File.Copy(typeof(TweaksPluginStandIn).Assembly.Location, Path.Combine(tweaks, "BloodVFXTweaks.dll"));
-            string example = Path.Combine(AppContext.BaseDirectory, "BloodFX.Example.dll");
-            var start = new ProcessStartInfo("dotnet", $"\"{example}\" --host {Started.FreePort()} --root \"{root}\"")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            using Process process = Process.Start(start);
-            process.StandardInput.Close();
+            using Process process = Example($"--host {Started.FreePort()} --root \"{root}\"");
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
 
             Assert.Contains("[Warning:  BloodVFX] [TelviVia.BloodFX] BloodVFXTweaks is loaded. Its settings no longer change BloodVFX", output);
             Assert.Contains("BloodVFX's own settings are in BepInEx/config/com.zenririx.bloodfx.cfg.", output);
             Assert.DoesNotContain("BloodVFXTweaks is loaded", Started.Log);
+        }
+
+        [Fact]
+        public void HelloIsRetriedAndGivenUpAfterFifteenWhenTheHostNeverAnswers()
+        {
+            // A host whose BloodVFX is disabled answers no Hello.
+            int port = Started.FreePort();
+            string hostRoot = Path.Combine(Path.GetTempPath(), "bloodfx-mute-" + Guid.NewGuid().ToString("N"));
+            string clientRoot = hostRoot + "-client";
+            Directory.CreateDirectory(Path.Combine(hostRoot, "BepInEx", "config"));
+            Directory.CreateDirectory(Path.Combine(clientRoot, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(hostRoot, "BepInEx", "config", "com.zenririx.bloodfx.cfg"),
+                "[1 - General]\nBlood Effects Enabled = false\n");
+            File.WriteAllText(Path.Combine(clientRoot, "BepInEx", "config", "com.zenririx.bloodfx.cfg"),
+                "[9 - Advanced]\nDebug Logging = true\n");
+            using Process host = Example($"--host {port} --root \"{hostRoot}\"", "wait-clients 1", "seconds 120");
+            host.BeginOutputReadLine();
+            using Process client = Example($"--client {port} --root \"{clientRoot}\"", "seconds 40", "status");
+            string output = client.StandardOutput.ReadToEnd();
+            client.WaitForExit();
+            host.Kill();
+
+            Assert.Contains("Hello sent (attempt 2/15", output);
+            Assert.Contains("Hello sent (attempt 15/15", output);
+            Assert.DoesNotContain("attempt 16/", output);
+            Assert.Contains("The host did not answer 15 Hellos (vanilla, an older BloodVFX, or BloodFX disabled there); gib deaths and footprint relay stay off.", output);
+            Assert.Contains("policy: epoch=0, gibAllowed=False, hostRelaysFootprints=False", output);
+        }
+
+        private static Process Example(string arguments, params string[] lines)
+        {
+            string example = Path.Combine(AppContext.BaseDirectory, "BloodFX.Example.dll");
+            Process process = Process.Start(new ProcessStartInfo("dotnet", $"\"{example}\" {arguments}")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            });
+            foreach (string line in lines)
+            {
+                process.StandardInput.WriteLine(line);
+            }
+            process.StandardInput.Close();
+            return process;
         }
 
         [Fact]
