@@ -122,6 +122,9 @@ namespace BloodFX.Tests
                 string custom = Started.Run(GoreDeaths + "Custom",
                     "set \"2 - Gore Deaths\" \"Deaths That Burst The Body\" \"Gunshots, Fan, Nonsense\"",
                     "set \"2 - Gore Deaths\" \"Body Piece Lifetime\" 120",
+                    "set \"2 - Gore Deaths\" \"Burst Chance\" 50",
+                    "set \"3 - Gore By Killer\" \"Jester Death Chance\" 40",
+                    "set \"2 - Gore Deaths\" \"Max Limbs Torn\" 1",
                     "set \"6 - Footprints\" \"Bloody Footprints Enabled\" false", "frames 1");
                 BloodFXPolicy policy = BloodFXNet.Policy;
                 Assert.Equal(1u << (int)CauseOfDeath.Gunshots, policy.CauseMask);
@@ -129,7 +132,10 @@ namespace BloodFX.Tests
                 Assert.False(policy.HostRelaysFootprints);
                 Assert.Contains("'Deaths That Burst The Body' lists", custom);
                 Assert.Contains("Nonsense", custom);
-                // Four settings changed together give one publish.
+                Assert.Contains("death chance 50%", custom);
+                Assert.Contains("sources Jester Full 40%", custom);
+                Assert.Contains("impact tears from 14 m/s within 2 s, at most 1 limb,", custom);
+                // Settings changed together give one publish.
                 Assert.Single(Regex.Matches(custom, "Policy epoch \\d+:"));
 
                 Started.Run("set \"1 - General\" \"Blood Effects Enabled\" false", "frames 1");
@@ -140,6 +146,9 @@ namespace BloodFX.Tests
                 Started.Run("set \"1 - General\" \"Blood Effects Enabled\" true", GoreDeaths + "Standard",
                     "set \"2 - Gore Deaths\" \"Deaths That Burst The Body\" Blast",
                     "set \"2 - Gore Deaths\" \"Body Piece Lifetime\" 60",
+                    "set \"2 - Gore Deaths\" \"Burst Chance\" 100",
+                    "set \"3 - Gore By Killer\" \"Jester Death Chance\" 100",
+                    "set \"2 - Gore Deaths\" \"Max Limbs Torn\" 2",
                     "set \"6 - Footprints\" \"Bloody Footprints Enabled\" true", "frames 1");
             }
             Assert.True(BloodFXNet.Policy.GibAllowed);
