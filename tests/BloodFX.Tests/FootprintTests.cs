@@ -12,7 +12,7 @@ namespace BloodFX.Tests
     /// <summary>Bloody footprints: local steps, the host's relay and ring, the joiner's snapshot.</summary>
     public class FootprintTests
     {
-        private const string Debug = "set \"9 - Advanced\" \"Debug Logging\" ";
+        private const string DebugLog = "set \"9 - Advanced\" \"Debug Logging\" ";
         private const string Footprints = "set \"6 - Footprints\" ";
 
         private static PlayerControllerB Host => Started.Host.Round.allPlayerScripts[0];
@@ -108,7 +108,7 @@ namespace BloodFX.Tests
                 // tests dropped lie at the spawn line); its pool wets player 0's boots.
                 Host.transform.position = new Vector3(-0.75f, 0f, -2f);
                 Started.Host.Round.allPlayerScripts[1].transform.position = new Vector3(0.75f, 0f, -2f);
-                string log = Started.Run(Debug + "true", Footprints + "\"Steps After A Blood Pool\" 3",
+                string log = Started.Run(DebugLog + "true", Footprints + "\"Steps After A Blood Pool\" 3",
                     "kill 1 Bludgeoning", "seconds 3", "walk 0 8");
                 Assert.Contains("owner print #", log);
                 Assert.DoesNotContain("stepsLeft=3 ", log);
@@ -117,7 +117,7 @@ namespace BloodFX.Tests
             }
             finally
             {
-                Started.Run(Footprints + "\"Steps After A Blood Pool\" 14", Debug + "false", "revive");
+                Started.Run(Footprints + "\"Steps After A Blood Pool\" 14", DebugLog + "false", "revive");
             }
         }
 
@@ -126,7 +126,7 @@ namespace BloodFX.Tests
         {
             FreshRound();
             Host.transform.position = Started.Host.Round.elevatorTransform.position + new Vector3(0f, 0.1f, 0f);
-            string log = Started.Run(Debug + "true", "frames 2", "damage 0 20", "walk 0 1", Debug + "false");
+            string log = Started.Run(DebugLog + "true", "frames 2", "damage 0 20", "walk 0 1", DebugLog + "false");
             Assert.Contains("parent=Ship", log);
             DecalProjector print = Object.FindObjectsOfType<DecalProjector>().Single(p => p.isActiveAndEnabled && p.gameObject.name.StartsWith("Footprint_"));
             Assert.Same(Started.Host.Round.elevatorTransform, print.transform.parent);
@@ -141,7 +141,7 @@ namespace BloodFX.Tests
             try
             {
                 var writer = new BloodFXWireWriter(BloodFXWire.Footprint.MaxPayloadBytes);
-                Started.Run(Debug + "true", "seconds 3");
+                Started.Run(DebugLog + "true", "seconds 3");
                 int from = Started.Log.Length;
                 for (uint serial = 1; serial <= 12; serial++)
                 {
@@ -155,7 +155,7 @@ namespace BloodFX.Tests
             }
             finally
             {
-                Started.Run(Debug + "false");
+                Started.Run(DebugLog + "false");
             }
             Assert.Equal(4, Regex.Matches(log, "client 0 over its print rate").Count);
             Assert.Contains("contact #1009 dropped", log);

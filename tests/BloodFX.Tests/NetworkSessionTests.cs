@@ -13,7 +13,7 @@ namespace BloodFX.Tests
     /// <summary>The network session: handshake, host gore policy, setting changes, settings at start, bad input.</summary>
     public class NetworkSessionTests
     {
-        private const string Debug = "set \"9 - Advanced\" \"Debug Logging\" ";
+        private const string DebugLog = "set \"9 - Advanced\" \"Debug Logging\" ";
         private const string GoreDeaths = "set \"2 - Gore Deaths\" \"Gore Deaths\" ";
 
         /// <summary>Waits on the host until the client's Hello has been recorded.</summary>
@@ -35,13 +35,13 @@ namespace BloodFX.Tests
             string client = Started.WithClientFrom(AppContext.BaseDirectory, new[] { "seconds 20", "status" }, joined =>
             {
                 id = joined;
-                Started.Run(Debug + "true");
+                Started.Run(DebugLog + "true");
                 WaitForHello(id);
                 Started.Run("seconds 2");
                 epoch = BloodFXNet.Policy.Epoch;
             });
             WaitUntilGone(id);
-            Started.Run(Debug + "false");
+            Started.Run(DebugLog + "false");
 
             Assert.Contains($"Client {id} announced BloodVFX '1.1.1' (protocol 1, capabilities Gib, Footprint, HeadBody, GibRules", Started.Log);
             Assert.Contains($"Client {id} left; policy re-evaluated.", Started.Log);
@@ -237,13 +237,13 @@ namespace BloodFX.Tests
             NetworkManager network = Started.Host.Network;
             ulong id = 0;
             string dropped = null;
-            string client = Started.WithClientFrom(AppContext.BaseDirectory, new[] { Debug + "true", "seconds 15", "status" }, joined =>
+            string client = Started.WithClientFrom(AppContext.BaseDirectory, new[] { DebugLog + "true", "seconds 15", "status" }, joined =>
             {
                 id = joined;
                 WaitForHello(id);
                 int from = Started.Log.Length;
                 // Time for the client to turn on its own debug log.
-                Started.Run(Debug + "true", "seconds 5");
+                Started.Run(DebugLog + "true", "seconds 5");
                 // A Hello through the transport under the host's own id, a truncated Policy.v8, a
                 // policy of an older epoch and a cut footprint to the client, a print for the
                 // client's slot from the host's player.
@@ -260,7 +260,7 @@ namespace BloodFX.Tests
                     positionX: 0f, positionY: 0f, positionZ: 0f, rotationX: 0f, rotationY: 0f, rotationZ: 0f, rotationW: 1f,
                     intensity: 255));
                 Assert.True(BloodFXNet.SendToServer(BloodFXWire.Footprint.Name, print));
-                Started.Run("seconds 2", Debug + "false");
+                Started.Run("seconds 2", DebugLog + "false");
                 dropped = Started.Log.Substring(from);
             });
             WaitUntilGone(id);
