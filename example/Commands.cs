@@ -73,7 +73,7 @@ namespace BloodFX.Example
                 case "suit": UnlockableSuit.SwitchSuitForPlayer(Player(a, 1), Int(a, 2)); break;
                 case "round-start": Round.StartGame(); break;
                 case "ship-leave": Round.ShipLeave(); break;
-                case "revive": Round.ReviveDeadPlayers(); break;
+                case "revive": Round.ReviveDeadPlayersClientRpc(); break;
                 case "end-round":
                     Console.WriteLine("bodies in ship: " + Round.GetBodiesInShip());
                     RoundManager.Instance.DespawnPropsAtEndOfRound(true);
@@ -177,7 +177,7 @@ namespace BloodFX.Example
                 case "dog": Object.FindObjectOfType<MouthDogAI>().KillPlayerClientRpc(id); break;
                 case "giant": Object.FindObjectOfType<ForestGiantAI>().GrabPlayerServerRpc(id); break;
                 case "bloom":
-                    Object.FindObjectOfType<CadaverBloomAI>().BurstForth(player, true, player.transform.position, Vector3.up);
+                    Object.FindObjectOfType<CadaverBloomAI>().BurstForthClientRpc(id, true, player.transform.position, Vector3.up);
                     break;
                 default: Console.WriteLine("unknown enemy " + enemy); break;
             }

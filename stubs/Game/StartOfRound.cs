@@ -1,7 +1,8 @@
 // Stand-in for the game's StartOfRound (game stand-in): the round's players and their slots, the ship
 // (elevator, bounds, inner room), items, suits, ragdoll prefabs; clients connecting and leaving; the round
 // start (openingDoorsSequence), the ship leaving (ShipHasLeft), the end-of-round body count
-// (GetBodiesInShip) and the revive of every dead player (ReviveDeadPlayers).
+// (GetBodiesInShip), the revive of every dead player (ReviveDeadPlayers) and the dead bodies a joining
+// client is shown.
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -152,6 +153,36 @@ public class StartOfRound : NetworkBehaviour
             slots[i] = ClientPlayerList[ids[i]];
         }
         OnPlayerConnectedClientRpc(clientId, slot, ids, slots);
+
+        // The joining client learns who lies dead and where each body lies.
+        for (int i = 0; i < allPlayerScripts.Length; i++)
+        {
+            DeadBodyInfo body = allPlayerScripts[i].isPlayerDead ? allPlayerScripts[i].deadBody : null;
+            if (body != null && !body.deactivated)
+            {
+                int variant = playerRagdolls.FindIndex(ragdoll => ragdoll != null && ragdoll.name + "(Clone)" == body.name);
+                SyncDeadBodyClientRpc(i, (int)body.causeOfDeath, Mathf.Max(variant, 0), body.transform.position);
+            }
+        }
+    }
+
+    // Stand-in only: a dead player's body, sent to every machine when a client joins; a machine that
+    // already has the player dead keeps what it has, a joiner marks the player dead and spawns the body.
+    public void SyncDeadBodyClientRpc(int playerId, int causeOfDeath, int deathAnimation, Vector3 bodyPosition)
+    {
+        if (!RunClientRpc(nameof(SyncDeadBodyClientRpc), playerId, causeOfDeath, deathAnimation, bodyPosition)) return;
+        if (playerId < 0 || playerId >= allPlayerScripts.Length || allPlayerScripts[playerId].isPlayerDead)
+        {
+            return;
+        }
+        PlayerControllerB player = allPlayerScripts[playerId];
+        player.isPlayerDead = true;
+        player.isPlayerControlled = false;
+        player.health = 0;
+        player.causeOfDeath = (CauseOfDeath)causeOfDeath;
+        player.placeOfDeath = bodyPosition;
+        player.SetPlayerModelVisible(false);
+        player.SpawnDeadBody(playerId, Vector3.zero, causeOfDeath, player, deathAnimation, null, bodyPosition - player.thisPlayerBody.position);
     }
 
     public void OnPlayerConnectedClientRpc(ulong clientId, int assignedPlayerObjectId, ulong[] connectedPlayerIdsOrdered, int[] connectedSlots)
