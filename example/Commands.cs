@@ -62,7 +62,7 @@ namespace BloodFX.Example
                 case "dog-carry":
                     Object.FindObjectOfType<MouthDogAI>().TakeBodyInMouth(Object.FindObjectOfType<DeadBodyInfo>());
                     break;
-                case "dog-drop": Object.FindObjectOfType<MouthDogAI>().StopKillAnimation(); break;
+                case "dog-drop": Object.FindObjectOfType<MouthDogAI>().StopKillAnimationClientRpc(); break;
                 case "walk":
                     for (int i = 0; i < Int(a, 2); i++)
                     {

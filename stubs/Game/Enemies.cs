@@ -2,7 +2,8 @@
 // kill it does to a player, run through the victim owner's KillPlayer the way the game runs it:
 // JesterAI and MouthDogAI KillPlayerClientRpc(playerId), DressGirlAI.OnCollideWithPlayer(other), the
 // ForestGiantAI grab with its EatPlayerAnimation coroutine and LateUpdate hold, CadaverBloomAI.BurstForth,
-// the MouthDogAI body carry (TakeBodyInMouth / StopKillAnimation); HoarderBugAI item handling;
+// the MouthDogAI body carry (TakeBodyInMouth / StopKillAnimation, stopped on every machine by a stand-in
+// RPC); HoarderBugAI item handling;
 // ButlerEnemyAI and SandWormAI as the plugin reads them.
 using System.Collections;
 using System.Collections.Generic;
@@ -186,6 +187,14 @@ public class MouthDogAI : EnemyAI
         body.attachedTo = mouthGrip;
         body.attachedLimb = body.bodyParts[JawBodyPart];
         body.matchPositionExactly = true;
+    }
+
+    // Stand-in only: the server stops the dog's kill animation on every machine (the dog is hit or
+    // called off), so every copy lets go of the body.
+    public void StopKillAnimationClientRpc()
+    {
+        if (!RunClientRpc(nameof(StopKillAnimationClientRpc))) return;
+        StopKillAnimation();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

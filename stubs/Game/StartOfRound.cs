@@ -124,7 +124,7 @@ public class StartOfRound : NetworkBehaviour
         OnClientDisconnectClientRpc(slot, clientId);
     }
 
-    // Server: a client joined; it takes the slot of its client id (the host is client 0, slot 0).
+    // Server: a client joined; the host takes slot 0, a client the first slot no one holds.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnClientConnect(ulong clientId)
     {
@@ -132,8 +132,16 @@ public class StartOfRound : NetworkBehaviour
         {
             return;
         }
-        int slot = (int)clientId;
-        if (slot < 0 || slot >= allPlayerScripts.Length)
+        int slot = 0;
+        if (clientId != NetworkManager.ServerClientId)
+        {
+            slot = 1;
+            while (slot < allPlayerScripts.Length && allPlayerScripts[slot].slotConnected)
+            {
+                slot++;
+            }
+        }
+        if (slot >= allPlayerScripts.Length)
         {
             return;
         }
