@@ -149,6 +149,9 @@ namespace BloodFX.Example
                 text.Append(player.isPlayerDead ? $"(dead, corpse={(player.deadBody != null ? "yes" : "no")})" : $"(hp {player.health})");
             }
             text.Append($" gibPieces={BloodFXGibPieces.LiveCount}");
+            // Corpse parts held still with no collision: torn limbs, or a consumed corpse.
+            text.Append($" heldParts={Round.allPlayerScripts.Where(p => p.isPlayerDead && p.deadBody != null)
+                .SelectMany(p => p.deadBody.bodyParts).Count(part => part != null && part.isKinematic && !part.detectCollisions)}");
             text.Append($" heads={Object.FindObjectsOfType<BloodFXHeadBody>().Length}");
             text.Append($" patchedMethods={HarmonyLib.Harmony.GetAllPatchedMethods().Count()}");
             var projectors = Object.FindObjectsOfType<DecalProjector>().Where(p => p.isActiveAndEnabled)
@@ -217,29 +220,31 @@ namespace BloodFX.Example
 
         private static Vector3 Vec(List<string> a, int index) => new Vector3(Float(a, index), Float(a, index + 1), Float(a, index + 2));
 
-        /// <summary>Words split on blanks; a "quoted text" is one word.</summary>
+        /// <summary>Words split on blanks; a "quoted text" is one word, "" an empty one.</summary>
         private static List<string> Split(string line)
         {
             var words = new List<string>();
             var word = new StringBuilder();
-            bool quoted = false;
+            bool quoted = false, wasQuoted = false;
             foreach (char c in line.Trim())
             {
                 if (c == '"')
                 {
                     quoted = !quoted;
+                    wasQuoted = true;
                 }
                 else if (c == ' ' && !quoted)
                 {
-                    if (word.Length > 0) words.Add(word.ToString());
+                    if (word.Length > 0 || wasQuoted) words.Add(word.ToString());
                     word.Clear();
+                    wasQuoted = false;
                 }
                 else
                 {
                     word.Append(c);
                 }
             }
-            if (word.Length > 0) words.Add(word.ToString());
+            if (word.Length > 0 || wasQuoted) words.Add(word.ToString());
             return words;
         }
     }
