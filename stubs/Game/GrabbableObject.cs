@@ -234,6 +234,8 @@ public class RagdollGrabbableObject : GrabbableObject
         base.DiscardItem();
         if (ragdoll != null)
         {
+            // The dropped handle stays with its body (and goes when the body goes).
+            transform.SetParent(ragdoll.transform, true);
             ragdoll.SetBodyPartsKinematic(false);
             ragdoll.EnableCollisionOnBodyParts();
         }
