@@ -162,23 +162,26 @@ public class StartOfRound : NetworkBehaviour
         }
         OnPlayerConnectedClientRpc(clientId, slot, ids, slots);
 
-        // The joining client learns who lies dead and where each body lies.
+        // The joining client learns who lies dead and where each body that is still shown lies.
         for (int i = 0; i < allPlayerScripts.Length; i++)
         {
-            DeadBodyInfo body = allPlayerScripts[i].isPlayerDead ? allPlayerScripts[i].deadBody : null;
-            if (body != null && !body.deactivated)
+            PlayerControllerB dead = allPlayerScripts[i];
+            if (!dead.isPlayerDead)
             {
-                int variant = playerRagdolls.FindIndex(ragdoll => ragdoll != null && ragdoll.name + "(Clone)" == body.name);
-                SyncDeadBodyClientRpc(i, (int)body.causeOfDeath, Mathf.Max(variant, 0), body.transform.position);
+                continue;
             }
+            DeadBodyInfo body = dead.deadBody != null && !dead.deadBody.deactivated ? dead.deadBody : null;
+            int variant = body != null ? playerRagdolls.FindIndex(ragdoll => ragdoll != null && ragdoll.name + "(Clone)" == body.name) : 0;
+            SyncDeadPlayerClientRpc(i, body != null, (int)dead.causeOfDeath, Mathf.Max(variant, 0),
+                body != null ? body.transform.position : dead.placeOfDeath);
         }
     }
 
-    // Stand-in only: a dead player's body, sent to every machine when a client joins; a machine that
-    // already has the player dead keeps what it has, a joiner marks the player dead and spawns the body.
-    public void SyncDeadBodyClientRpc(int playerId, int causeOfDeath, int deathAnimation, Vector3 bodyPosition)
+    // Stand-in only: a dead player and its body, sent to every machine when a client joins; a machine
+    // that already has the player dead keeps what it has, a joiner marks the player dead and spawns the body.
+    public void SyncDeadPlayerClientRpc(int playerId, bool spawnBody, int causeOfDeath, int deathAnimation, Vector3 bodyPosition)
     {
-        if (!RunClientRpc(nameof(SyncDeadBodyClientRpc), playerId, causeOfDeath, deathAnimation, bodyPosition)) return;
+        if (!RunClientRpc(nameof(SyncDeadPlayerClientRpc), playerId, spawnBody, causeOfDeath, deathAnimation, bodyPosition)) return;
         if (playerId < 0 || playerId >= allPlayerScripts.Length || allPlayerScripts[playerId].isPlayerDead)
         {
             return;
@@ -190,7 +193,10 @@ public class StartOfRound : NetworkBehaviour
         player.causeOfDeath = (CauseOfDeath)causeOfDeath;
         player.placeOfDeath = bodyPosition;
         player.SetPlayerModelVisible(false);
-        player.SpawnDeadBody(playerId, Vector3.zero, causeOfDeath, player, deathAnimation, null, bodyPosition - player.thisPlayerBody.position);
+        if (spawnBody)
+        {
+            player.SpawnDeadBody(playerId, Vector3.zero, causeOfDeath, player, deathAnimation, null, bodyPosition - player.thisPlayerBody.position);
+        }
     }
 
     public void OnPlayerConnectedClientRpc(ulong clientId, int assignedPlayerObjectId, ulong[] connectedPlayerIdsOrdered, int[] connectedSlots)
