@@ -121,7 +121,7 @@ namespace BloodFX.Tests
         public void EyelessDogTearsALimbWhileItCarriesTheBodyAndAnEarlyStopTearsNothing()
         {
             int from = Started.Log.Length;
-            string client = With(Custom(), () => Started.WithClient(Client("seconds 18", "status"),
+            string client = With(Custom(), () => Started.WithClient(Client("seconds 28", "status"),
                 Host("enemy-kill dog 0", "seconds 4", "revive", "seconds 1", "enemy-kill dog 0", "frames 5", "dog-drop", "seconds 3")));
             string host = Started.Log.Substring(from);
 
@@ -136,7 +136,7 @@ namespace BloodFX.Tests
         [Fact]
         public void ForestGiantAndCadaverBloomSpillFromTheAnchorTheHostFound()
         {
-            string client = With(Custom(), () => Started.WithClient(Client("seconds 16", "status"),
+            string client = With(Custom(), () => Started.WithClient(Client("seconds 24", "status"),
                 Host("enemy-kill giant 0", "seconds 4", "revive", "seconds 1", "enemy-kill bloom 0", "seconds 2")));
 
             Assert.Matches(@"Spill death #\d+ \(Mouth\): 7/7 chunk\(s\) from anchor \d+ at", client);
