@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using BepInEx.Configuration;
-using GameNetcodeStuff;
 using UnityEngine;
 using TelviVia.Experience.BloodFX;
 using Xunit;
@@ -21,18 +20,19 @@ namespace BloodFX.Tests
         private const string Advanced = "9 - Advanced";
         private static readonly string[] ClientDebug = { "set \"9 - Advanced\" \"Debug Logging\" true" };
 
-        /// <summary>Sets the settings, runs the body and sets every setting back, whatever happens.</summary>
-        private static string With(string[,] settings, Func<string> body)
+        /// <summary>Sets the settings (section, key, value triples), runs the body and sets every
+        /// setting back, whatever happens.</summary>
+        private static string With(string[] settings, Func<string> body)
         {
             var saved = new List<string>();
             Started.Run("revive", "seconds 1");
             try
             {
-                for (int i = 0; i < settings.GetLength(0); i++)
+                for (int i = 0; i < settings.Length; i += 3)
                 {
-                    ConfigEntryBase entry = Started.Host.Plugin.Config[new ConfigDefinition(settings[i, 0], settings[i, 1])];
-                    saved.Add($"set \"{settings[i, 0]}\" \"{settings[i, 1]}\" \"{entry.GetSerializedValue()}\"");
-                    Started.Run($"set \"{settings[i, 0]}\" \"{settings[i, 1]}\" {settings[i, 2]}");
+                    ConfigEntryBase entry = Started.Host.Plugin.Config[new ConfigDefinition(settings[i], settings[i + 1])];
+                    saved.Insert(0, $"set \"{settings[i]}\" \"{settings[i + 1]}\" \"{entry.GetSerializedValue()}\"");
+                    Started.Run($"set \"{settings[i]}\" \"{settings[i + 1]}\" {settings[i + 2]}");
                 }
                 // The host publishes its new policy on a later frame.
                 Started.Run("seconds 1");
@@ -40,7 +40,6 @@ namespace BloodFX.Tests
             }
             finally
             {
-                saved.Reverse();
                 Started.Run(saved.ToArray());
                 Started.Run("revive", "seconds 1");
             }
@@ -51,24 +50,13 @@ namespace BloodFX.Tests
         /// <summary>The host's lines once the client has announced itself (its Hello takes a few frames).</summary>
         private static string[] Host(params string[] lines) => new[] { "seconds 2" }.Concat(lines).ToArray();
 
-        private static string[,] Custom(params string[] more)
-        {
-            var rows = new List<string> { Advanced, "Debug Logging", "true", Gore, "Gore Deaths", "Custom" };
-            rows.AddRange(more);
-            var table = new string[rows.Count / 3, 3];
-            for (int i = 0; i < rows.Count; i++)
-            {
-                table[i / 3, i % 3] = rows[i];
-            }
-            return table;
-        }
+        private static string[] Custom(params string[] more) =>
+            new[] { Advanced, "Debug Logging", "true", Gore, "Gore Deaths", "Custom" }.Concat(more).ToArray();
 
         private static readonly string[] LimbLoss =
         {
             Gore, "Limb Loss Deaths", "Bludgeoning", Gore, "Limb Loss Chance", "100", Gore, "Limbs That Can Come Off", "arm",
         };
-
-        private static DeadBodyInfo Corpse(int slot) => Started.Host.Round.allPlayerScripts[slot].deadBody;
 
         // ------------------------------------------------------------------ the jobs
 
@@ -83,7 +71,7 @@ namespace BloodFX.Tests
                 // The game re-enables the ragdoll's physics when a carried body is dropped.
                 Started.Run("pickup 1 GrabBody", "drop 1", "frames 2");
                 host = Started.Log.Substring(from);
-                Rigidbody[] parts = Corpse(0).bodyParts;
+                Rigidbody[] parts = Started.Host.Round.allPlayerScripts[0].deadBody.bodyParts;
                 Assert.Contains(parts, part => part.detectCollisions);
                 Assert.Contains(parts, part => !part.detectCollisions && part.isKinematic);
                 return c;
