@@ -16,7 +16,7 @@ namespace BloodFX.Example
     public sealed class Commands
     {
         public const string Help =
-            "frames N | seconds S | wait-clients N | damage P AMOUNT [CAUSE] | hit P AMOUNT | injure P | heal P |\n" +
+            "frames N | seconds S | wait-clients N | wait-dead P | damage P AMOUNT [CAUSE] | hit P AMOUNT | injure P | heal P |\n" +
             "kill P CAUSE [ANIMATION] | enemy-kill jester|ghostgirl|dog|giant|bloom P | dog-carry | dog-drop |\n" +
             "walk P STEPS | suit P ID | round-start | ship-leave | revive | end-round | disconnect |\n" +
             "pickup P ITEM | drop P | bag ITEM | set \"SECTION\" \"KEY\" VALUE |\n" +
@@ -54,6 +54,7 @@ namespace BloodFX.Example
                 case "wait-clients":
                     ExampleHost.Until(() => _host.Network.ConnectedClientsIds.Count >= Int(a, 1) + 1, 30f);
                     break;
+                case "wait-dead": ExampleHost.Until(() => Player(a, 1).isPlayerDead, 30f); break;
                 case "damage":
                     Player(a, 1).DamagePlayer(Int(a, 2), true, true, Cause(a, 3), 0, false, new Vector3(0f, 0f, 1f) * 4f);
                     break;

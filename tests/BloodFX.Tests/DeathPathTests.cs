@@ -12,7 +12,7 @@ namespace BloodFX.Tests
         public void ClientDeathReachesTheHostAsACorpseWithDeathBlood()
         {
             int from = Started.Log.Length;
-            string client = Started.WithClient(new[] { "kill 1 Bludgeoning", "seconds 4", "status" }, "seconds 2", "status");
+            string client = Started.WithClient(new[] { "kill 1 Bludgeoning", "seconds 8", "status" }, "wait-dead 1", "seconds 1", "status");
             string host = Started.Log.Substring(from);
             Started.Run("revive", "seconds 1");
 
