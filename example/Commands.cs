@@ -16,7 +16,7 @@ namespace BloodFX.Example
     public sealed class Commands
     {
         public const string Help =
-            "frames N | seconds S | wait-clients N | damage P AMOUNT [CAUSE] | hit P AMOUNT | injure P | heal P |\n" +
+            "frames N | seconds S | wait-clients N | wait-dead P | damage P AMOUNT [CAUSE] | hit P AMOUNT | injure P | heal P |\n" +
             "kill P CAUSE [ANIMATION] | enemy-kill jester|ghostgirl|dog|giant|bloom P | dog-carry | dog-drop |\n" +
             "walk P STEPS | suit P ID | round-start | ship-leave | revive | end-round | disconnect |\n" +
             "pickup P ITEM | drop P | bag ITEM | set \"SECTION\" \"KEY\" VALUE |\n" +
@@ -54,6 +54,7 @@ namespace BloodFX.Example
                 case "wait-clients":
                     ExampleHost.Until(() => _host.Network.ConnectedClientsIds.Count >= Int(a, 1) + 1, 30f);
                     break;
+                case "wait-dead": ExampleHost.Until(() => Player(a, 1).isPlayerDead, 30f); break;
                 case "damage":
                     Player(a, 1).DamagePlayer(Int(a, 2), true, true, Cause(a, 3), 0, false, new Vector3(0f, 0f, 1f) * 4f);
                     break;
@@ -67,7 +68,7 @@ namespace BloodFX.Example
                 case "dog-carry":
                     Object.FindObjectOfType<MouthDogAI>().TakeBodyInMouth(Object.FindObjectOfType<DeadBodyInfo>());
                     break;
-                case "dog-drop": Object.FindObjectOfType<MouthDogAI>().StopKillAnimation(); break;
+                case "dog-drop": Object.FindObjectOfType<MouthDogAI>().StopKillAnimationClientRpc(); break;
                 case "walk":
                     for (int i = 0; i < Int(a, 2); i++)
                     {
@@ -78,7 +79,7 @@ namespace BloodFX.Example
                 case "suit": UnlockableSuit.SwitchSuitForPlayer(Player(a, 1), Int(a, 2)); break;
                 case "round-start": Round.StartGame(); break;
                 case "ship-leave": Round.ShipLeave(); break;
-                case "revive": Round.ReviveDeadPlayers(); break;
+                case "revive": Round.ReviveDeadPlayersClientRpc(); break;
                 case "end-round":
                     Console.WriteLine("bodies in ship: " + Round.GetBodiesInShip());
                     RoundManager.Instance.DespawnPropsAtEndOfRound(true);
@@ -165,6 +166,9 @@ namespace BloodFX.Example
                 text.Append(player.isPlayerDead ? $"(dead, corpse={(player.deadBody != null ? "yes" : "no")})" : $"(hp {player.health})");
             }
             text.Append($" gibPieces={BloodFXGibPieces.LiveCount}");
+            // Corpse parts held still with no collision: torn limbs, or a consumed corpse.
+            text.Append($" heldParts={Round.allPlayerScripts.Where(p => p.isPlayerDead && p.deadBody != null)
+                .SelectMany(p => p.deadBody.bodyParts).Count(part => part != null && part.isKinematic && !part.detectCollisions)}");
             text.Append($" heads={Object.FindObjectsOfType<BloodFXHeadBody>().Length}");
             text.Append($" patchedMethods={HarmonyLib.Harmony.GetAllPatchedMethods().Count()}");
             var projectors = Object.FindObjectsOfType<DecalProjector>().Where(p => p.isActiveAndEnabled)
@@ -193,7 +197,7 @@ namespace BloodFX.Example
                 case "dog": Object.FindObjectOfType<MouthDogAI>().KillPlayerClientRpc(id); break;
                 case "giant": Object.FindObjectOfType<ForestGiantAI>().GrabPlayerServerRpc(id); break;
                 case "bloom":
-                    Object.FindObjectOfType<CadaverBloomAI>().BurstForth(player, true, player.transform.position, Vector3.up);
+                    Object.FindObjectOfType<CadaverBloomAI>().BurstForthClientRpc(id, true, player.transform.position, Vector3.up);
                     break;
                 default: Console.WriteLine("unknown enemy " + enemy); break;
             }
@@ -273,29 +277,31 @@ namespace BloodFX.Example
 
         private static Vector3 Vec(List<string> a, int index) => new Vector3(Float(a, index), Float(a, index + 1), Float(a, index + 2));
 
-        /// <summary>Words split on blanks; a "quoted text" is one word.</summary>
+        /// <summary>Words split on blanks; a "quoted text" is one word, "" an empty one.</summary>
         private static List<string> Split(string line)
         {
             var words = new List<string>();
             var word = new StringBuilder();
-            bool quoted = false;
+            bool quoted = false, wasQuoted = false;
             foreach (char c in line.Trim())
             {
                 if (c == '"')
                 {
                     quoted = !quoted;
+                    wasQuoted = true;
                 }
                 else if (c == ' ' && !quoted)
                 {
-                    if (word.Length > 0) words.Add(word.ToString());
+                    if (word.Length > 0 || wasQuoted) words.Add(word.ToString());
                     word.Clear();
+                    wasQuoted = false;
                 }
                 else
                 {
                     word.Append(c);
                 }
             }
-            if (word.Length > 0) words.Add(word.ToString());
+            if (word.Length > 0 || wasQuoted) words.Add(word.ToString());
             return words;
         }
     }
