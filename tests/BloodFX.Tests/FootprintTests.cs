@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using BloodFX.Example;
 using GameNetcodeStuff;
 using TelviVia.Experience.BloodFX;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;
 using Xunit;
@@ -131,6 +132,38 @@ namespace BloodFX.Tests
             DecalProjector print = Object.FindObjectsOfType<DecalProjector>().Single(p => p.isActiveAndEnabled && p.gameObject.name.StartsWith("Footprint_"));
             Assert.Same(Started.Host.Round.elevatorTransform, print.transform.parent);
             Started.Run("revive");
+        }
+
+        [Fact]
+        public void PrintsInAPhysicsRegionAreKeptRelativeToItsNetworkObject()
+        {
+            FreshRound();
+            // A vehicle the player stands in: a spawned network object with a physics region.
+            var vehicle = new GameObject("Vehicle");
+            vehicle.transform.position = Host.transform.position;
+            NetworkObject networkObject = vehicle.AddComponent<NetworkObject>();
+            networkObject.GlobalObjectIdHash = 777001;
+            PlayerPhysicsRegion region = new GameObject("PhysicsRegion").AddComponent<PlayerPhysicsRegion>();
+            region.transform.SetParent(vehicle.transform, false);
+            region.physicsTransform = region.transform;
+            region.parentNetworkObject = networkObject;
+            try
+            {
+                networkObject.Spawn();
+                Started.Host.Round.CurrentPlayerPhysicsRegions.Add(region);
+                Host.physicsParent = region.transform;
+                string log = Started.Run(DebugLog + "true", "damage 0 20", "walk 0 1", DebugLog + "false");
+                Assert.Contains("parent=NetworkObject", log);
+                DecalProjector print = Object.FindObjectsOfType<DecalProjector>().Single(p => p.isActiveAndEnabled && p.gameObject.name.StartsWith("Footprint_"));
+                Assert.Same(region.transform, print.transform.parent);
+            }
+            finally
+            {
+                Host.physicsParent = null;
+                Started.Host.Round.CurrentPlayerPhysicsRegions.Remove(region);
+                networkObject.Despawn(true);
+                Started.Run("revive", "frames 1");
+            }
         }
 
         [Fact]
