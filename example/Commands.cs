@@ -17,9 +17,9 @@ namespace BloodFX.Example
     {
         public const string Help =
             "frames N | seconds S | wait-clients N | damage P AMOUNT [CAUSE] | hit P AMOUNT | injure P | heal P |\n" +
-            "kill P CAUSE [ANIMATION] | enemy-kill jester|ghostgirl|dog|giant|bloom P | dog-carry | dog-drop |\n" +
-            "walk P STEPS | suit P ID | round-start | ship-leave | revive | end-round | disconnect |\n" +
-            "pickup P ITEM | drop P | bag ITEM | set \"SECTION\" \"KEY\" VALUE |\n" +
+            "kill P CAUSE [ANIMATION [SPEED]] | enemy-kill jester|ghostgirl|dog|giant|bloom P | dog-carry | dog-drop |\n" +
+            "walk P STEPS [X Z] | suit P ID | round-start | ship-leave | revive | end-round | disconnect |\n" +
+            "pickup P ITEM | drop P | bag ITEM | bug-grab ITEM | bug-drop | set \"SECTION\" \"KEY\" VALUE |\n" +
             "api-gib P SOURCE KIND | api-corpse P KIND | creature-bleed X Y Z | creature-stream KEY X Y Z | creature-stream-end KEY |\n" +
             "creature-wound KEY X Y Z | creature-wound-end KEY | creature-slash X Y Z | creature-mark X Y Z | impact-splatter X Y Z |\n" +
             "creature-prewarm | finisher P | finisher-end | signal | status";
@@ -56,7 +56,8 @@ namespace BloodFX.Example
                 case "injure": Player(a, 1).MakeCriticallyInjured(true); break;
                 case "heal": Player(a, 1).HealServerRpc(); break;
                 case "kill":
-                    Player(a, 1).KillPlayer(new Vector3(0f, 2f, 3f), true, Cause(a, 2), a.Count > 3 ? Int(a, 3) : 0);
+                    Vector3 push = a.Count > 4 ? new Vector3(0f, 2f, 3f).normalized * Float(a, 4) : new Vector3(0f, 2f, 3f);
+                    Player(a, 1).KillPlayer(push, true, Cause(a, 2), a.Count > 3 ? Int(a, 3) : 0);
                     break;
                 case "enemy-kill": EnemyKill(a[1], Player(a, 2)); break;
                 case "dog-carry":
@@ -66,7 +67,7 @@ namespace BloodFX.Example
                 case "walk":
                     for (int i = 0; i < Int(a, 2); i++)
                     {
-                        Player(a, 1).WalkStep(Vector3.right);
+                        Player(a, 1).WalkStep(a.Count > 4 ? new Vector3(Float(a, 3), 0f, Float(a, 4)) : Vector3.right);
                         EngineLoop.Frames(20);
                     }
                     break;
@@ -82,6 +83,13 @@ namespace BloodFX.Example
                 case "pickup": Player(a, 1).GrabObject(Item(a, 2)); break;
                 case "drop": Player(a, 1).DropAllHeldItemsAndSyncNonexact(); break;
                 case "bag": Object.FindObjectOfType<BeltBagItem>().TryAddObjectToBag(Item(a, 1)); break;
+                case "bug-grab":
+                    Object.FindObjectOfType<HoarderBugAI>().GrabItemClientRpc(new Unity.Netcode.NetworkObjectReference(Item(a, 1).NetworkObject));
+                    break;
+                case "bug-drop":
+                    HoarderBugAI bug = Object.FindObjectOfType<HoarderBugAI>();
+                    bug.DropItemClientRpc(bug.transform.position);
+                    break;
                 case "set":
                     ConfigEntryBase entry = _host.Plugin.Config[new ConfigDefinition(a[1], a[2])];
                     entry.SetSerializedValue(a[3]);
@@ -154,6 +162,12 @@ namespace BloodFX.Example
             var projectors = Object.FindObjectsOfType<DecalProjector>().Where(p => p.isActiveAndEnabled)
                 .GroupBy(p => p.gameObject.name).Select(g => $"{g.Key}={g.Count()}");
             text.Append("\n  projectors: " + string.Join(", ", projectors));
+            foreach (BloodFXHeadBody head in Object.FindObjectsOfType<BloodFXHeadBody>())
+            {
+                text.Append($"\n  head: '{head.GetComponentInChildren<ScanNodeProperties>()?.headerText}' at {head.transform.position}" +
+                    $" visual={head.transform.Find("HeadVisual") != null} grabbable={head.grabbable} held={head.isHeld}" +
+                    $" byEnemy={head.isHeldByEnemy} pocketed={head.isPocketed}");
+            }
             text.Append("\n  policy: " + BloodFXNet.Policy);
             foreach (string signal in _signals)
             {
@@ -169,7 +183,14 @@ namespace BloodFX.Example
             switch (enemy)
             {
                 case "jester": Object.FindObjectOfType<JesterAI>().KillPlayerClientRpc(id); break;
-                case "ghostgirl": Object.FindObjectOfType<DressGirlAI>().OnCollideWithPlayer(player.GetComponent<Collider>()); break;
+                case "ghostgirl":
+                    DressGirlAI girl = Object.FindObjectOfType<DressGirlAI>();
+                    if (_host.Network.IsServer)
+                    {
+                        girl.ChasePlayerClientRpc(id);
+                    }
+                    girl.OnCollideWithPlayer(player.GetComponent<Collider>());
+                    break;
                 case "dog": Object.FindObjectOfType<MouthDogAI>().KillPlayerClientRpc(id); break;
                 case "giant": Object.FindObjectOfType<ForestGiantAI>().GrabPlayerServerRpc(id); break;
                 case "bloom":
