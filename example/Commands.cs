@@ -20,7 +20,7 @@ namespace BloodFX.Example
             "kill P CAUSE [ANIMATION [SPEED]] | enemy-kill jester|ghostgirl|dog|giant|bloom P | dog-carry | dog-drop |\n" +
             "walk P STEPS [X Z] | suit P ID | round-start | ship-leave | revive | end-round | disconnect |\n" +
             "pickup P ITEM | drop P | bag ITEM | bug-grab ITEM | bug-drop | set \"SECTION\" \"KEY\" VALUE |\n" +
-            "api-gib P SOURCE KIND | api-corpse P KIND | creature-bleed X Y Z | creature-stream KEY X Y Z | creature-stream-end KEY |\n" +
+            "api-gib P SOURCE KIND | api-query P SOURCE | api-corpse P KIND | creature-bleed X Y Z | creature-stream KEY X Y Z | creature-stream-end KEY |\n" +
             "creature-wound KEY X Y Z | creature-wound-end KEY | creature-slash X Y Z | creature-mark X Y Z | impact-splatter X Y Z |\n" +
             "creature-prewarm | finisher P | finisher-end | signal | status";
 
@@ -97,6 +97,10 @@ namespace BloodFX.Example
                     break;
                 case "api-gib":
                     Console.WriteLine("RequestGib: " + BloodFXGibApi.RequestGib(Player(a, 1), a[2], Int(a, 3)));
+                    break;
+                case "api-query":
+                    Console.WriteLine($"GibApi: available={BloodFXGibApi.IsAvailable} kinds={BloodFXGibApi.AuthorizedKindMask(a[2])}" +
+                        $" limbs={BloodFXGibApi.AuthorizedFixedLimbMask(a[2])} gibbed[{a[1]}]={BloodFXGibApi.IsBodyGibbed(Int(a, 1))}");
                     break;
                 case "api-corpse":
                     Console.WriteLine("RequestCorpseImpactGib: " + BloodFXGibApi.RequestCorpseImpactGib(

@@ -123,7 +123,7 @@ public class StartOfRound : NetworkBehaviour
         OnClientDisconnectClientRpc(slot, clientId);
     }
 
-    // Server: a client joined; it takes the slot of its client id (the host is client 0, slot 0).
+    // Server: a client joined; it takes the first free slot (the host is client 0, slot 0).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnClientConnect(ulong clientId)
     {
@@ -131,8 +131,12 @@ public class StartOfRound : NetworkBehaviour
         {
             return;
         }
-        int slot = (int)clientId;
-        if (slot < 0 || slot >= allPlayerScripts.Length)
+        int slot = clientId == NetworkManager.ServerClientId ? 0 : 1;
+        while (slot < allPlayerScripts.Length && ClientPlayerList.ContainsValue(slot))
+        {
+            slot++;
+        }
+        if (slot >= allPlayerScripts.Length)
         {
             return;
         }
