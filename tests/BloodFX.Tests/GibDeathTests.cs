@@ -51,6 +51,7 @@ namespace BloodFX.Tests
             try
             {
                 WalkTo(0, -18.6f, 0f);
+                Play("suit 0 1");
                 int spots = Projectors("BloodSpots");
                 string log = Play("kill 0 Blast 0 12");
                 int burstSounds = PlayingClips("Sfx_GibBurst");
@@ -64,6 +65,9 @@ namespace BloodFX.Tests
                 Assert.Matches(@"mode=blast .* armL=1 armR=1 legL=1 legR=1 torso=1 pelvis=1 chunk=\d+", log);
                 Assert.Contains("bodyDecals[0]=0(dead, corpse=no)", log);
                 Assert.True(burstSounds > 0);
+                Material suit = Started.Host.Round.unlockablesList.unlockables[1].suitMaterial;
+                Assert.Contains(GameObject.Find("TelviVia_BloodFXGibs").GetComponentsInChildren<Renderer>(),
+                    r => r.gameObject.activeInHierarchy && r.sharedMaterials.Contains(suit));
                 int launched = BloodFXGibPieces.LiveCount;
                 Assert.InRange(launched, 7, 20);
 
@@ -79,7 +83,7 @@ namespace BloodFX.Tests
             }
             finally
             {
-                Play($"set {Gore} \"Body Piece Lifetime\" 60", "revive");
+                Play($"set {Gore} \"Body Piece Lifetime\" 60", "revive", "suit 0 0");
             }
         }
 
@@ -207,6 +211,32 @@ namespace BloodFX.Tests
             Assert.Contains("Slot 0 (Blast) dies without a gib: NoPolicy.", log);
             Assert.Equal(3, Regex.Matches(log, @"bodyDecals\[0\]=\d+\(dead, corpse=yes\)").Count);
             Assert.DoesNotMatch(@"Gib death #\d+: slot 0 .* accepted", log);
+        }
+
+        [Fact]
+        public void GibApiRefusesWhatItMayNotStageAndReportsTheHostsAllowances()
+        {
+            string log;
+            try
+            {
+                log = Play("revive", Debug(true), "api-gib 1 mymod 1", "api-gib 0 Jester 4", "api-gib 0 bad/key 1",
+                    "api-query 0 Creature.HeadCrush", "api-query 0 Bundy.Chainsaw", "kill 0 Bludgeoning", "api-gib 0 mymod 1",
+                    "status", "revive");
+            }
+            finally
+            {
+                Play(Debug(false));
+            }
+
+            Assert.Equal(4, Regex.Matches(log, "RequestGib: False").Count);
+            Assert.DoesNotContain("RequestGib: True", log);
+            Assert.Contains("Refused RequestGib('mymod', kind 1): the victim is neither this machine's local player", log);
+            Assert.Contains("Refused RequestGib('Jester', kind 4): the host's rule for that source does not allow that kind", log);
+            Assert.Contains("Refused RequestGib('bad/key', kind 1): the source key must be", log);
+            Assert.Contains("Refused RequestGib('mymod', kind 1): the victim is already dead", log);
+            Assert.Contains("GibApi: available=True kinds=4 limbs=1 ", log);
+            Assert.Contains("GibApi: available=True kinds=14 limbs=0 ", log);
+            Assert.Contains("bodyDecals[0]=0(dead, corpse=yes)", log);
         }
 
         [Fact]

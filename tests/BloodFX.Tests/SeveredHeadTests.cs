@@ -49,7 +49,7 @@ namespace BloodFX.Tests
 
             string client = Started.WithClient(new[]
             {
-                "seconds 2", "status", "pickup 1 Head", "seconds 1", "status", "walk 1 22 0 1", "drop 1", "seconds 2",
+                "seconds 5", "status", "pickup 1 Head", "seconds 1", "status", "walk 1 22 0 1", "drop 1", "seconds 2",
             }, "seconds 2");
             bool aboard = Started.Host.Round.shipBounds.bounds.Contains(head.transform.position);
             bool held = head.isHeld;
