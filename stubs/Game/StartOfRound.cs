@@ -123,7 +123,7 @@ public class StartOfRound : NetworkBehaviour
         OnClientDisconnectClientRpc(slot, clientId);
     }
 
-    // Server: a client joined; it takes the first free slot (the host is client 0, slot 0).
+    // Server: a client joined; the host takes slot 0, a client the first slot no one holds.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnClientConnect(ulong clientId)
     {
@@ -131,10 +131,14 @@ public class StartOfRound : NetworkBehaviour
         {
             return;
         }
-        int slot = clientId == NetworkManager.ServerClientId ? 0 : 1;
-        while (slot < allPlayerScripts.Length && ClientPlayerList.ContainsValue(slot))
+        int slot = 0;
+        if (clientId != NetworkManager.ServerClientId)
         {
-            slot++;
+            slot = 1;
+            while (slot < allPlayerScripts.Length && allPlayerScripts[slot].slotConnected)
+            {
+                slot++;
+            }
         }
         if (slot >= allPlayerScripts.Length)
         {
