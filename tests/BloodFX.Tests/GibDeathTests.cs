@@ -1,8 +1,6 @@
-using System;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
-using GameNetcodeStuff;
 using TelviVia.Experience.BloodFX;
 using UnityEngine;
 using Xunit;
