@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using TelviVia.Experience.BloodFX;
 using Xunit;
@@ -22,28 +21,8 @@ namespace BloodFX.Tests
         public void MissingBundleLeavesEffectsOffWithItsWarning()
         {
             // A copy of the program without the bundle beside it.
-            string bin = Path.Combine(Path.GetTempPath(), "bloodfx-nobundle-" + System.Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(bin);
-            foreach (string file in Directory.GetFiles(System.AppContext.BaseDirectory))
-            {
-                if (!file.EndsWith(".bundle"))
-                {
-                    File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
-                }
-            }
-            var start = new ProcessStartInfo("dotnet",
-                $"\"{Path.Combine(bin, "BloodFX.Example.dll")}\" --host {Started.FreePort()} --root \"{Path.Combine(bin, "run")}\"")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            using Process process = Process.Start(start);
-            process.StandardInput.WriteLine("damage 0 30");
-            process.StandardInput.WriteLine("seconds 1");
-            process.StandardInput.WriteLine("status");
-            process.StandardInput.Close();
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
+            string bin = Started.CopyOfProgram(file => !file.EndsWith(".bundle"));
+            string output = Started.OwnHost(bin, Path.Combine(bin, "run"), "damage 0 30", "seconds 1", "status");
 
             Assert.Contains("Bundle 'zenririx-bloodfx.bundle' was not found next to the plugin; blood VFX disabled.", output);
             Assert.Contains("worldDecals=0", output);

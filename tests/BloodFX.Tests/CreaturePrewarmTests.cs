@@ -27,7 +27,7 @@ namespace BloodFX.Tests
             File.WriteAllText(Path.Combine(root, "BepInEx", "config", "com.zenririx.bloodfx.cfg"),
                 "[7 - Creature Blood]\nCreature Streams Enabled = false\n[5 - Blood On Bodies]\nMax Blood On Each Creature = 0\n" +
                 "[9 - Advanced]\nDebug Logging = true\n");
-            string output = RunExample(root,
+            string output = Started.OwnHost(System.AppContext.BaseDirectory, root,
                 "creature-prewarm",
                 "set \"7 - Creature Blood\" \"Creature Streams Enabled\" true",
                 "set \"5 - Blood On Bodies\" \"Max Blood On Each Creature\" 10",
@@ -44,25 +44,6 @@ namespace BloodFX.Tests
             Assert.DoesNotContain("Creature blood prewarm (api)", output);
             Assert.Contains("Creature blood prewarm (doors): wound=1 splash=1 slash=4 body=1 over 4 frame(s)", output);
             Assert.Equal(2, output.Split("PrewarmCreatureBlood: True, IsCreatureBloodPrewarmed: True").Length - 1);
-        }
-
-        private static string RunExample(string root, params string[] lines)
-        {
-            string example = Path.Combine(System.AppContext.BaseDirectory, "BloodFX.Example.dll");
-            var start = new ProcessStartInfo("dotnet", $"\"{example}\" --host {Started.FreePort()} --root \"{root}\"")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            using Process process = Process.Start(start);
-            foreach (string line in lines)
-            {
-                process.StandardInput.WriteLine(line);
-            }
-            process.StandardInput.Close();
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return output;
         }
     }
 }

@@ -55,12 +55,7 @@ namespace BloodFX.Tests
         public void PeerWhoseBundleLacksTheGibKitTurnsGibDeathsOffForTheLobby()
         {
             // The client runs from a copy of the example whose bundle has no gib head.
-            string folder = Path.Combine(Path.GetTempPath(), "bloodfx-nogib-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
-            {
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            }
+            string folder = Started.CopyOfProgram(_ => true);
             string bundle = Path.Combine(folder, "zenririx-bloodfx.bundle");
             File.WriteAllText(bundle, File.ReadAllText(bundle).Replace("prefabs/Gib_Head_A.prefab", "prefabs/Gib_Head_Gone.prefab"));
 
@@ -162,7 +157,7 @@ namespace BloodFX.Tests
             Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(root, "BepInEx", "config", "com.zenririx.bloodfx.cfg"),
                 "[08 - Blood FX]\nWorld Decal Cap = 12\nGib Deaths Enabled = false\n");
-            using Process process = Example($"--host {Started.FreePort()} --root \"{root}\"", "status");
+            using Process process = Started.Example(AppContext.BaseDirectory, $"--host {Started.FreePort()} --root \"{root}\"", "status");
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
 
@@ -179,7 +174,7 @@ namespace BloodFX.Tests
             string tweaks = Path.Combine(root, "BepInEx", "plugins", "BloodVFXTweaks");
             Directory.CreateDirectory(tweaks);
             File.Copy(typeof(TweaksPluginStandIn).Assembly.Location, Path.Combine(tweaks, "BloodVFXTweaks.dll"));
-            using Process process = Example($"--host {Started.FreePort()} --root \"{root}\"");
+            using Process process = Started.Example(AppContext.BaseDirectory, $"--host {Started.FreePort()} --root \"{root}\"");
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
 
@@ -201,9 +196,9 @@ namespace BloodFX.Tests
                 "[1 - General]\nBlood Effects Enabled = false\n");
             File.WriteAllText(Path.Combine(clientRoot, "BepInEx", "config", "com.zenririx.bloodfx.cfg"),
                 "[9 - Advanced]\nDebug Logging = true\n");
-            using Process host = Example($"--host {port} --root \"{hostRoot}\"", "wait-clients 1", "seconds 120");
+            using Process host = Started.Example(AppContext.BaseDirectory, $"--host {port} --root \"{hostRoot}\"", "wait-clients 1", "seconds 120");
             host.BeginOutputReadLine();
-            using Process client = Example($"--client {port} --root \"{clientRoot}\"", "seconds 40", "status");
+            using Process client = Started.Example(AppContext.BaseDirectory, $"--client {port} --root \"{clientRoot}\"", "seconds 40", "status");
             string output = client.StandardOutput.ReadToEnd();
             client.WaitForExit();
             host.Kill();
@@ -213,22 +208,6 @@ namespace BloodFX.Tests
             Assert.DoesNotContain("attempt 16/", output);
             Assert.Contains("The host did not answer 15 Hellos (vanilla, an older BloodVFX, or BloodFX disabled there); gib deaths and footprint relay stay off.", output);
             Assert.Contains("policy: epoch=0, gibAllowed=False, hostRelaysFootprints=False", output);
-        }
-
-        private static Process Example(string arguments, params string[] lines)
-        {
-            string example = Path.Combine(AppContext.BaseDirectory, "BloodFX.Example.dll");
-            Process process = Process.Start(new ProcessStartInfo("dotnet", $"\"{example}\" {arguments}")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            });
-            foreach (string line in lines)
-            {
-                process.StandardInput.WriteLine(line);
-            }
-            process.StandardInput.Close();
-            return process;
         }
 
         [Fact]

@@ -21,21 +21,7 @@ namespace BloodFX.Tests
         private static string OwnHost(params string[] lines)
         {
             string root = Path.Combine(Path.GetTempPath(), "bloodfx-head-" + System.Guid.NewGuid().ToString("N"));
-            string example = Path.Combine(AppContext.BaseDirectory, "BloodFX.Example.dll");
-            var start = new ProcessStartInfo("dotnet", $"\"{example}\" --host {Started.FreePort()} --root \"{root}\"")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            using Process process = Process.Start(start);
-            foreach (string line in lines)
-            {
-                process.StandardInput.WriteLine(line);
-            }
-            process.StandardInput.Close();
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return output;
+            return Started.OwnHost(AppContext.BaseDirectory, root, lines);
         }
 
         [Fact]

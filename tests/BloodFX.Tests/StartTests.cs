@@ -42,17 +42,7 @@ namespace BloodFX.Tests
             Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(root, "BepInEx", "config", "com.zenririx.bloodfx.cfg"),
                 "[1 - General]\nBlood Effects Enabled = false\n");
-            string example = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "BloodFX.Example.dll");
-            var start = new ProcessStartInfo("dotnet", $"\"{example}\" --host {Started.FreePort()} --root \"{root}\"")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            using Process process = Process.Start(start);
-            process.StandardInput.WriteLine("status");
-            process.StandardInput.Close();
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
+            string output = Started.OwnHost(System.AppContext.BaseDirectory, root, "status");
 
             Assert.Contains("Disabled via config.", output);
             Assert.Contains("patchedMethods=0", output);

@@ -126,6 +126,49 @@ namespace BloodFX.Tests
             }
         }
 
+        /// <summary>Starts the example from folder (the test output or a copy of it) in a process of its
+        /// own, with lines for its input.</summary>
+        internal static System.Diagnostics.Process Example(string folder, string arguments, params string[] lines)
+        {
+            var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
+                "dotnet", $"\"{Path.Combine(folder, "BloodFX.Example.dll")}\" {arguments}")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            });
+            foreach (string line in lines)
+            {
+                process.StandardInput.WriteLine(line);
+            }
+            process.StandardInput.Close();
+            return process;
+        }
+
+        /// <summary>Plays lines on a host of its own, run from folder with its loader folder at root, and
+        /// returns what it printed.</summary>
+        internal static string OwnHost(string folder, string root, params string[] lines)
+        {
+            using System.Diagnostics.Process process = Example(folder, $"--host {FreePort()} --root \"{root}\"", lines);
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return output;
+        }
+
+        /// <summary>A copy of the program's folder with the files that keep says yes to.</summary>
+        internal static string CopyOfProgram(Func<string, bool> keep)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "bloodfx-program-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
+            {
+                if (keep(Path.GetFileName(file)))
+                {
+                    File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+                }
+            }
+            return folder;
+        }
+
         internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -37,29 +37,10 @@ namespace BloodFX.Tests
         /// <summary>A copy of the program whose manifest lists the spike, played as host.</summary>
         private static string RunWithSpike(string spike, params string[] lines)
         {
-            string bin = Path.Combine(Path.GetTempPath(), "bloodfx-spike-" + System.Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(bin);
-            foreach (string file in Directory.GetFiles(System.AppContext.BaseDirectory))
-            {
-                File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
-            }
+            string bin = Started.CopyOfProgram(_ => true);
             string manifest = Path.Combine(bin, "zenririx-bloodfx.manifest.json");
             File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("\"vfx_spike\": []", $"\"vfx_spike\": [\"{spike}\"]"));
-            var start = new ProcessStartInfo("dotnet",
-                $"\"{Path.Combine(bin, "BloodFX.Example.dll")}\" --host {Started.FreePort()} --root \"{Path.Combine(bin, "run")}\"")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            using Process process = Process.Start(start);
-            foreach (string line in lines)
-            {
-                process.StandardInput.WriteLine(line);
-            }
-            process.StandardInput.Close();
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return output;
+            return Started.OwnHost(bin, Path.Combine(bin, "run"), lines);
         }
     }
 }
