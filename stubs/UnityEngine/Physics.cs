@@ -822,14 +822,14 @@ namespace UnityEngine
             return collide;
         }
 
-        private static bool Sweep(Rigidbody rb, List<Collider> own, Vector3 center, Vector3 dir, float radius, float maxDist, out Collider hitCollider, out float hitDist, out Vector3 hitNormal)
+        private static bool Sweep(Rigidbody rb, List<Collider> own, Vector3 center, Vector3 dir, float radius, float maxDist, out Collider hitCollider, out float hitDist, out Vector3 hitNormal, bool staticOnly = false)
         {
             hitCollider = null;
             hitDist = float.PositiveInfinity;
             hitNormal = Vector3.zero;
             foreach (Collider other in s_Colliders.ToArray())
             {
-                if (Ignored(rb, own, other))
+                if (Ignored(rb, own, other) || (staticOnly && other.attachedRigidbody != null))
                 {
                     continue;
                 }
@@ -843,7 +843,8 @@ namespace UnityEngine
             return !(hitCollider is null);
         }
 
-        // Pushes the body's sphere out of colliders it starts inside; those count as touched.
+        // Pushes the body's sphere out of colliders it starts inside, each push stopping at static colliders (a
+        // push down leaves the body on the floor, not in it); those count as touched.
         private static Vector3 Depenetrate(Rigidbody rb, List<Collider> own, Vector3 center, float radius, HashSet<Collider> touching)
         {
             foreach (Collider other in s_Colliders.ToArray())
@@ -859,18 +860,25 @@ namespace UnityEngine
                 {
                     continue;
                 }
+                Vector3 push;
                 if (dist > 1E-5f)
                 {
-                    center += d / dist * (radius - dist);
+                    push = d / dist * (radius - dist);
                 }
                 else if (other is BoxCollider box)
                 {
-                    center += box.StandInPushOut(center, radius);
+                    push = box.StandInPushOut(center, radius);
                 }
                 else
                 {
                     continue;
                 }
+                float len = push.magnitude;
+                if (Sweep(rb, own, center, push / len, radius, len + Skin, out _, out float stop, out _, true))
+                {
+                    push *= Math.Max(0f, stop - Skin) / len;
+                }
+                center += push;
                 if (rb.m_Touching.Contains(other))
                 {
                     touching.Add(other);
