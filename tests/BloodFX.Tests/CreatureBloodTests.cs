@@ -151,7 +151,7 @@ namespace BloodFX.Tests
                 .OrderBy(v => (v.transform.position - creature.position).sqrMagnitude).First();
             var tinted = onCreature.Append(splash).Select(Main).ToList();
             Started.Run("creature-wound-end 151", "seconds 1");
-            Vector4 parked = Main(splash);
+            Vector4 parked = MainColor(splash);
 
             // The gush and its drip ride on the creature; with the splash, all three carry the green
             // creature tint over the red authored colour (0.4, 0, 0), which comes back once parked.
@@ -188,7 +188,7 @@ namespace BloodFX.Tests
         private static string[] Answers(string output, string lead) =>
             output.Split('\n').Where(l => l.Contains(lead)).Select(l => l.Substring(l.IndexOf(lead) + lead.Length).Trim()).ToArray();
 
-        private static Vector4 Main(VisualEffect effect) => effect.GetVector4(Shader.PropertyToID("BloodColorMain"));
+        private static Vector4 MainColor(VisualEffect effect) => effect.GetVector4(Shader.PropertyToID("BloodColorMain"));
 
         private static float StreamRate(Vector3 origin) => Object.FindObjectsOfType<BloodFXCreatureStream>()
             .Single(s => (s.transform.position - origin).sqrMagnitude < 0.01f)
