@@ -149,7 +149,7 @@ namespace BloodFX.Tests
             VisualEffect splash = Object.FindObjectsOfType<VisualEffect>()
                 .Where(v => v.name.StartsWith("Gush_Splash_A") && v.gameObject.activeInHierarchy)
                 .OrderBy(v => (v.transform.position - creature.position).sqrMagnitude).First();
-            var tinted = onCreature.Append(splash).Select(Main).ToList();
+            var tinted = onCreature.Append(splash).Select(MainColor).ToList();
             Started.Run("creature-wound-end 151", "seconds 1");
             Vector4 parked = MainColor(splash);
 
