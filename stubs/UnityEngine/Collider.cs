@@ -110,6 +110,29 @@ namespace UnityEngine
         }
 
         // Shape hooks; the base class is a point at the transform.
+        /// <summary>The world box of a local centre and size under this collider's transform.</summary>
+        internal void StandInBox(Vector3 localCenter, Vector3 localSize, out Vector3 c, out Quaternion rot, out Vector3 half)
+        {
+            Transform t = transform;
+            c = t.TransformPoint(localCenter);
+            rot = t.rotation;
+            Vector3 s = Vector3.Scale(localSize, t.lossyScale);
+            half = new Vector3(Math.Abs(s.x), Math.Abs(s.y), Math.Abs(s.z)) * 0.5f;
+        }
+
+        /// <summary>The axis-aligned bounds of a rotated box.</summary>
+        internal static Bounds StandInBoxBounds(Vector3 c, Quaternion rot, Vector3 half)
+        {
+            Vector3 ax = rot * new Vector3(half.x, 0f, 0f);
+            Vector3 ay = rot * new Vector3(0f, half.y, 0f);
+            Vector3 az = rot * new Vector3(0f, 0f, half.z);
+            Vector3 ext = new Vector3(
+                Math.Abs(ax.x) + Math.Abs(ay.x) + Math.Abs(az.x),
+                Math.Abs(ax.y) + Math.Abs(ay.y) + Math.Abs(az.y),
+                Math.Abs(ax.z) + Math.Abs(ay.z) + Math.Abs(az.z));
+            return new Bounds(c, ext * 2f);
+        }
+
         internal virtual Bounds StandInBounds()
         {
             return new Bounds(transform.position, Vector3.zero);
@@ -157,24 +180,13 @@ namespace UnityEngine
 
         private void Obb(out Vector3 c, out Quaternion rot, out Vector3 half)
         {
-            Transform t = transform;
-            c = t.TransformPoint(center);
-            rot = t.rotation;
-            Vector3 s = Vector3.Scale(size, t.lossyScale);
-            half = new Vector3(Math.Abs(s.x), Math.Abs(s.y), Math.Abs(s.z)) * 0.5f;
+            StandInBox(center, size, out c, out rot, out half);
         }
 
         internal override Bounds StandInBounds()
         {
             Obb(out Vector3 c, out Quaternion rot, out Vector3 half);
-            Vector3 ax = rot * new Vector3(half.x, 0f, 0f);
-            Vector3 ay = rot * new Vector3(0f, half.y, 0f);
-            Vector3 az = rot * new Vector3(0f, 0f, half.z);
-            Vector3 ext = new Vector3(
-                Math.Abs(ax.x) + Math.Abs(ay.x) + Math.Abs(az.x),
-                Math.Abs(ax.y) + Math.Abs(ay.y) + Math.Abs(az.y),
-                Math.Abs(ax.z) + Math.Abs(ay.z) + Math.Abs(az.z));
-            return new Bounds(c, ext * 2f);
+            return StandInBoxBounds(c, rot, half);
         }
 
         internal override float StandInInnerRadius()

@@ -17,25 +17,14 @@ namespace UnityEngine
 
         private void Obb(out Vector3 c, out Quaternion rot, out Vector3 half)
         {
-            Transform t = transform;
             Bounds lb = LocalBounds();
-            c = t.TransformPoint(lb.center);
-            rot = t.rotation;
-            Vector3 s = Vector3.Scale(lb.size, t.lossyScale);
-            half = new Vector3(Math.Abs(s.x), Math.Abs(s.y), Math.Abs(s.z)) * 0.5f;
+            StandInBox(lb.center, lb.size, out c, out rot, out half);
         }
 
         internal override Bounds StandInBounds()
         {
             Obb(out Vector3 c, out Quaternion rot, out Vector3 half);
-            Vector3 ax = rot * new Vector3(half.x, 0f, 0f);
-            Vector3 ay = rot * new Vector3(0f, half.y, 0f);
-            Vector3 az = rot * new Vector3(0f, 0f, half.z);
-            Vector3 ext = new Vector3(
-                Math.Abs(ax.x) + Math.Abs(ay.x) + Math.Abs(az.x),
-                Math.Abs(ax.y) + Math.Abs(ay.y) + Math.Abs(az.y),
-                Math.Abs(ax.z) + Math.Abs(ay.z) + Math.Abs(az.z));
-            return new Bounds(c, ext * 2f);
+            return StandInBoxBounds(c, rot, half);
         }
 
         internal override Vector3 StandInClosest(Vector3 p)

@@ -15,31 +15,10 @@ namespace ZENRIRIXCore.Configuration
         /// <summary>Every "Key = value" of the file under its section; empty when the file is missing.</summary>
         public static Dictionary<ConfigDefinition, string> Read(string path)
         {
-            var values = new Dictionary<ConfigDefinition, string>();
-            if (!File.Exists(path))
-            {
-                return values;
-            }
-            string section = string.Empty;
-            foreach (string rawLine in File.ReadAllLines(path))
-            {
-                string line = rawLine.Trim();
-                if (line.Length == 0 || line.StartsWith("#"))
-                {
-                    continue;
-                }
-                if (line.StartsWith("[") && line.EndsWith("]"))
-                {
-                    section = line.Substring(1, line.Length - 2);
-                    continue;
-                }
-                int split = line.IndexOf('=');
-                if (split > 0)
-                {
-                    values[new ConfigDefinition(section, line.Substring(0, split).Trim())] = line.Substring(split + 1).Trim();
-                }
-            }
-            return values;
+            // A config file with nothing bound keeps every key it reads as an orphan.
+            return File.Exists(path)
+                ? new Dictionary<ConfigDefinition, string>(new ConfigFile(path, false).OrphanedEntries)
+                : new Dictionary<ConfigDefinition, string>();
         }
 
         /// <summary>The stamped schema version, or 0 when none is stamped or it does not parse.</summary>
