@@ -21,7 +21,7 @@ namespace TelviVia.Experience.BloodFX
         private const string TracePrefix = "Net: ";
         private const byte ProtocolVersion = 1;
         private const int MaxHelloAttempts = 15;
-        private const string GoreSupportVersion = LanroZo.BloodFXPlugin.PluginVersion;
+        private const string GoreSupportVersion = "1.1.10";
 
         /// <summary>
         /// These arrays are indexed by kind.Index, with one entry per wire kind.

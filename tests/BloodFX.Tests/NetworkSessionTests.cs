@@ -43,7 +43,7 @@ namespace BloodFX.Tests
             WaitUntilGone(id);
             Started.Run(DebugLog + "false");
 
-            Assert.Contains($"Client {id} announced BloodVFX '1.1.1' (protocol 1, capabilities Gib, Footprint, HeadBody, GibRules", Started.Log);
+            Assert.Contains($"Client {id} announced BloodVFX '1.1.10' (protocol 1, capabilities Gib, Footprint, HeadBody, GibRules", Started.Log);
             Assert.Contains($"Client {id} left; policy re-evaluated.", Started.Log);
             // The client keeps the newest version (v8, with allowances, head crush and throw impact)
             // of the host's current epoch, though v7..v2 arrive after it.
@@ -71,7 +71,7 @@ namespace BloodFX.Tests
             WaitUntilGone(id);
 
             Assert.Contains("Gib deaths unavailable: the bundle has no complete gib kit", client);
-            Assert.Contains($"Client {id} announced BloodVFX '1.1.1' (protocol 1, capabilities Footprint, GibRules)", Started.Log);
+            Assert.Contains($"Client {id} announced BloodVFX '1.1.10' (protocol 1, capabilities Footprint, GibRules)", Started.Log);
             Assert.False(offWhileJoined);
             Assert.True(BloodFXNet.Policy.GibAllowed);
             Assert.Contains("policy: epoch=", client);
