@@ -18,7 +18,7 @@ namespace BloodFX.Example
         public const string Help =
             "frames N | seconds S | wait-clients N | wait-dead P | damage P AMOUNT [CAUSE] | hit P AMOUNT | injure P | heal P |\n" +
             "kill P CAUSE [ANIMATION [SPEED]] | enemy-kill jester|ghostgirl|dog|giant|bloom P | dog-carry | dog-drop |\n" +
-            "walk P STEPS [X Z] | suit P ID | round-start | ship-leave | revive | end-round | disconnect |\n" +
+            "walk P STEPS [X Z] | suit P ID | avatar P | round-start | ship-leave | revive | end-round | disconnect |\n" +
             "pickup P ITEM | drop P | bag ITEM | bug-grab ITEM | bug-drop | set \"SECTION\" \"KEY\" VALUE |\n" +
             "api-gib P SOURCE KIND | api-query P SOURCE | api-corpse P KIND | creature-bleed KEY X Y Z [CONTACTS] |\n" +
             "creature-stream KEY X Y Z [CREATURE] | creature-wound KEY X Y Z [CREATURE] | creature-pulse stream|wound KEY [INTENSITY] |\n" +
@@ -78,6 +78,7 @@ namespace BloodFX.Example
                     }
                     break;
                 case "suit": UnlockableSuit.SwitchSuitForPlayer(Player(a, 1), Int(a, 2)); break;
+                case "avatar": ExampleAvatar.Put(Player(a, 1)); break;
                 case "round-start": Round.StartGame(); break;
                 case "ship-leave": Round.ShipLeave(); break;
                 case "revive": Round.ReviveDeadPlayersClientRpc(); break;
@@ -186,11 +187,21 @@ namespace BloodFX.Example
             var projectors = Object.FindObjectsOfType<DecalProjector>().Where(p => p.isActiveAndEnabled)
                 .GroupBy(p => p.gameObject.name).Select(g => $"{g.Key}={g.Count()}");
             text.Append("\n  projectors: " + string.Join(", ", projectors));
+            text.Append("\n  pieces: " + string.Join(", ", Object.FindObjectsOfType<MeshFilter>()
+                .Where(f => f.gameObject.layer == BloodFXGibPieces.GibLayer && f.sharedMesh != null)
+                .GroupBy(f => f.sharedMesh.name).Select(g => $"{g.Key}={g.Count()}")));
             foreach (BloodFXHeadBody head in Object.FindObjectsOfType<BloodFXHeadBody>())
             {
                 text.Append($"\n  head: '{head.GetComponentInChildren<ScanNodeProperties>()?.headerText}' at {head.transform.position}" +
                     $" visual={head.transform.Find("HeadVisual") != null} grabbable={head.grabbable} held={head.isHeld}" +
-                    $" byEnemy={head.isHeldByEnemy} pocketed={head.isPocketed}");
+                    $" byEnemy={head.isHeldByEnemy} pocketed={head.isPocketed}" +
+                    $" mesh={head.transform.Find("HeadVisual")?.GetComponentInChildren<MeshFilter>()?.sharedMesh?.name}");
+            }
+            foreach (ExampleAvatar avatar in Object.FindObjectsOfType<ExampleAvatar>().Where(a => a.replacementDeadBody != null))
+            {
+                // Limbs the plugin took off the avatar's corpse are its bones scaled to nothing.
+                text.Append($"\n  avatar corpse of '{avatar.name}': collapsed=" + string.Join(",", avatar.replacementDeadBody
+                    .GetComponentsInChildren<Transform>(true).Where(t => t.localScale == Vector3.zero).Select(t => t.name)));
             }
             text.Append("\n  policy: " + BloodFXNet.Policy);
             foreach (string signal in _signals)

@@ -43,6 +43,8 @@ namespace BloodFX.Example
         /// DLL under the plugins folder, and fires the first scene load.</summary>
         public void LoadPlugin()
         {
+            // The loader has every mod's assembly loaded before the game plays: the model-replacement mod's too.
+            _ = typeof(ModelReplacement.BodyReplacementBase).Assembly;
             var manager = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(manager);
             Plugin = manager.AddComponent<BloodFXPlugin>();

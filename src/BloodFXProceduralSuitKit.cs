@@ -67,7 +67,9 @@ namespace TelviVia.Experience.BloodFX
 
             int slot = (int)player.playerClientId;
             long key = Key(slot, player.currentSuitID);
-            if (!BloodFXExternalAvatarBridge.TryResolveAvatarForSlotOrSuit(slot, player.currentSuitID,
+            // The bridge also matches other players by suit, so a player without an avatar is ruled out first.
+            if (!BloodFXExternalAvatarBridge.HasActiveExternalBody(player)
+                || !BloodFXExternalAvatarBridge.TryResolveAvatarForSlotOrSuit(slot, player.currentSuitID,
                     out GameObject root, out Animator animator, out string cacheKey) || root == null)
             {
                 KitsBySlotSuit.Remove(key);

@@ -44,7 +44,11 @@ namespace UnityEngine
         public Vector3[] vertices => (Vector3[])_vertices.Clone();
         public Vector3[] normals => (Vector3[])_normals.Clone();
         public Vector2[] uv => (Vector2[])_uv.Clone();
-        public BoneWeight[] boneWeights => (BoneWeight[])_boneWeights.Clone();
+        public BoneWeight[] boneWeights
+        {
+            get { return (BoneWeight[])_boneWeights.Clone(); }
+            set { _boneWeights = value != null ? (BoneWeight[])value.Clone() : new BoneWeight[0]; }
+        }
 
         // All sub-meshes' triangles, one after another.
         public int[] triangles
