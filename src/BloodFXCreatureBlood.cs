@@ -35,10 +35,20 @@ namespace TelviVia.Experience.BloodFX
         public static bool PlayCreatureBleed(
             int creatureKey, Vector3 point, Vector3 direction, Color tint, int contacts, float scale)
         {
-            // Clamps before handing off: contacts of 0 or -3 become 1, and a scale of 0 or below
-            // becomes 0.01.
-            return BloodFXDirector.OnCreatureBled(
-                creatureKey, point, direction, tint, Mathf.Max(1, contacts), Mathf.Max(0.01f, scale));
+            try
+            {
+                // Clamps before handing off: contacts of 0 or -3 become 1, and a scale of 0 or below
+                // becomes 0.01.
+                return BloodFXDirector.OnCreatureBled(
+                    creatureKey, point, direction, tint, Mathf.Max(1, contacts), Mathf.Max(0.01f, scale));
+            }
+            catch (System.Exception exception)
+            {
+                BloodFXBootstrap.Log?.LogWarning(
+                    $"[TelviVia.BloodFX] creature bleed key={creatureKey} " +
+                    $"failed ({exception.GetType().Name}: {exception.Message}).");
+                return false;
+            }
         }
 
         /// <summary>
