@@ -24,7 +24,8 @@ namespace TelviVia.Experience.BloodFX
             __state = null;
             if (__instance == null) { return; }
             // A pending tag is consumed by the owner before the death gates run.
-            var hasPending = __instance.IsOwner &&
+            if (!__instance.IsOwner) { return; }
+            var hasPending =
                 BloodFXGibPending.TryConsume((int)__instance.playerClientId, Time.frameCount, out var pending);
             if (!__instance.IsOwner || __instance.isPlayerDead ||
                 !__instance.AllowPlayerDeath()) { return; }
