@@ -157,7 +157,7 @@ namespace TelviVia.Experience.BloodFX
             // lowercased once here.
             string lower = boneName.Trim().ToLowerInvariant();
             int side = DetectBoneSide(lower);
-            if (ContainsAny(lower,
+            if (ContainsAny(lower.Replace("forearm", string.Empty),
                     "head", "neck", "jaw", "snout", "muzzle", "ear", "eye", "brow",
                     "skull", "helmet", "hat", "mask", "hair"))
             {
