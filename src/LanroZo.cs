@@ -542,6 +542,7 @@ namespace TelviVia.Experience.BloodFX
             // with decals disabled reports as Blocked.
             if (queue > QueueOpaqueMax) return DecalReception.Transparent;
             if (queue < QueueOpaqueDecal) return DecalReception.Blocked;
+            if (queue >= QueueOpaqueAlphaTest && queue < QueueOpaqueAlphaTestDecal) return DecalReception.Blocked;
             // Inside the opaque decal band.
             return DecalReception.OpaqueDecalBand;
         }
@@ -816,7 +817,8 @@ namespace TelviVia.Experience.BloodFX
             // The audit's receivesDecals flag treats Transparent as receiving, because only the
             // Blocked result counts as a no.
             bool opaque = queue <= QueueOpaqueMax;
-            bool decalBand = queue >= QueueOpaqueDecal && queue <= QueueOpaqueMax;
+            bool decalBand = queue >= QueueOpaqueDecal && queue <= QueueOpaqueMax
+                && (queue < QueueOpaqueAlphaTest || queue >= QueueOpaqueAlphaTestDecal);
             bool receives = ClassifyDecalReception(material, out _) != DecalReception.Blocked;
 
             builder.Append(" '").Append(material.name)

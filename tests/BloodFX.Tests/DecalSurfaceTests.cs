@@ -55,6 +55,27 @@ namespace BloodFX.Tests
         }
 
         [Fact]
+        public void AnAlphaTestedWallIsSwitchedIntoItsDecalBand()
+        {
+            // The west wall gets a cutout material: decals on, queue in the alpha-test band below its decal band.
+            MeshRenderer wall = GameObject.Find("WallWest").GetComponent<MeshRenderer>();
+            Material original = wall.sharedMaterial;
+            wall.sharedMaterial = new Material(original) { name = "Grate", renderQueue = 2460 };
+            try
+            {
+                string host = Started.Run(DebugOn, "revive", "seconds 1", "walk 0 30 -1 0", "damage 0 15", "seconds 1", DebugOff);
+
+                Assert.Contains("surfaceMat 'Grate' shader='HDRP/Lit' _SupportDecals=1 DECALS_OFF=False queue=2460(no-decal range) receivesDecals=False", host);
+                Assert.Equal(1, Count(host, "room material 'Grate' (shader 'HDRP/Lit') switched to decal-receiving; queue=2485"));
+            }
+            finally
+            {
+                wall.sharedMaterial = original;
+                Started.Run("kill 0 Bludgeoning", "revive", "seconds 1");
+            }
+        }
+
+        [Fact]
         public void BloodShineChangedInGameRescalesTheDecalGloss()
         {
             const string general = "1 - General";
