@@ -80,7 +80,7 @@ namespace TelviVia.Experience.BloodFX
         /// </summary>
         Printed,
 
-        /// <summary>The name E_Footprints tests a print by: the same value as Printed.</summary>
+        /// <summary>The name BloodFXFootprints tests a print by: the same value as Printed.</summary>
         Stamped = Printed,
 
         /// <summary>Nothing printed: the boot is clean and inside no wet pool.</summary>

@@ -374,7 +374,7 @@ namespace TelviVia.Experience.BloodFX
             _gatedLive = live;
             _gateApplied = true;
             // Hidden: the player's transform is handed to the registry along with the off state.
-            BloodFXDecalRegistry.SetBodyProjectors(key, live, live ? null : ((Component)player).transform);
+            BloodFXDecalRegistry.SetBodyProjectors(key, live, live ? null : player.transform);
             if (BloodFXBootstrap.Verbose)
             {
                 BloodFXBootstrap.Trace("body gate player='" + BloodFXDecalSurfaces.SafeName(player)

@@ -656,5 +656,5 @@ internal sealed class BloodFXCreatureStream : MonoBehaviour
         BloodFXBootstrap.CreatureStreamDecalStreams?.Value
             ?? BloodFXCreatureStreamSettings.MaxMax,
         BloodFXBootstrap.CreatureStreamEmissionMultiplier?.Value
-            ?? (float)BloodFXCreatureStreamSettings.DefaultEmissionMultiplier);
+            ?? BloodFXCreatureStreamSettings.DefaultEmissionMultiplier);
 }

@@ -410,7 +410,7 @@ namespace TelviVia.Experience.BloodFX
                 // The triangle index is turned into a position in the index buffer: triangle 10
                 // starts at index 30. Using long keeps a very large triangle index from
                 // overflowing.
-                long firstVertex = (long)triangleIndex * 3L;
+                long firstVertex = triangleIndex * 3L;
                 for (int sub = 0; sub < mesh.subMeshCount; sub++)
                 {
                     // Any non-triangle sub-mesh makes the triangle-to-index mapping invalid, so

@@ -271,7 +271,7 @@ namespace TelviVia.Experience.BloodFX
                 corpse.Slot,
                 sentinel.Limb,
                 index,
-                BloodFXGibRoll.Mix(deathId ^ (byte)sentinel.Limb * SeedSalt ^ (uint)index),
+                BloodFXGibRoll.Mix(deathId ^ (byte)sentinel.Limb * SeedSalt ^ index),
                 ToGib(point),
                 BloodFXGibClaim.QuantizeVelocity(ToGib(sentinel.Part.velocity)),
                 player != null ? player.currentSuitID : 0,

@@ -31,7 +31,7 @@ namespace TelviVia.Experience.BloodFX
                 throw new ArgumentException("A gib kind handler needs a defined kind, not " + kind + ".", "handler");
             }
 
-            Handlers[(int)(byte)kind] = handler;
+            Handlers[(byte)kind] = handler;
             // The mask fits in a byte only because Bit returns a value below 256 for each defined
             // kind.
             _registeredMask = (byte)(_registeredMask | BloodFXGibKinds.Bit(kind));
@@ -45,12 +45,12 @@ namespace TelviVia.Experience.BloodFX
         /// </summary>
         internal static bool Unregister(BloodFXGibKind kind)
         {
-            if (!BloodFXGibKinds.IsDefined((byte)kind) || Handlers[(int)(byte)kind] == null)
+            if (!BloodFXGibKinds.IsDefined((byte)kind) || Handlers[(byte)kind] == null)
             {
                 return false;
             }
 
-            Handlers[(int)(byte)kind] = null;
+            Handlers[(byte)kind] = null;
             // Clearing the bit only after the slot is nulled keeps the mask and the table agreeing
             // for readers on the same thread.
             _registeredMask = (byte)(_registeredMask & ~BloodFXGibKinds.Bit(kind));
@@ -61,7 +61,7 @@ namespace TelviVia.Experience.BloodFX
         {
             // An undefined kind never indexes the array, so an out-of-range byte gives false
             // instead of throwing.
-            handler = BloodFXGibKinds.IsDefined((byte)kind) ? Handlers[(int)(byte)kind] : null;
+            handler = BloodFXGibKinds.IsDefined((byte)kind) ? Handlers[(byte)kind] : null;
             return handler != null;
         }
     }

@@ -311,7 +311,7 @@ internal static class BloodFXGibPartialNetwork
     {
         // Only variants not yet reported are logged, once per process, since nothing resets
         // _missingLogged: missing Plain|Sliced after Plain was logged reports Sliced alone.
-        var newMissing = (BloodFXGibRagdollMissing)(missing & ~_missingLogged);
+        var newMissing = missing & ~_missingLogged;
         if (newMissing == BloodFXGibRagdollMissing.None) return;
         _missingLogged |= newMissing;
         if ((newMissing & BloodFXGibRagdollMissing.Plain) != 0)

@@ -187,6 +187,6 @@ internal static class BloodFXGibPartialPlan
         var length = direction.Magnitude;
         // Cosine of the angle between limb and aim, in -1..1; dividing by both lengths lets the
         // table vectors be off unit length.
-        return ((double)direction.X * (double)aim.X + (double)direction.Y * (double)aim.Y + (double)direction.Z * (double)aim.Z) / (length * speed);
+        return ((double)direction.X * aim.X + (double)direction.Y * aim.Y + (double)direction.Z * aim.Z) / (length * speed);
     }
 }

@@ -487,7 +487,7 @@ namespace TelviVia.Experience.BloodFX
             // Limbs may use only the low three bits, and the host kind mask only bits 1..5.
             return deathChance <= MaxChance
                 && partialChance <= MaxChance
-                && (partialLimbs & ~(byte)0x07) == 0
+                && (partialLimbs & ~0x07) == 0
                 && (hostKindMask & ~DefinedKindMask) == 0;
         }
 

@@ -29,7 +29,7 @@ namespace TelviVia.Experience.BloodFX
             if ((capabilities & BloodFXCapabilities.KindSplit) != 0) mask |= BloodFXGibKinds.Bit(BloodFXGibKind.Split);
             if ((capabilities & BloodFXCapabilities.KindTear) != 0) mask |= BloodFXGibKinds.Bit(BloodFXGibKind.Tear);
             if ((capabilities & BloodFXCapabilities.KindSpill) != 0) mask |= BloodFXGibKinds.Bit(BloodFXGibKind.Spill);
-            return (byte)mask;
+            return mask;
         }
     }
 

@@ -1982,7 +1982,7 @@ namespace TelviVia.Experience.BloodFX
         private static float HashUnit01(uint seed, uint salt)
         {
             uint h = MixHash(seed ^ (salt * 0x9E3779B9u));
-            return (float)(h >> 8) * (1f / (1 << 24));
+            return (h >> 8) * (1f / (1 << 24));
         }
 
         // Per-category weights for a clipped vertex; Chunk (index 5) carries no weight.
