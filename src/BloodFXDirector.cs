@@ -1525,7 +1525,7 @@ namespace TelviVia.Experience.BloodFX
             // the heavy tier's 10 rays, a sector is 36 degrees, the jitter is ±10.8 degrees, and
             // adjacent rays stay at least 14.4 degrees apart.
             float azimuth = phase + index * sectorPitch
-                + UnityEngine.Random.Range(-0.3f, GibRingAzimuthJitter) * sectorPitch;
+                + UnityEngine.Random.Range(-GibRingAzimuthJitter, GibRingAzimuthJitter) * sectorPitch;
             // A positive Euler pitch tilts forward downward. Even rays aim 35 to 65 degrees below
             // horizontal; odd rays aim from 8 degrees up to 12 degrees down.
             float pitch = index % 2 == 0

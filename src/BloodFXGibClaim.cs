@@ -79,7 +79,7 @@ namespace TelviVia.Experience.BloodFX
             BloodFXGibKind kind,
             uint deathCounter,
             string sourceKey)
-            : this(slot, cause, epoch, position, yaw, velocity, suitId, inShip, kind, deathCounter, sourceKey, false, (BloodFXGibDeathFlags)(byte)0) { }
+            : this(slot, cause, epoch, position, yaw, velocity, suitId, inShip, kind, deathCounter, sourceKey, false, BloodFXGibDeathFlags.None) { }
 
         /// <summary>A v3 claim, with the host's own death facts behind it.</summary>
         internal BloodFXGibClaim(

@@ -363,9 +363,9 @@ namespace TelviVia.Experience.BloodFX
                     }
                 }
 
-                // Layer 12 is always included. The layers of every lent object and its children
+                // The gib layer is always included. The layers of every lent object and its children
                 // are added, so the camera culls out nothing that was lent.
-                int cullingMask = 1 << 12;
+                int cullingMask = 1 << BloodFXGibPieces.GibLayer;
                 cullingMask |= LayersOf(LentInstances);
                 cullingMask |= LayersOf(LentDecals);
 

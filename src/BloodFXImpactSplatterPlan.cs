@@ -201,7 +201,7 @@ namespace TelviVia.Experience.BloodFX
                 for (var i = 6; i < FanRayCount; i++)
                 {
                     var along = random.Range(0.15f, 0.45f);
-                    var side = i == 6 ? random.Range(-0.35f, -0.05f) : random.Range(0.05f, FanStandOff);
+                    var side = i == 6 ? random.Range(-FanStandOff, -0.05f) : random.Range(0.05f, FanStandOff);
                     var normalize = inputs.HasTangent ? random.Range(0.15f, 0.4f) : 0f;
                     var wallRay = new BloodFXGibVec3(
                         axis.X * along + basisU.X * normalize + basisV.X * side,

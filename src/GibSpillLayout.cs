@@ -86,7 +86,7 @@ namespace TelviVia.Experience.BloodFX
             float lateral = mouth ? MouthLateralJitter : BurstLateralJitter;
             // A mouth chunk may start slightly below the grip point, from -0.1 to 0.1 metres; a
             // burst chunk starts from 0 to 0.4 metres above its origin.
-            float heightMin = mouth ? -0.1f : 0f;
+            float heightMin = mouth ? -MouthVerticalJitter : 0f;
             float heightMax = mouth ? MouthVerticalJitter : BurstHeightMax;
 
             BloodFXGibVec3 inherited = spill.Velocity;
