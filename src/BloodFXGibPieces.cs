@@ -505,23 +505,23 @@ namespace TelviVia.Experience.BloodFX
                     // length still gives a valid rotation.
                     Quaternion rotation = Quaternion.Normalize(
                         new Quaternion(record.RotationX, record.RotationY, record.RotationZ, record.RotationW));
-                    Transform trackform = piece.Transform;
+                    Transform pieceTransform = piece.Transform;
                     if (record.ShipLocal)
                     {
                         // Place the piece in the world from its elevator-relative pose, then
                         // parent it keeping that world pose, so its local pose matches the record.
-                        trackform.SetPositionAndRotation(
+                        pieceTransform.SetPositionAndRotation(
                             ship.TransformPoint(ToVector(record.Position)), ship.rotation * rotation);
-                        trackform.localScale = piece.ActiveScale;
-                        trackform.SetParent(ship, true);
+                        pieceTransform.localScale = piece.ActiveScale;
+                        pieceTransform.SetParent(ship, true);
                     }
                     else
                     {
-                        trackform.SetPositionAndRotation(ToVector(record.Position), rotation);
-                        trackform.localScale = piece.ActiveScale;
+                        pieceTransform.SetPositionAndRotation(ToVector(record.Position), rotation);
+                        pieceTransform.localScale = piece.ActiveScale;
                     }
                     // Read after parenting, since parenting rewrites localScale.
-                    piece.ShrinkFrom = trackform.localScale;
+                    piece.ShrinkFrom = pieceTransform.localScale;
                     if (!piece.CustomApplied)
                     {
                         Dress(piece, suit);
@@ -756,9 +756,9 @@ namespace TelviVia.Experience.BloodFX
             UnityEngine.Material suit,
             float now)
         {
-            Transform trackform = piece.Transform;
-            trackform.SetPositionAndRotation(position, rotation);
-            trackform.localScale = piece.ActiveScale;
+            Transform pieceTransform = piece.Transform;
+            pieceTransform.SetPositionAndRotation(position, rotation);
+            pieceTransform.localScale = piece.ActiveScale;
             // ShrinkFrom follows ActiveScale. That is unit scale after a custom visual and the
             // prefab's own scale otherwise.
             piece.ShrinkFrom = piece.ActiveScale;
@@ -1248,15 +1248,15 @@ namespace TelviVia.Experience.BloodFX
                         {
                             continue;
                         }
-                        Transform trackform = piece.Transform;
-                        trackform.SetParent(rig, false);
+                        Transform pieceTransform = piece.Transform;
+                        pieceTransform.SetParent(rig, false);
                         // Six columns half a metre apart, x from -1.25 to 1.25, with the row from
                         // count / 6 shifted by 1.5. Piece 0 sits at (-1.25, -0.75, 0) and piece 7
                         // at (-0.75, -0.25, 0).
-                        trackform.localPosition = new Vector3((count % 6 - 2.5f) * 0.5f,
+                        pieceTransform.localPosition = new Vector3((count % 6 - 2.5f) * 0.5f,
                             (count / 6 - ShrinkSeconds) * 0.5f, 0f);
-                        trackform.localRotation = Quaternion.identity;
-                        trackform.localScale = piece.BaseScale;
+                        pieceTransform.localRotation = Quaternion.identity;
+                        pieceTransform.localScale = piece.BaseScale;
                         Dress(piece, suit);
                         piece.Instance.SetActive(true);
                         WarmLent.Add(piece);
