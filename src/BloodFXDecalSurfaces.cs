@@ -528,6 +528,11 @@ namespace TelviVia.Experience.BloodFX
             return changed;
         }
 
+        // The two opaque decal bands: 2225..2449 and 2475..2500.
+        private static bool InDecalBand(int queue) =>
+            queue >= QueueOpaqueDecal && queue <= QueueOpaqueMax
+            && (queue < QueueOpaqueAlphaTest || queue >= QueueOpaqueAlphaTestDecal);
+
         internal static DecalReception ClassifyDecalReception(Material material, out int queue)
         {
             queue = 0;
@@ -541,8 +546,7 @@ namespace TelviVia.Experience.BloodFX
             // A transparent queue is reported only after both gates pass. A transparent material
             // with decals disabled reports as Blocked.
             if (queue > QueueOpaqueMax) return DecalReception.Transparent;
-            if (queue < QueueOpaqueDecal) return DecalReception.Blocked;
-            if (queue >= QueueOpaqueAlphaTest && queue < QueueOpaqueAlphaTestDecal) return DecalReception.Blocked;
+            if (!InDecalBand(queue)) return DecalReception.Blocked;
             // Inside the opaque decal band.
             return DecalReception.OpaqueDecalBand;
         }
@@ -817,8 +821,7 @@ namespace TelviVia.Experience.BloodFX
             // The audit's receivesDecals flag treats Transparent as receiving, because only the
             // Blocked result counts as a no.
             bool opaque = queue <= QueueOpaqueMax;
-            bool decalBand = queue >= QueueOpaqueDecal && queue <= QueueOpaqueMax
-                && (queue < QueueOpaqueAlphaTest || queue >= QueueOpaqueAlphaTestDecal);
+            bool decalBand = InDecalBand(queue);
             bool receives = ClassifyDecalReception(material, out _) != DecalReception.Blocked;
 
             builder.Append(" '").Append(material.name)
