@@ -431,11 +431,11 @@ namespace TelviVia.Experience.BloodFX
             // cause is a supported gib cause. Such deaths log at info level; all others log only
             // in verbose mode.
             int cause = (int)player.causeOfDeath;
-            bool map2Fault = BloodFXNet.Policy.AllowsGibFor(cause) && BloodFXGibCauses.IsSupported(cause);
-            if (!map2Fault && !BloodFXBootstrap.Verbose) return;
+            bool gibAllowed = BloodFXNet.Policy.AllowsGibFor(cause) && BloodFXGibCauses.IsSupported(cause);
+            if (!gibAllowed && !BloodFXBootstrap.Verbose) return;
 
             string line = $"Death without a body: player='{BloodFXDecalSurfaces.SafeName(player)}' cause={player.causeOfDeath} {detail}";
-            if (map2Fault) BloodFXBootstrap.Log?.LogInfo(LogPrefix + line);
+            if (gibAllowed) BloodFXBootstrap.Log?.LogInfo(LogPrefix + line);
             else BloodFXBootstrap.Trace(line);
         }
 
