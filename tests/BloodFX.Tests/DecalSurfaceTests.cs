@@ -58,12 +58,15 @@ namespace BloodFX.Tests
         public void AnAlphaTestedWallIsSwitchedIntoItsDecalBand()
         {
             // The west wall gets a cutout material: decals on, queue in the alpha-test band below its decal band.
+            Started.Run(DebugOn, "revive", "seconds 1");
             MeshRenderer wall = GameObject.Find("WallWest").GetComponent<MeshRenderer>();
             Material original = wall.sharedMaterial;
             wall.sharedMaterial = new Material(original) { name = "Grate", renderQueue = 2460 };
             try
             {
-                string host = Started.Run(DebugOn, "revive", "seconds 1", "walk 0 30 -1 0", "damage 0 15", "seconds 1", DebugOff);
+                // A splatter's rays fan out at random and now and then all miss the wall; three splatters make that unlikely.
+                string host = Started.Run("walk 0 30 -1 0",
+                    "damage 0 15", "seconds 1", "damage 0 15", "seconds 1", "damage 0 15", "seconds 1", DebugOff);
 
                 Assert.Contains("surfaceMat 'Grate' shader='HDRP/Lit' _SupportDecals=1 DECALS_OFF=False queue=2460(no-decal range) receivesDecals=False", host);
                 Assert.Equal(1, Count(host, "room material 'Grate' (shader 'HDRP/Lit') switched to decal-receiving; queue=2485"));
