@@ -11,6 +11,8 @@ namespace BloodFX.Tests
         [Fact]
         public void ClientDeathReachesTheHostAsACorpseWithDeathBlood()
         {
+            // Slot 1 starts without blood: an earlier test may have left wounds on its living player.
+            Started.Run("revive");
             int from = Started.Log.Length;
             string client = Started.WithClient(new[] { "kill 1 Bludgeoning", "seconds 8", "status" }, "wait-dead 1", "seconds 1", "status");
             string host = Started.Log.Substring(from);

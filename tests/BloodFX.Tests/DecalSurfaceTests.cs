@@ -64,9 +64,10 @@ namespace BloodFX.Tests
             wall.sharedMaterial = new Material(original) { name = "Grate", renderQueue = 2460 };
             try
             {
-                // A splatter's rays fan out at random and now and then all miss the wall; three splatters make that unlikely.
-                string host = Started.Run("walk 0 30 -1 0",
-                    "damage 0 15", "seconds 1", "damage 0 15", "seconds 1", "damage 0 15", "seconds 1", DebugOff);
+                // Player 0 may stand anywhere after an earlier test. A splatter's rays fan out at random and
+                // now and then all miss the wall; three splatters make that unlikely.
+                GibDeathTests.WalkTo(0, -19.7f, 0f);
+                string host = Started.Run("damage 0 15", "seconds 1", "damage 0 15", "seconds 1", "damage 0 15", "seconds 1", DebugOff);
 
                 Assert.Contains("surfaceMat 'Grate' shader='HDRP/Lit' _SupportDecals=1 DECALS_OFF=False queue=2460(no-decal range) receivesDecals=False", host);
                 Assert.Equal(1, Count(host, "room material 'Grate' (shader 'HDRP/Lit') switched to decal-receiving; queue=2485"));
